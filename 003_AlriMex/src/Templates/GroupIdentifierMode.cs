@@ -1,0 +1,9 @@
+namespace AlriMex.Templates;
+
+/// <summary>
+/// GroupIdentifier is zero and therefore the default mode.
+/// </summary>
+public enum GroupIdentifierMode {
+	GroupIdentifier,
+	TreatmentAndBlock
+	}

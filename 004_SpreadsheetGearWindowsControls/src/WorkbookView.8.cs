@@ -1,0 +1,392 @@
+using System;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using SpreadsheetGear;
+using SpreadsheetGear.Shapes;
+
+namespace SpreadsheetGear.Windows.Controls
+{
+	[
+		System.Windows.TemplatePartAttribute(
+			Type = typeof(global::SpreadsheetGear.Windows.Controls.SheetPresenter),
+			Name = "SheetPresenter"
+		),
+		System.Windows.TemplatePartAttribute(
+			Type = typeof(global::SpreadsheetGear.Windows.Controls.HorizontalScrollbarsPresenter),
+			Name = "HorizontalScrollbarsPresenter"
+		),
+		System.Windows.TemplatePartAttribute(
+			Type = typeof(global::SpreadsheetGear.Windows.Controls.VerticalScrollbarsPresenter),
+			Name = "VerticalScrollbarsPresenter"
+		),
+		System.Windows.StyleTypedPropertyAttribute(
+			Property = "RowHeaderStyle",
+			StyleTargetType = typeof(global::SpreadsheetGear.Windows.Controls.RowHeader)
+		),
+		System.Windows.StyleTypedPropertyAttribute(
+			Property = "ColumnHeaderStyle",
+			StyleTargetType = typeof(global::SpreadsheetGear.Windows.Controls.ColumnHeader)
+		),
+		System.Windows.StyleTypedPropertyAttribute(
+			Property = "SheetTabStyle",
+			StyleTargetType = typeof(global::SpreadsheetGear.Windows.Controls.SheetTab)
+		),
+		System.Windows.StyleTypedPropertyAttribute(
+			Property = "SheetTabScrollButtonStyle",
+			StyleTargetType = typeof(global::SpreadsheetGear.Windows.Controls.SheetTabScrollButton)
+		),
+		System.Windows.TemplateVisualStateAttribute(
+			GroupName = "CommonStates",
+			Name = "Disabled"
+		),
+		System.Windows.TemplateVisualStateAttribute(
+			GroupName = "CommonStates",
+			Name = "Normal"
+		)
+	]
+	[System.ComponentModel.DefaultEvent("RangeSelectionChanged")]
+	public partial class WorkbookView : System.Windows.Controls.Control, global::IGeometryHost, global::IUIManagerView, global::IToolTipHost, global::IEditHost, System.IDisposable
+	{
+		private async Task SetWorkbookAsync(global::Workbook workbook, global::IUIJob uiJob, bool checkLayoutActive)
+		{
+			// Same workbook: nothing is reinitialised and no metadata change is fired.
+			if (_workbook == workbook)
+			{
+				return;
+			}
+			InitWorkbook(workbook);
+			await FireUIStateChangeAsync(uiJob, global::UIStateChange.MetadataChange);
+			if (checkLayoutActive)
+			{
+				await CheckLayoutActiveAsync(uiJob);
+			}
+		}
+
+		private async Task<global::UIJob> ChangeWorkbookSetAsync(global::WorkbookSet workbookSet, global::UIJob uiJob, bool checkLayoutActive)
+		{
+			global::WorkbookSet previousWorkbookSet = _workbookSet;
+			if (previousWorkbookSet != workbookSet)
+			{
+				try
+				{
+					// Pending edits are rejected before the switch. Any failure is ignored so that
+					// the set change still happens.
+					await ((global::ChangeTrackingEditManager)EditManager).RejectAllChangesAsync(uiJob, this);
+				}
+				catch (Exception)
+				{
+				}
+				workbookSet.UnwindAllLocks();
+				await _uiManager.CancelOutstandingJobsAsync(uiJob, this);
+				// Read the access count before the old job is released, because the caller's
+				// reference depth has to be rebuilt on the replacement job.
+				int accessCount = ((global::IUIJob)uiJob).GetAccessCount();
+				ReleaseUIJob(uiJob);
+				global::UIManager uiManager = global::UIManager.FromWorkbookSet(workbookSet, true);
+				_workbookSet = workbookSet;
+				_uiManager = uiManager;
+				// Cleared so the view never holds a workbook from the previous set.
+				_workbook = null;
+				uiJob = await GetUIJobAsync(global::IUIJob.LockFlags.RejectChanges, false, false, global::IUIJob.InitializeWorkbookForUI.DoNothing);
+				((global::IUIJob)uiJob).AddRef(1);
+				await uiManager.PumpAllRequestsAsync(uiJob, this);
+				await FireUIStateChangeAsync(uiJob, global::UIStateChange.MetadataChange);
+				if (checkLayoutActive)
+				{
+					await CheckLayoutActiveAsync(uiJob);
+				}
+				// Moves the lock depth unwound from the previous set onto the new set, less one.
+				// Together with the AddRef(1) above, the next AddRef adds accessCount references
+				// in total (e.g. accessCount 3 gives 1 + 2).
+				workbookSet.UnlockAfterAsyncRead(previousWorkbookSet.UnwindLock() - 1);
+				((global::IUIJob)uiJob).AddRef(accessCount - 1);
+			}
+			// When the set changed, this is a new job, and callers must continue with the returned
+			// one.
+			return uiJob;
+		}
+
+		private async Task<global::UIJob> InitWorkbookSetAsync(global::WorkbookSet workbookSet, bool checkLayoutActive)
+		{
+			_createDefaultWorkbook = false;
+			workbookSet.UnwindAllLocks();
+			// First attach: there is no previous set to tear down, so the view binds directly.
+			if (_workbookSet == null)
+			{
+				global::UIManager uiManager = global::UIManager.FromWorkbookSet(workbookSet, true);
+				global::UIJob uiJob = GetUIJob(global::IUIJob.LockFlags.RejectChanges, global::IUIJob.InitializeWorkbookForUI.DoNothing);
+				_workbookSet = workbookSet;
+				_uiManager = uiManager;
+				((global::IUIJob)uiJob).AddRef(1);
+				await uiManager.PumpAllRequestsAsync(uiJob, this);
+				await FireUIStateChangeAsync(uiJob, global::UIStateChange.MetadataChange);
+				if (checkLayoutActive)
+				{
+					await CheckLayoutActiveAsync(uiJob);
+				}
+				return uiJob;
+			}
+			// Otherwise the write lock is dropped and the full switch path runs.
+			workbookSet.UnwriteLockForAsyncUI();
+			return await SetActiveWorkbookSetInternalAsync(workbookSet, checkLayoutActive, false);
+		}
+
+		private async Task SetRangeSelectionAsync(global::IUIJob uiJob, IRange rangeSelection)
+		{
+			await SetActiveSheetInternalAsync(uiJob, rangeSelection.Worksheet);
+			// The layout has to be current after the active sheet changes, before the window info
+			// is read.
+			await global::UIJobTasks.WaitAsync(uiJob, CheckLayoutActiveAsync(uiJob));
+			IWorksheetWindowInfo activeWorksheetWindowInfoVerified = ActiveWorksheetWindowInfoVerified;
+			// With no worksheet window info, the selection is not applied.
+			if (activeWorksheetWindowInfoVerified != null)
+			{
+				activeWorksheetWindowInfoVerified.RangeSelection = rangeSelection;
+			}
+			await global::UIJobTasks.WaitAsync(uiJob, CheckFireCachedStateChangesAsync(uiJob));
+		}
+
+		private async Task SetShapeSelectionAsync(global::IUIJob uiJob, IShapeRange shapeSelection)
+		{
+			await global::UIJobTasks.WaitAsync(uiJob, SetActiveSheetInternalAsync(uiJob, shapeSelection.Sheet));
+			await global::UIJobTasks.WaitAsync(uiJob, CheckLayoutActiveAsync(uiJob));
+			IWorksheetWindowInfo activeWorksheetWindowInfoVerified = ActiveWorksheetWindowInfoVerified;
+			if (activeWorksheetWindowInfoVerified != null)
+			{
+				activeWorksheetWindowInfoVerified.ShapeSelection = shapeSelection;
+			}
+			else
+			{
+				// Shape selections on chart sheets go through the chart sheet window info instead.
+				IChartSheetWindowInfo activeChartSheetWindowInfoVerified = ActiveChartSheetWindowInfoVerified;
+				if (activeChartSheetWindowInfoVerified != null)
+				{
+					activeChartSheetWindowInfoVerified.ShapeSelection = shapeSelection;
+				}
+			}
+			await global::UIJobTasks.WaitAsync(uiJob, CheckFireCachedStateChangesAsync(uiJob));
+		}
+
+		private async Task CheckShowTrialMessageAsync(global::IUIJob uiJob)
+		{
+			// This per-view flag makes the notice a one-shot. It stays set while the view is
+			// inactive so the check runs again later.
+			if (!_checkShowTrialMessage || IsDisposedView)
+			{
+				return;
+			}
+			await CheckLayoutActiveWithLockAsync(uiJob);
+			global::UIManager activeUIManagerInternal = ActiveUIManagerInternal;
+			if (!((global::IEvaluationInfo)activeUIManagerInternal).IsEvaluationWorkbookSet())
+			{
+				// A licensed set clears the flag for good on this view.
+				_checkShowTrialMessage = false;
+				return;
+			}
+			if (!IsActiveView)
+			{
+				return;
+			}
+			_checkShowTrialMessage = false;
+			string text = "SpreadsheetGear Evaluation Version";
+			try
+			{
+				// The version suffix is best effort. On failure the title has no version.
+				text = text + " " + global::AssemblyVersionInfo<WorkbookView>.Version.ToString();
+			}
+			catch (Exception)
+			{
+			}
+			if (((global::IEvaluationInfo)activeUIManagerInternal).IsEvaluationExpired())
+			{
+				// This flag is static, so the expiry dialog is shown at most once per process.
+				// Later checks get the tooltip instead.
+				if (WorkbookView._checkShowTrialExpiredDialog)
+				{
+					WorkbookView._checkShowTrialExpiredDialog = false;
+					global::TrialExpiredDialog trialExpiredDialog = new global::TrialExpiredDialog();
+					// Null when the control isn't hosted in a Window, so the dialog centres on the
+					// screen.
+					Window window = Window.GetWindow(this);
+					if (window != null)
+					{
+						trialExpiredDialog.Owner = window;
+						trialExpiredDialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+					}
+					else
+					{
+						trialExpiredDialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+					}
+					trialExpiredDialog.Title = text;
+					// Modal, and the return skips the tooltip.
+					trialExpiredDialog.ShowDialog();
+					return;
+				}
+				ToolTipManager.ShowToolTip(global::ToolTipType.ActiveRangeInfo, global::ToolTipPlacement.Center, text, global::WorkbookSet.LicenseString, 64, 32, 15000, true);
+			}
+			else if (WorkbookView._checkShowTrial30DayMessage)
+			{
+				ToolTipManager.ShowToolTip(global::ToolTipType.ActiveRangeInfo, global::ToolTipPlacement.Center, text, "Please contact SpreadsheetGear LLC to license SpreadsheetGear for .NET.", 64, 32, 4000, true);
+			}
+		}
+	}
+	/// <summary>
+	/// Column header cell. Its visual state follows mouse-over and IsSelected.
+	/// </summary>
+	[
+		TemplateVisualState(Name = "Normal", GroupName = "CommonStates"),
+		TemplateVisualState(Name = "MouseOver", GroupName = "CommonStates"),
+		TemplateVisualState(Name = "Unselected", GroupName = "SelectionStates"),
+		TemplateVisualState(Name = "Selected", GroupName = "SelectionStates")
+	]
+	public class ColumnHeader : ContentControl, INotifyPropertyChanged
+	{
+		private int _index = 0;
+		private WorkbookView _workbookView = null;
+		public ColumnHeader()
+		{
+			base.DefaultStyleKey = typeof(ColumnHeader);
+		}
+		public event PropertyChangedEventHandler PropertyChanged;
+		public int ColumnIndex
+		{
+			get
+			{
+				return _index;
+			}
+		}
+		public bool IsSelected
+		{
+			get
+			{
+				return (bool)GetValue(IsSelectedProperty);
+			}
+			internal set
+			{
+				SetValue(IsSelectedProperty, value);
+			}
+		}
+		/// <summary>
+		/// The default is false because the metadata supplies no default value.
+		/// </summary>
+		public static readonly DependencyProperty IsSelectedProperty = DependencyProperty.Register("IsSelected", typeof(bool), typeof(global::SpreadsheetGear.Windows.Controls.ColumnHeader), new PropertyMetadata(global::SpreadsheetGear.Windows.Controls.ColumnHeader.OnIsSelectedPropertyChanged));
+		private static void OnIsSelectedPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			global::SpreadsheetGear.Windows.Controls.ColumnHeader columnHeader = d as global::SpreadsheetGear.Windows.Controls.ColumnHeader;
+			if (columnHeader != null)
+			{
+				bool flag = (bool)e.OldValue;
+				bool flag2 = (bool)e.NewValue;
+				// Visual states are updated only on a real value change.
+				if (flag != flag2)
+				{
+					columnHeader.ChangeStates(true);
+				}
+			}
+		}
+		public WorkbookView WorkbookView
+		{
+			get
+			{
+				return _workbookView;
+			}
+		}
+		public override void OnApplyTemplate()
+		{
+			base.OnApplyTemplate();
+			// No transitions on template apply, so the first state appears at once.
+			ChangeStates(useTransitions: false);
+			// A cursor on the header is handed to the view as ColumnHeaderCursor and cleared here.
+			// This happens only when attached to a view.
+			if (HasWorkbookView && base.Cursor != null)
+			{
+				WorkbookView.ColumnHeaderCursor = base.Cursor;
+				base.Cursor = null;
+			}
+		}
+		protected override void OnMouseEnter(MouseEventArgs e)
+		{
+			base.OnMouseEnter(e);
+			ChangeStates(true);
+		}
+		protected override void OnMouseLeave(MouseEventArgs e)
+		{
+			base.OnMouseLeave(e);
+			ChangeStates(true);
+		}
+		internal bool HasWorkbookView
+		{
+			get
+			{
+				return WorkbookView != null;
+			}
+		}
+		internal TextBlock TextBlockContent
+		{
+			get
+			{
+				return base.Content as TextBlock;
+			}
+		}
+		internal void EnsureStyle(Style previousStyle)
+		{
+			// An explicit style is kept. It is replaced only when null, equal to the view's
+			// ColumnHeaderStyle, or equal to previousStyle.
+			if (base.Style != null && (!HasWorkbookView || base.Style != WorkbookView.ColumnHeaderStyle) && base.Style != previousStyle)
+			{
+				return;
+			}
+			Style applicationStyle = null;
+			if (HasWorkbookView)
+			{
+				applicationStyle = WorkbookView.ColumnHeaderStyle;
+			}
+			Utility.SetStyle(this, applicationStyle);
+		}
+		internal void Init(WorkbookView workbookView)
+		{
+			_workbookView = workbookView;
+			EnsureStyle(null);
+			// TextBlockContent returns null if Content is later set to anything other than a
+			// TextBlock.
+			base.Content = new TextBlock();
+		}
+		internal void SetColumnIndex(int index)
+		{
+			if (_index != index)
+			{
+				_index = index;
+				if (this.PropertyChanged != null)
+				{
+					this.PropertyChanged(this, new PropertyChangedEventArgs("ColumnIndex"));
+				}
+			}
+		}
+		private void ChangeStates(bool useTransitions)
+		{
+			// While selected, the CommonStates group is left untouched and keeps its last state.
+			if (!IsSelected)
+			{
+				if (base.IsMouseOver)
+				{
+					Utility.ChangeVisualStates(this, useTransitions, "MouseOver", "Normal");
+				}
+				else
+				{
+					Utility.ChangeVisualStates(this, useTransitions, "Normal");
+				}
+			}
+			if (IsSelected)
+			{
+				Utility.ChangeVisualStates(this, useTransitions, "Selected", "Unselected");
+			}
+			else
+			{
+				Utility.ChangeVisualStates(this, useTransitions, "Unselected");
+			}
+		}
+	}
+}
