@@ -215,18 +215,18 @@ internal static class ChartRunSettings
         bag.AddInput("gridStyle", (int)axis.GridLineDashStyle);
         bag.AddInput("labelDirection", (int)axis.LabelDirection);
         // Optional settings are left out when absent or non-finite.
-        if (axis.MarkerLineValue is { } marker && double.IsFinite(marker))
+        if (axis.MarkerLineValue is { } marker && (!double.IsNaN(marker) && !double.IsInfinity(marker)))
             bag.AddInput("marker", marker);
         // The minimum and maximum are sent together, and only when both are finite and minimum <
         // maximum. An equal or reversed pair sends neither.
-        if (axis.AxisScale is { } scale && double.IsFinite(scale.MinimumScaleValue) && double.IsFinite(scale.MaximumScaleValue) && scale.MinimumScaleValue < scale.MaximumScaleValue)
+        if (axis.AxisScale is { } scale && (!double.IsNaN(scale.MinimumScaleValue) && !double.IsInfinity(scale.MinimumScaleValue)) && (!double.IsNaN(scale.MaximumScaleValue) && !double.IsInfinity(scale.MaximumScaleValue)) && scale.MinimumScaleValue < scale.MaximumScaleValue)
         {
             bag.AddInput("minimum", scale.MinimumScaleValue);
             bag.AddInput("maximum", scale.MaximumScaleValue);
             // The interval and first tick need a linear scale with a positive finite interval; for
             // example, a range of 0 to 10 with interval 2 sends all four keys. A log scale sends
             // only the minimum and maximum.
-            if (scale is ILinearAxisScale linear && double.IsFinite(linear.Interval) && linear.Interval > 0)
+            if (scale is ILinearAxisScale linear && (!double.IsNaN(linear.Interval) && !double.IsInfinity(linear.Interval)) && linear.Interval > 0)
             {
                 bag.AddInput("interval", linear.Interval);
                 bag.AddInput("firstTick", linear.FirstMajorTicValue);

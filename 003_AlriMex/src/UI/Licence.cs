@@ -106,7 +106,7 @@ namespace AlriMex.UI
             else if (keyIn.Length < 2)
             {
                 if (!string.IsNullOrEmpty(ui.Expires) &&
-                    (ui.Expires.Length > 1 || ui.Expires.Equals(REG_DATE_LOCK.ToString(DATE_FORMAT))))
+                    (ui.Expires.Length > 1 || ui.Expires.Equals(REG_DATE_LOCK.ToString(DATE_FORMAT, CultureInfo.InvariantCulture))))
                 {
                     ret = oversubscribed;
                     expiry = REG_DATE_LOCK;
@@ -190,7 +190,7 @@ namespace AlriMex.UI
             {
                 if (!ui.IsMachine)
                 {
-                    ui.Expires = REG_DATE_LOCK.ToString(DATE_FORMAT);
+                    ui.Expires = REG_DATE_LOCK.ToString(DATE_FORMAT, CultureInfo.InvariantCulture);
                     ObfuscateAndSaveValue(REG_UI_EXPIRES, ui.Expires);
                 }
                 partiallyComplete = true;
@@ -198,7 +198,7 @@ namespace AlriMex.UI
             }
             if (ui.Expires.Equals("11/11/2011") && !ui.IsMachine)
             {
-                ui.Expires = new DateTime(2004, 6, 6).ToString(DATE_FORMAT);
+                ui.Expires = new DateTime(2004, 6, 6).ToString(DATE_FORMAT, CultureInfo.InvariantCulture);
                 ObfuscateAndSaveValue(REG_UI_EXPIRES, ui.Expires);
             }
             partiallyComplete = false;

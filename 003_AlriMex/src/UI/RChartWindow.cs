@@ -346,7 +346,7 @@ internal sealed class RChartWindow : Form
         // NaN and infinity are rejected because they would produce invalid script. Finite values
         // are clamped and written with invariant culture, so a comma decimal cannot break the
         // JavaScript.
-        if (!double.IsFinite(value)) throw new ArgumentOutOfRangeException(nameof(value));
+        if ((double.IsNaN(value) || double.IsInfinity(value))) throw new ArgumentOutOfRangeException(nameof(value));
         return ExecuteAsync("ChartViewer.setZoom(" +
             Math.Clamp(value, .25, 8).ToString(
                 System.Globalization.CultureInfo.InvariantCulture) + ")");

@@ -33,7 +33,6 @@ internal static class SpreadsheetFiles
       ? ExcelDataReader.ExcelReaderFactory.CreateCsvReader(input, new()
       {
         AutodetectSeparators = extension is ".tab" or ".tsv" ? ['\t'] : [',', ';'],
-        TrimWhiteSpace = false,
         FallbackEncoding = System.Text.Encoding.GetEncoding(
           System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage,
           System.Text.EncoderFallback.ExceptionFallback,
@@ -56,7 +55,7 @@ internal static class SpreadsheetFiles
         // The first table fills the new workbook's existing sheet; each later result set adds a
         // sheet.
         var sheet = sheetNumber++ is var index && index == 0 ? book.Worksheets[0] : book.Worksheets.Add();
-        sheet.Name = SheetName(reader.Name ?? Path.GetFileNameWithoutExtension(path), book, sheet);
+        sheet.Name = SheetName(string.IsNullOrEmpty(reader.Name) ? Path.GetFileNameWithoutExtension(path) : reader.Name, book, sheet);
         var rows = 0;
         while (reader.Read())
         {

@@ -77,8 +77,6 @@ namespace AlriMex.UI
   {
    System.Windows.Forms.Application.EnableVisualStyles();
    System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-   System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
-   System.Windows.Forms.Application.SetDefaultFont(new System.Drawing.Font(new System.Drawing.FontFamily("Microsoft Sans Serif"), 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point));
   }
  }
 }

@@ -544,7 +544,7 @@ internal static class WorksheetRImport
         double number;
         if (value is double stored)
         {
-            if (!double.IsFinite(stored))
+            if ((double.IsNaN(stored) || double.IsInfinity(stored)))
             {
                 return new(Kind.Missing);
             }
@@ -564,7 +564,7 @@ internal static class WorksheetRImport
         // Cell values that are neither doubles, strings, booleans nor errors are converted
         // invariantly. Non-finite results become NA.
         number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-        return double.IsFinite(number) ? new Cell(Kind.Number, Number: number) : new(Kind.Missing);
+        return (!double.IsNaN(number) && !double.IsInfinity(number)) ? new Cell(Kind.Number, Number: number) : new(Kind.Missing);
     }
 
     private static Cell ClassifyText(string raw, string address)
@@ -612,7 +612,7 @@ internal static class WorksheetRImport
         return NumericPattern.IsMatch(trimmed)
             && !LeadingZero.IsMatch(trimmed)
             && double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out number)
-            && double.IsFinite(number);
+            && (!double.IsNaN(number) && !double.IsInfinity(number));
     }
 
     /// <summary>A lone surrogate has no UTF-8 encoding, so it is replaced by the standard replacement
@@ -1124,7 +1124,7 @@ internal static class WorksheetRImport
                 string text = Trim(raw);
                 if (text.Length != 0)
                 {
-                    if (!text.EnumerateRunes().Any(Rune.IsLetter) || ExactMarkers.Contains(text)
+                    if (!Enumerable.Range(0, text.Length).Any(i => char.IsLetter(text, i)) || ExactMarkers.Contains(text)
                         || IsNumericText(text, out _) || text.Equals("TRUE", StringComparison.OrdinalIgnoreCase)
                         || text.Equals("FALSE", StringComparison.OrdinalIgnoreCase))
                     {
@@ -1157,7 +1157,7 @@ internal static class WorksheetRImport
         IWorksheet sheet = source.Sheet;
         bool date1904 = ((ISheet)sheet).Workbook.Date1904;
         int[] columns = source.Columns;
-        int[] dataRows = headers ? source.Rows[1..] : source.Rows;
+        int[] dataRows = headers ? source.Rows.Skip(1).ToArray() : source.Rows;
         bool anyDates = false;
         string[] names = new string[columns.Length];
         for (int c = 0; c < columns.Length; c++)
@@ -1442,17 +1442,19 @@ internal static class WorksheetRImport
     internal static string QuoteR(string value)
     {
         var builder = new StringBuilder();
-        foreach (Rune rune in RScriptWriter.Quote(value).EnumerateRunes())
+        string quoted = RScriptWriter.Quote(value);
+        for (int i = 0; i < quoted.Length; i += char.IsSurrogatePair(quoted, i) ? 2 : 1)
         {
-            if (rune.IsAscii)
+            int rune = char.IsSurrogatePair(quoted, i) ? char.ConvertToUtf32(quoted, i) : char.IsSurrogate(quoted[i]) ? 0xFFFD : quoted[i];
+            if (rune < 0x80)
             {
-                builder.Append((char)rune.Value);
+                builder.Append((char)rune);
             }
             else
             {
                 // A non-ASCII character is written as an escape, so the script is ASCII and reads
                 // the same in any native encoding.
-                builder.Append("\\U").Append(rune.Value.ToString("x8", CultureInfo.InvariantCulture));
+                builder.Append("\\U").Append(rune.ToString("x8", CultureInfo.InvariantCulture));
             }
         }
 

@@ -76,7 +76,7 @@ internal static class CoursePack
                 var nums = LearningJson.A(c, "values"); values += nums.Count;
                 // Values must be JSON numbers that are finite. Strings, nulls and nested nodes are
                 // rejected.
-                Require(nums.All(v => v is JsonValue jv && jv.TryGetValue(out double number) && double.IsFinite(number)), "An example has an invalid numeric value.");
+                Require(nums.All(v => v is JsonValue jv && jv.TryGetValue(out double number) && (!double.IsNaN(number) && !double.IsInfinity(number))), "An example has an invalid numeric value.");
             }
             Require(values <= 20000, "An example supports at most 20,000 values.");
         }

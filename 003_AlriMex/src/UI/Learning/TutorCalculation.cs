@@ -103,7 +103,7 @@ sealed class TutorCalculation : ITemplateHost, IProgressBar, IDisposable
         if (value is null || value is JsonValue { } text && text.TryGetValue<string>(out var blank) && string.IsNullOrWhiteSpace(blank))
             return double.MinValue;
         // NaN and infinities fall through to the exception, as do numeric text and booleans.
-        if (value is JsonValue { } number && number.TryGetValue<double>(out var d) && double.IsFinite(d)) return d;
+        if (value is JsonValue { } number && number.TryGetValue<double>(out var d) && (!double.IsNaN(d) && !double.IsInfinity(d))) return d;
         throw new ArgumentException("The range contains text or nonnumeric values. Exclude heading rows and select numeric data explicitly; blanks are kept as missing values.");
     }
     public Operation Operation { get; set; }
@@ -131,7 +131,7 @@ sealed class TutorCalculation : ITemplateHost, IProgressBar, IDisposable
                 var counts = new[] { Number(LearningJson.A(columns[0], "values")[0]), Number(LearningJson.A(columns[1], "values")[0]), Number(LearningJson.A(columns[0], "values")[1]), Number(LearningJson.A(columns[1], "values")[1]) };
                 // For example 3, 0, 2.5, 1 is rejected for the fraction, and 0, 0, 0, 0 for the
                 // zero total.
-                if (counts.Any(n => !double.IsFinite(n) || n == double.MinValue || n < 0 || n != Math.Truncate(n)) || counts.Sum() <= 0) throw new ArgumentException("A contingency table requires nonnegative whole counts, no missing cells, and a positive total.");
+                if (counts.Any(n => (double.IsNaN(n) || double.IsInfinity(n)) || n == double.MinValue || n < 0 || n != Math.Truncate(n)) || counts.Sum() <= 0) throw new ArgumentException("A contingency table requires nonnegative whole counts, no missing cells, and a positive total.");
                 var names = new[] { table.TopLeftName, table.TopRightName, table.BottomLeftName, table.BottomRightName };
                 for (int i = 0; i < names.Length; i++) bag.AddInput(names[i], counts[i]);
                 captured.Note(parameter, parameter.Prompt(processor, context, parameter.Name), string.Empty);

@@ -162,7 +162,7 @@ internal static class OfficeSvg
         {
             if (char.IsWhiteSpace(character)) continue;
             var candidate = Glyph(character.ToString(), family, style, size, format);
-            if (candidate.Length == missing.Length && candidate.AsSpan().SequenceEqual(missing)) return true;
+            if (candidate.Length == missing.Length && candidate.SequenceEqual(missing)) return true;
         }
         return false;
     }
@@ -193,7 +193,7 @@ internal static class OfficeSvg
         result = 0;
         // Accepts only a bare number or one with a px suffix; other units and non-finite values
         // are rejected.
-        return match.Success && float.TryParse(match.Groups[1].Value, NumberStyles.Float, Invariant, out result) && float.IsFinite(result);
+        return match.Success && float.TryParse(match.Groups[1].Value, NumberStyles.Float, Invariant, out result) && !float.IsNaN(result) && !float.IsInfinity(result);
     }
 
     private static FontFamily? Family(string list)

@@ -614,7 +614,7 @@ internal static class ReportNotebookImport
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         JsonValueKind.String => CellText(value.GetString()!, context),
-        JsonValueKind.Number when value.TryGetDouble(out var number) && double.IsFinite(number) => number,
+        JsonValueKind.Number when value.TryGetDouble(out var number) && (!double.IsNaN(number) && !double.IsInfinity(number)) => number,
         _ => throw Error(context + " contains a non-finite or unsupported worksheet value")
     };
 
@@ -688,7 +688,7 @@ internal static class ReportNotebookImport
         else if (value.ValueKind == JsonValueKind.Array)
             foreach (var element in value.EnumerateArray()) ValidateJson(element, ref nodes);
         else if (value.ValueKind == JsonValueKind.Number &&
-            (!value.TryGetDouble(out var number) || !double.IsFinite(number)))
+            (!value.TryGetDouble(out var number) || (double.IsNaN(number) || double.IsInfinity(number))))
             throw Error("the notebook contains non-finite numeric data");
     }
 

@@ -1,0 +1,16 @@
+namespace AlriMex.Configuration;
+
+using System;
+using System.IO;
+
+internal static class SDConfiguration
+{
+    /// <summary>The folder that holds AlriMex.exe.</summary>
+    internal static string InstallationDirectory => Path.GetDirectoryName(typeof(SDConfiguration).Assembly.Location);
+
+    internal static string HelpDirectory => Path.Combine(InstallationDirectory, "Help");
+
+    /// <summary>A per-user writable folder for R work, created when first asked for.</summary>
+    internal static string MyAlriMexRFolder =>
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AlriMex", "R")).FullName;
+}

@@ -1,0 +1,3 @@
+global using System.Windows.Forms;
+global using System.Drawing;
+global using System.Net.Http;

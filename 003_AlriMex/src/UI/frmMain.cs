@@ -1,0 +1,206 @@
+namespace AlriMex.UI;
+
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.MemoryMappedFiles;
+using System.Linq;
+using System.Threading;
+
+/// <summary>
+/// The main window: an MDI frame whose toolbar holds the sixteen commands that
+/// SharpToolbarRenderer draws, and whose menus hold the same commands.
+/// </summary>
+internal sealed class frmMain : Form
+{
+    /// <summary>Room for the UTF-8 that IpcSender writes: 2028 characters of up to 3 bytes, and two line ends.</summary>
+    private const int IpcMapSize = 8192;
+
+    private readonly string[] args;
+    private readonly MenuStrip menu = new();
+    private readonly ToolStrip toolbar = new() { Renderer = new SharpToolbarRenderer(), ImageScalingSize = new Size(20, 20) };
+    private readonly Dictionary<string, (ToolStripButton Button, ToolStripMenuItem Item)> commands = new();
+    private readonly HashSet<string> documentCommands = new();
+    private Semaphore? ipcWait;
+    private MemoryMappedFile? ipcMap;
+
+    internal frmMain(string[] args)
+    {
+        this.args = args;
+        Text = "AlriMex";
+        IsMdiContainer = true;
+        WindowState = FormWindowState.Maximized;
+        var file = Menu("&File");
+        var edit = Menu("&Edit");
+        var tools = Menu("&Tools");
+        var window = Menu("&Window");
+        var help = Menu("&Help");
+        menu.MdiWindowListItem = window;
+
+        Command(file, "new", "&New", Keys.Control | Keys.N, (_, _) => Show(new frmSpreadsheetGear(null)));
+        Command(file, "open", "&Open…", Keys.Control | Keys.O, (_, _) => OpenWithDialog());
+        Command(file, "save", "&Save", Keys.Control | Keys.S, (_, _) => ActiveDocument?.SaveContents(), document: true);
+        file.DropDownItems.Add(new ToolStripMenuItem("Save &As…", null, (_, _) => ActiveDocument?.SaveAsContents()) { Name = "saveAsMenuItem", Enabled = false });
+        documentCommands.Add("saveAs");
+        Command(file, "print", "&Print", Keys.Control | Keys.P, (_, _) => ActiveDocument?.Print(), document: true);
+        file.DropDownItems.Add(new ToolStripSeparator());
+        file.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, (_, _) => Close()));
+        toolbar.Items.Add(new ToolStripSeparator());
+        Command(edit, "undo", "&Undo", Keys.Control | Keys.Z, null);
+        Command(edit, "redo", "&Redo", Keys.Control | Keys.Y, null);
+        Command(edit, "cut", "Cu&t", Keys.Control | Keys.X, (_, _) => ActiveDocument?.EditCut(), document: true);
+        Command(edit, "copy", "&Copy", Keys.Control | Keys.C, (_, _) => ActiveDocument?.EditCopy(), document: true);
+        Command(edit, "paste", "&Paste", Keys.Control | Keys.V, (_, _) => ActiveDocument?.EditPaste(), document: true);
+        Command(edit, "find", "&Find…", Keys.Control | Keys.F, null);
+        toolbar.Items.Add(new ToolStripSeparator());
+        Command(tools, "run", "&Run", Keys.F5, null);
+        Command(tools, "analyse", "&Analyse…", Keys.None, null);
+        Command(tools, "r", "New &R Script", Keys.None, null);
+        Command(tools, "rPlus", "Open in AlriMex R", Keys.None, null);
+        Command(tools, "ai", "Ask &AI", Keys.None, null);
+        Command(help, "help", "&Help", Keys.F1, null);
+
+        Controls.Add(toolbar);
+        Controls.Add(menu);
+        MainMenuStrip = menu;
+        MdiChildActivate += (_, _) => UpdateCommands();
+        Shown += (_, _) => OpenArguments();
+        StartIpc();
+    }
+
+    private AlriMexForm? ActiveDocument => ActiveMdiChild as AlriMexForm;
+
+    private ToolStripMenuItem Menu(string text)
+    {
+        var item = new ToolStripMenuItem(text);
+        menu.Items.Add(item);
+        return item;
+    }
+
+    /// <summary>
+    /// Adds a toolbar button named as SharpToolbarRenderer expects and a menu item for the same
+    /// command. A command with no handler yet stays disabled; a document command needs an active
+    /// child window.
+    /// </summary>
+    private void Command(ToolStripMenuItem parent, string name, string text, Keys keys, EventHandler? run, bool document = false)
+    {
+        var tip = text.Replace("&", "").TrimEnd('…');
+        var button = new ToolStripButton(tip, new Bitmap(20, 20)) { Name = name + "ToolStripButton", DisplayStyle = ToolStripItemDisplayStyle.Image, Enabled = run != null && !document };
+        var item = new ToolStripMenuItem(text, null, run) { Name = name + "MenuItem", ShortcutKeys = keys, Enabled = button.Enabled };
+        if (run != null) button.Click += run;
+        if (document) documentCommands.Add(name);
+        toolbar.Items.Add(button);
+        parent.DropDownItems.Add(item);
+        commands[name] = (button, item);
+    }
+
+    private void UpdateCommands()
+    {
+        var active = ActiveDocument != null;
+        foreach (var name in documentCommands)
+        {
+            if (commands.TryGetValue(name, out var command)) command.Button.Enabled = command.Item.Enabled = active;
+            else if (menu.Items.Find(name + "MenuItem", true).FirstOrDefault() is { } item) item.Enabled = active;
+        }
+    }
+
+    /// <summary>Shows a child window inside the main window.</summary>
+    internal void Show(AlriMexForm form)
+    {
+        form.Tag = new WindowInformation(form);
+        form.MdiParent = this;
+        form.Activated += (_, _) => SdApplication.SoleInstance.NoteFormActivated((WindowInformation)form.Tag);
+        form.FormClosing += (_, e) => SdApplication.SoleInstance.NoteFormClosing(form, e);
+        form.Show();
+        UpdateCommands();
+    }
+
+    private void OpenWithDialog()
+    {
+        using var dialog = new OpenFileDialog
+        {
+            Filter = "Spreadsheets and text tables|*.xls;*.xlt;*.csv;*.tsv;*.tab;*.xlsx;*.xltx;*.xlsm;*.xltm;*.xlsb|All files|*.*",
+        };
+        if (dialog.ShowDialog(this) == DialogResult.OK) Open(dialog.FileName);
+    }
+
+    private void OpenArguments()
+    {
+        if (args.Length > 0) Open(args[0]);
+    }
+
+    /// <summary>Opens a file in a new window, or brings forward the window that already shows it.</summary>
+    internal void Open(string path)
+    {
+        path = Path.GetFullPath(path);
+        if (MdiChildren.OfType<AlriMexForm>().FirstOrDefault(f => string.Equals(f.Id(), path, StringComparison.OrdinalIgnoreCase)) is { } open)
+        {
+            open.EnsureActive();
+            return;
+        }
+        try
+        {
+            if (SpreadsheetFiles.CanOpen(Path.GetExtension(path).ToLowerInvariant()))
+                Show(new frmSpreadsheetGear(path));
+            else
+                MessageBox.Show(this, "AlriMex cannot open " + Path.GetFileName(path) + ".", "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException
+                                     or ExcelDataReader.Exceptions.ExcelReaderException)
+        {
+            MessageBox.Show(this, "Could not open " + Path.GetFileName(path) + ":\n" + e.Message, "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+    }
+
+    /// <summary>
+    /// The receiving side of IpcSender: holding "AlriMex3IPCWait" at zero tells a second start that
+    /// this one is running; each release by a sender means a path waits in the shared memory, up
+    /// to an empty line.
+    /// </summary>
+    private void StartIpc()
+    {
+        try
+        {
+            ipcWait = new Semaphore(0, 1, "AlriMex3IPCWait", out var createdNew);
+            if (!createdNew)
+            {
+                ipcWait.Dispose();
+                ipcWait = null;
+                return;
+            }
+            ipcMap = MemoryMappedFile.CreateOrOpen("AlriMex3IPCMemoryFile", IpcMapSize);
+        }
+        catch (Exception e) when (e is IOException or NotSupportedException or UnauthorizedAccessException or WaitHandleCannotBeOpenedException)
+        {
+            return;
+        }
+        var wait = ipcWait;
+        var map = ipcMap;
+        new Thread(() =>
+        {
+            using var access = new Semaphore(1, 1, "AlriMex3IPCMemoryAccess");
+            while (true)
+            {
+                wait.WaitOne();
+                string? path;
+                access.WaitOne();
+                try
+                {
+                    using var reader = new StreamReader(map.CreateViewStream());
+                    path = reader.ReadLine();
+                }
+                finally
+                {
+                    access.Release();
+                }
+                if (!string.IsNullOrEmpty(path) && IsHandleCreated)
+                    BeginInvoke(new Action(() =>
+                    {
+                        if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+                        Activate();
+                        Open(path);
+                    }));
+            }
+        }) { IsBackground = true, Name = "AlriMex IPC" }.Start();
+    }
+}
