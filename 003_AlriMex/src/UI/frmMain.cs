@@ -29,6 +29,7 @@ internal sealed class frmMain : Form
         this.args = args;
         Text = "AlriMex";
         IsMdiContainer = true;
+        Size = new Size(1200, 800);
         WindowState = FormWindowState.Maximized;
         var file = Menu("&File");
         var edit = Menu("&Edit");

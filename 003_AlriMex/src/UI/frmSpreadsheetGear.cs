@@ -18,6 +18,7 @@ internal sealed class frmSpreadsheetGear : AlriMexForm, IGrid
         View.ActiveWorkbook = path == null ? set.Workbooks.Add() : SpreadsheetFiles.Open(set, path);
         WorkbookPath = path == null ? null : Path.GetFullPath(path);
         Text = path == null ? View.ActiveWorkbook.FullName : Path.GetFileName(path);
+        ClientSize = new Size(800, 500);
         Controls.Add(View);
     }
 
