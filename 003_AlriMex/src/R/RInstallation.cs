@@ -1,3 +1,4 @@
+using RDownloadProgress = AlriMex.UI.UpdateDownloadProgress;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
@@ -30,10 +31,10 @@ namespace AlriMex.R
 			long received = 0;
 			try
 			{
-				await using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+				using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
 				// Bytes go to a ".partial" file so FilePath exists only after size, hash and
 				// signature all pass; Start and Dispose rely on that.
-				await using (var output = new FileStream(FilePath + ".partial", FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
+				using (var output = new FileStream(FilePath + ".partial", FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
 				{
 					byte[] buffer = new byte[81920];
 					var throttle = System.Diagnostics.Stopwatch.StartNew();
@@ -76,7 +77,7 @@ namespace AlriMex.R
 
 		internal static async Task VerifyHashAsync(string path, string expected, CancellationToken token)
 		{
-			await using FileStream file = File.OpenRead(path);
+			using FileStream file = File.OpenRead(path);
 			// MaximumBytes is 150 × 1024 × 1024 = 157286400 bytes.
 			if (file.Length is 0 or > MaximumBytes)
 				throw new IOException("The R download has an unexpected size.");
@@ -157,7 +158,7 @@ namespace AlriMex.R
 		internal static async Task<bool> ReadyAsync(RVersion? version, CancellationToken token)
 		{
 			if (version == null) return false;
-			var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(version.BinPath, "Rscript.exe"))
+			var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(version.BinPath, RVersion.RscriptName))
 			{
 				UseShellExecute = false,
 				CreateNoWindow = true,
@@ -167,7 +168,7 @@ namespace AlriMex.R
 			// --vanilla skips user and site startup files so they cannot change the output.
 			start.ArgumentList.Add("--vanilla");
 			start.ArgumentList.Add("-e");
-			start.ArgumentList.Add("cat('ALRIMEX_R_READY')");
+			start.ArgumentList.Add("cat(\"ALRIMEX_R_READY\")");
 			using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
 			timeout.CancelAfter(TimeSpan.FromSeconds(10));
 			try

@@ -606,7 +606,7 @@ namespace AlriMex.R
 		public static readonly string[] tokenNames = GenerateTokenNames(DefaultVocabulary, _SymbolicNames.Length);
 
 		public static readonly string _serializedATN = "";
-		public static readonly ATN _ATN =
+		public static ATN _ATN =>
 			new ATNDeserializer().Deserialize(_serializedATN.ToCharArray());
 
 		#region Public Types

@@ -207,7 +207,7 @@ internal sealed class RChartWindow : Form
                 e.Handled = true;
                 // The menu only appears once the chart has loaded; the browser's own menu is
                 // always suppressed.
-                if (!closed && ready.Task.IsCompletedSuccessfully)
+                if (!closed && ready.Task.Status == TaskStatus.RanToCompletion)
                 {
                     chartMenu.Show(this, PointToClient(Cursor.Position));
                 }
@@ -259,8 +259,7 @@ internal sealed class RChartWindow : Form
                 if (!closed && Browser.ZoomFactor != 1) Browser.ZoomFactor = 1;
             };
             await File.WriteAllTextAsync(pagePath,
-                Page.Replace("__ASSET__", JsonSerializer.Serialize(assetUri),
-                    StringComparison.Ordinal));
+                Page.Replace("__ASSET__", JsonSerializer.Serialize(assetUri)));
             CheckOpen();
             core.Navigate(pageUri);
         }
@@ -318,7 +317,7 @@ internal sealed class RChartWindow : Form
         if (action == null) return false;
         // The action is posted with BeginInvoke so it runs after key processing. The key is
         // reported as handled even before the chart is ready, so it never reaches the browser.
-        if (!closed && ready.Task.IsCompletedSuccessfully)
+        if (!closed && ready.Task.Status == TaskStatus.RanToCompletion)
             BeginInvoke(new Action(async () => await RunActionAsync(action)));
         return true;
     }

@@ -11,7 +11,6 @@ using Microsoft.Web.WebView2.WinForms;
 using AlriMex.Configuration;
 using AlriMex.R;
 using AlriMex.R.Interactive;
-using AlriMex.Reports;
 using AlriMex.Templates;
 using AlriMex.UI.WebReports;
 
@@ -530,7 +529,7 @@ internal sealed class RConsoleView : UserControl
                 // Without a suitable 64-bit R the console falls back to running scripts through
                 // Rscript, with a message saying why.
                 IRSession running = consoleR == null
-                    ? new RScriptSession(Path.Combine(scriptR.BinPath, "Rscript.exe"),
+                    ? new RScriptSession(Path.Combine(scriptR.BinPath, RVersion.RscriptName),
                         scriptR.VersionString + (scriptR.IsX64 ? "" : " (32-bit)"), WorkingDirectory,
                         $"The interactive console needs 64-bit R {minimum} or later. {upgradeHint}")
                     : new RConsoleSession(native, consoleR.InstallPath, WorkingDirectory);
@@ -543,7 +542,7 @@ internal sealed class RConsoleView : UserControl
                     or System.ComponentModel.Win32Exception)
                 {
                     Session.Event -= OnSessionEvent; Session.Dispose();
-                    Session = new RScriptSession(Path.Combine(consoleR.BinPath, "Rscript.exe"),
+                    Session = new RScriptSession(Path.Combine(consoleR.BinPath, RVersion.RscriptName),
                         consoleR.VersionString, WorkingDirectory,
                         "The interactive console could not start (" + error.Message.TrimEnd('.') + "). Restart R tries it again.");
                     Session.Event += OnSessionEvent;

@@ -444,7 +444,7 @@ internal sealed class ScriptOutputView: Control {
 		await SettledAsync();
 		// Before the page loads, after a load failure or after disposal the selection is empty
 		// text.
-		if (!ready.Task.IsCompletedSuccessfully || IsDisposed || browser.IsDisposed)
+		if (ready.Task.Status != TaskStatus.RanToCompletion || IsDisposed || browser.IsDisposed)
 			return "";
 		return JsonSerializer.Deserialize<string>(
 			await browser.CoreWebView2!.ExecuteScriptAsync("getSelection().toString()")) ?? "";

@@ -60,7 +60,7 @@ internal static class ROutputFiles
         // The session id and generation are placed into the pattern as regex text, so only this
         // session's plots from this command match.
         var pattern = new Regex(
-            @"^console-plots-[0-9a-f]{32}-" + sessionId + @"-" + generation + @"-(\d+)\.png$",
+            @"^console-plots-\d+-" + sessionId + @"-" + generation + @"-(\d+)\.png$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         foreach (var entry in Snapshot(workingDirectory))
         {

@@ -226,9 +226,8 @@ public sealed partial class RScriptSession : IRSession, IDisposable
         // Every placeholder is replaced with ordinal comparison, so culture cannot change the
         // match.
         return pattern.ReplaceLineEndings("\r\n")
-                      .Replace("__WORKING__", Q(workingDirectory), StringComparison.Ordinal)
-                      .Replace("__PATTERN__", Q("console-" + sessionId + "-" + current + "-run-" + commandId + "-device-%d-%%03d.svg"),
-                          StringComparison.Ordinal);
+                      .Replace("__WORKING__", Q(workingDirectory))
+                      .Replace("__PATTERN__", Q("console-" + sessionId + "-" + current + "-run-" + commandId + "-device-%d-%%03d.svg"));
     }
 
     public Task ReplyAsync(long requestId, string text)
