@@ -3,9 +3,11 @@ using Xunit;
 
 namespace AlriMex.Tests;
 
-public class StartTests
+public class StartTests : IDisposable
 {
     public StartTests() => Licensed.FirstStart();
+
+    public void Dispose() => Licensed.FirstStart();
 
     [Fact]
     public void FirstStartOffersTheTrialAndTheNextStartPassesWithoutAsking()

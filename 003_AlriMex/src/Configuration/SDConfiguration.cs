@@ -6,7 +6,7 @@ using System.IO;
 internal static class SDConfiguration
 {
     /// <summary>The folder that holds AlriMex.exe.</summary>
-    internal static string InstallationDirectory => Path.GetDirectoryName(typeof(SDConfiguration).Assembly.Location);
+    internal static string InstallationDirectory => AppContext.BaseDirectory;
 
     internal static string HelpDirectory => Path.Combine(InstallationDirectory, "Help");
 

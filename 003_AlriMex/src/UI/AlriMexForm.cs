@@ -2,6 +2,10 @@ namespace AlriMex.UI;
 
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using AlriMex.Configuration;
+using AlriMex.UI.HtmlHelp;
 
 /// <summary>
 /// The base of every child window of the main window. The main window's file, edit and help
@@ -69,5 +73,21 @@ internal sealed class SdApplication
     internal void NoteFormClosing(AlriMexForm form, FormClosingEventArgs e)
     {
         if (ActiveWindow?.Form == form) ActiveWindow = null;
+    }
+
+    /// <summary>Opens the help page of a topic (a page name, a topic number or an index keyword).</summary>
+    internal void ShowHelp(Form owner, string topic)
+    {
+        var catalog = new HelpCatalog(SDConfiguration.HelpDirectory);
+        if (catalog.Resolve(topic) is { } page) OpenPage(catalog.PagePath(page));
+        else MessageBox.Show(owner, "No help page was found for " + topic + ".", "AlriMex Help", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    /// <summary>Opens a page in the system's browser.</summary>
+    internal static void OpenPage(string path)
+    {
+        using var process = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+            ? Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })
+            : Process.Start(new ProcessStartInfo("xdg-open") { ArgumentList = { path }, UseShellExecute = false });
     }
 }

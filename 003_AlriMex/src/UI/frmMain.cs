@@ -6,6 +6,8 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Threading;
+using AlriMex.Configuration;
+using AlriMex.UI.HtmlHelp;
 
 /// <summary>
 /// The main window: an MDI frame whose toolbar holds the sixteen commands that
@@ -23,6 +25,8 @@ internal sealed class frmMain : Form
     private readonly HashSet<string> documentCommands = new();
     private Semaphore? ipcWait;
     private MemoryMappedFile? ipcMap;
+    private HelpIndexMenu? helpIndex;
+    private IReadOnlyList<HelpIndexEntry>? helpEntries;
 
     internal frmMain(string[] args)
     {
@@ -59,7 +63,7 @@ internal sealed class frmMain : Form
         Command(tools, "r", "New &R Script", Keys.None, null);
         Command(tools, "rPlus", "Open in AlriMex R", Keys.None, null);
         Command(tools, "ai", "Ask &AI", Keys.None, null);
-        Command(help, "help", "&Help", Keys.F1, null);
+        Command(help, "help", "&Help", Keys.F1, (_, _) => ShowHelpIndex());
 
         Controls.Add(toolbar);
         Controls.Add(menu);
@@ -70,6 +74,20 @@ internal sealed class frmMain : Form
     }
 
     private AlriMexForm? ActiveDocument => ActiveMdiChild as AlriMexForm;
+
+    /// <summary>The help button's keyword drop-down over the help folder's index; a chosen topic opens in the browser.</summary>
+    private void ShowHelpIndex()
+    {
+        var catalog = new HelpCatalog(SDConfiguration.HelpDirectory);
+        if (helpIndex == null)
+        {
+            helpIndex = new HelpIndexMenu();
+            helpIndex.TopicChosen += entry => SdApplication.OpenPage(catalog.PagePath(new Uri(HelpCatalog.Root, entry.Path)));
+        }
+        var button = commands["help"].Button;
+        helpIndex.Prepare(helpEntries ??= catalog.Entries, this, button);
+        helpIndex.Show(toolbar, new Point(button.Bounds.Left, button.Bounds.Bottom));
+    }
 
     private ToolStripMenuItem Menu(string text)
     {

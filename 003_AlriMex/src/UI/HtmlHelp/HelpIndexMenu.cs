@@ -6,7 +6,7 @@ internal sealed record HelpIndexEntry(string Term, string Title, string Path);
 
 internal sealed class HelpIndexMenu : ToolStripDropDown
 {
-    private readonly TextBox filter = new() { Dock = DockStyle.Top, PlaceholderText = "Type a keyword", AccessibleName = "Filter index keywords", TabIndex = 0 };
+    private readonly TextBox filter = new() { Dock = DockStyle.Top, AccessibleName = "Filter index keywords", TabIndex = 0 };
     private readonly ListBox list = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true, AccessibleName = "Help keyword index", TabIndex = 1 };
     private readonly Label count = new() { Dock = DockStyle.Top, TextAlign = ContentAlignment.MiddleLeft };
     private readonly Label target = new() { Dock = DockStyle.Bottom, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, AccessibleName = "Selected index topic" };
@@ -53,7 +53,8 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
             ApplyFilter();
         }
         Font = owner.Font; panel.Font = owner.Font;
-        var dpi = owner.DeviceDpi / 96f;
+        float dpi;
+        using (var graphics = owner.CreateGraphics()) dpi = graphics.DpiX / 96f;
         var screen = Screen.FromPoint((button.GetCurrentParent() ?? owner).PointToScreen(button.Bounds.Location)).WorkingArea;
         Padding = new((int)Math.Ceiling(8 * dpi));
         // Sizes are 96-DPI units. At 144 DPI the menu is 660×720, shrunk to fit the screen's
