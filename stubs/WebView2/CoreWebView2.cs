@@ -60,7 +60,10 @@ namespace Microsoft.Web.WebView2.Core
         public List<string> PostedMessages { get; } = new();
         public List<string> Scripts { get; } = new();
 
-        /// <summary>Answers ExecuteScriptAsync with a JSON text; unset, every script answers "null".</summary>
+        /// <summary>
+        /// Answers ExecuteScriptAsync (given the script) and CallDevToolsProtocolMethodAsync (given its
+        /// parameters) with a JSON text; unset, they answer "null" and "{}".
+        /// </summary>
         public Func<string, string>? ScriptAnswer { get; set; }
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
@@ -116,7 +119,7 @@ namespace Microsoft.Web.WebView2.Core
         public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
         {
             Scripts.Add(methodName + " " + parametersAsJson);
-            return Task.FromResult(ScriptAnswer?.Invoke(methodName) ?? "{}");
+            return Task.FromResult(ScriptAnswer?.Invoke(parametersAsJson) ?? "{}");
         }
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)

@@ -66,11 +66,14 @@ internal static partial class WorksheetRLauncher
         {
             var folder = SDConfiguration.MyAlriMexRFolder;
             Directory.CreateDirectory(folder);
-            var start = new ProcessStartInfo(version.GuiPath)
+            // Off Windows R's own console runs in a terminal window.
+            var windows = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows);
+            var start = new ProcessStartInfo(windows ? version.GuiPath : "xterm")
             {
                 UseShellExecute = false,
                 WorkingDirectory = folder,
             };
+            if (!windows) { start.ArgumentList.Add("-e"); start.ArgumentList.Add(version.GuiPath); }
             // These flags keep R from loading or saving a workspace, so the session holds only
             // what the profile loads.
             start.ArgumentList.Add("--no-save");

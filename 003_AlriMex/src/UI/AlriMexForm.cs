@@ -40,6 +40,22 @@ public class AlriMexForm : Form, IForm
     {
     }
 
+    internal virtual void EditUndo()
+    {
+    }
+
+    internal virtual void EditRedo()
+    {
+    }
+
+    internal virtual void Find()
+    {
+    }
+
+    internal virtual void Run()
+    {
+    }
+
     internal virtual void Print()
     {
     }

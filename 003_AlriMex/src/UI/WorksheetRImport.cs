@@ -1688,7 +1688,7 @@ internal static class WorksheetRImport
         source.AsSpan(line.Start, line.End - line.Start).StartsWith(DataFileMarker.AsSpan(), StringComparison.Ordinal);
 
     /// <summary>The data file named on the marker line, or null where there is no marker.</summary>
-    private static string? MarkedDataFile(string source)
+    internal static string? MarkedDataFile(string source)
     {
         (int start, int end) = MarkerLine(source);
         if (!HasMarker(source, (start, end)))

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using AlriMex.Configuration;
 using AlriMex.UI.HtmlHelp;
+using AlriMex.UI.Scripting;
 
 /// <summary>
 /// The main window: an MDI frame whose toolbar holds the sixteen commands that
@@ -51,16 +52,16 @@ internal sealed class frmMain : Form
         file.DropDownItems.Add(new ToolStripSeparator());
         file.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, (_, _) => Close()));
         toolbar.Items.Add(new ToolStripSeparator());
-        Command(edit, "undo", "&Undo", Keys.Control | Keys.Z, null);
-        Command(edit, "redo", "&Redo", Keys.Control | Keys.Y, null);
+        Command(edit, "undo", "&Undo", Keys.Control | Keys.Z, (_, _) => ActiveDocument?.EditUndo(), document: true);
+        Command(edit, "redo", "&Redo", Keys.Control | Keys.Y, (_, _) => ActiveDocument?.EditRedo(), document: true);
         Command(edit, "cut", "Cu&t", Keys.Control | Keys.X, (_, _) => ActiveDocument?.EditCut(), document: true);
         Command(edit, "copy", "&Copy", Keys.Control | Keys.C, (_, _) => ActiveDocument?.EditCopy(), document: true);
         Command(edit, "paste", "&Paste", Keys.Control | Keys.V, (_, _) => ActiveDocument?.EditPaste(), document: true);
-        Command(edit, "find", "&Find…", Keys.Control | Keys.F, null);
+        Command(edit, "find", "&Find…", Keys.Control | Keys.F, (_, _) => ActiveDocument?.Find(), document: true);
         toolbar.Items.Add(new ToolStripSeparator());
-        Command(tools, "run", "&Run", Keys.F5, null);
+        Command(tools, "run", "&Run", Keys.F5, (_, _) => ActiveDocument?.Run(), document: true);
         Command(tools, "analyse", "&Analyse…", Keys.None, null);
-        Command(tools, "r", "New &R Script", Keys.None, null);
+        Command(tools, "r", "New &R Script", Keys.None, (_, _) => Show(new frmScript(null)));
         Command(tools, "rPlus", "Open in AlriMex R", Keys.None, null);
         Command(tools, "ai", "Ask &AI", Keys.None, null);
         Command(help, "help", "&Help", Keys.F1, (_, _) => ShowHelpIndex());
@@ -138,7 +139,7 @@ internal sealed class frmMain : Form
     {
         using var dialog = new OpenFileDialog
         {
-            Filter = "Spreadsheets and text tables|*.xls;*.xlt;*.csv;*.tsv;*.tab;*.xlsx;*.xltx;*.xlsm;*.xltm;*.xlsb|All files|*.*",
+            Filter = "Spreadsheets and text tables|*.xls;*.xlt;*.csv;*.tsv;*.tab;*.xlsx;*.xltx;*.xlsm;*.xltm;*.xlsb|R scripts|*.r|All files|*.*",
         };
         if (dialog.ShowDialog(this) == DialogResult.OK) Open(dialog.FileName);
     }
@@ -161,6 +162,8 @@ internal sealed class frmMain : Form
         {
             if (SpreadsheetFiles.CanOpen(Path.GetExtension(path).ToLowerInvariant()))
                 Show(new frmSpreadsheetGear(path));
+            else if (Path.GetExtension(path).Equals(".r", StringComparison.OrdinalIgnoreCase))
+                Show(new frmScript(path));
             else
                 MessageBox.Show(this, "AlriMex cannot open " + Path.GetFileName(path) + ".", "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
