@@ -19,6 +19,7 @@ internal static class Program
             return;
         if (!frmLicence.Pass(frmLicence.Ask, message => MessageBox.Show(message, "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning)))
             return;
+        WorksheetRLauncher.DeleteLeftoverImports(atStart: true);
         Application.Run(new frmMain(args));
     }
 }

@@ -140,8 +140,10 @@ internal sealed class WorksheetRPrompt : Form
         base.OnLoad(e);
         Form parent = Owner ?? this;
         var area = Screen.FromControl(parent).WorkingArea;
-        Padding = new Padding(parent.LogicalToDeviceUnits(12));
-        var minimum = parent.LogicalToDeviceUnits(PromptSize);
+        float dpi;
+        using (var graphics = parent.CreateGraphics()) dpi = graphics.DpiX / 96f;
+        Padding = new Padding((int)Math.Round(12 * dpi));
+        var minimum = new Size((int)Math.Round(PromptSize.Width * dpi), (int)Math.Round(PromptSize.Height * dpi));
         var chrome = SizeFromClientSize(Size.Empty);
         var margins = new Size(
             Padding.Horizontal + frame.Padding.Horizontal + choices.Margin.Horizontal,
@@ -168,7 +170,7 @@ internal sealed class WorksheetRPrompt : Form
         // When the content is taller than the working area, the panel will scroll, so a scroll
         // bar's width is added to keep the widest row from being clipped, still capped at the
         // screen width.
-        if (contentHeight > maximum) width = Math.Min(width + SystemInformation.GetVerticalScrollBarWidthForDpi(parent.DeviceDpi), area.Width - chrome.Width);
+        if (contentHeight > maximum) width = Math.Min(width + (int)Math.Round(SystemInformation.VerticalScrollBarWidth * dpi), area.Width - chrome.Width);
         ClientSize = new Size(width, Math.Min(Math.Max(minimum.Height, contentHeight), maximum));
         // Centred on the parent, then clamped into the working area, so a parent near a screen
         // edge cannot push the dialog off screen.

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using AlriMex.Configuration;
 using AlriMex.UI.HtmlHelp;
+using AlriMex.R;
 using AlriMex.UI.Scripting;
 
 /// <summary>
@@ -62,7 +63,8 @@ internal sealed class frmMain : Form
         Command(tools, "run", "&Run", Keys.F5, (_, _) => ActiveDocument?.Run(), document: true);
         Command(tools, "analyse", "&Analyse…", Keys.None, null);
         Command(tools, "r", "New &R Script", Keys.None, (_, _) => Show(new frmScript(null)));
-        Command(tools, "rPlus", "Open in AlriMex R", Keys.None, null);
+        Command(tools, "rPlus", WorksheetRPrompt.InternalTitle, Keys.None, (_, _) => OpenInR(false));
+        tools.DropDownItems.Add(new ToolStripMenuItem(WorksheetRPrompt.ExternalTitle, null, (_, _) => OpenInR(true)) { Name = "externalRMenuItem" });
         Command(tools, "ai", "Ask &AI", Keys.None, null);
         Command(help, "help", "&Help", Keys.F1, (_, _) => ShowHelpIndex());
 
@@ -121,6 +123,35 @@ internal sealed class frmMain : Form
         {
             if (commands.TryGetValue(name, out var command)) command.Button.Enabled = command.Item.Enabled = active;
             else if (menu.Items.Find(name + "MenuItem", true).FirstOrDefault() is { } item) item.Enabled = active;
+        }
+    }
+
+    /// <summary>
+    /// Starts R with the active worksheet's data, as the user chooses it, inside AlriMex or in
+    /// external R; without a worksheet or data, R opens empty.
+    /// </summary>
+    private void OpenInR(bool external)
+    {
+        string? script = null, folder = null;
+        try
+        {
+            if (ActiveMdiChild is frmSpreadsheetGear grid
+                && !grid.AskForRData(external ? WorksheetRPrompt.ExternalTitle : WorksheetRPrompt.InternalTitle, out script, out folder))
+                return;
+            if (!external)
+            {
+                var data = folder == null ? null : Path.Combine(folder, WorksheetRData.CsvFileName);
+                Show(new frmScript(null, script ?? "", data, run: script != null));
+            }
+            else if (WorksheetRLauncher.FindRGui() is { } r)
+                WorksheetRLauncher.Launch(r, script, folder);
+            else
+                WorksheetRLauncher.DeleteImportFolder(folder);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException
+                                     or System.ComponentModel.Win32Exception)
+        {
+            MessageBox.Show(this, "R could not be opened: " + e.Message, "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 

@@ -56,6 +56,29 @@ internal sealed class frmSpreadsheetGear : AlriMexForm, IGrid
         Text = Path.GetFileName(path);
     }
 
+    /// <summary>
+    /// Asks which worksheet data goes to R; for data, writes its typed CSV and the script that
+    /// loads it into a new import folder. False when the user cancels.
+    /// </summary>
+    internal bool AskForRData(string title, out string? script, out string? folder)
+    {
+        script = folder = null;
+        var options = WorksheetRImport.Describe(View.ActiveWorksheet!, View.RangeSelection!, work =>
+        {
+            View.GetLock();
+            try { return work(); }
+            finally { View.ReleaseLock(); }
+        });
+        using var prompt = new WorksheetRPrompt(title, options);
+        if (prompt.ShowDialog(this) != DialogResult.OK) return false;
+        if (prompt.SelectedData is { } data)
+        {
+            folder = AlriMex.R.WorksheetRLauncher.CreateImportFolder();
+            script = data.WriteImportScript(prompt.UseHeaders, prompt.ImportFormat, prompt.UseFriendlyNames, folder);
+        }
+        return true;
+    }
+
     internal override void EditCopy() => View.Copy();
 
     internal override void EditCut() => View.Cut();

@@ -19,8 +19,11 @@ internal sealed class frmScript : AlriMexForm
 
     internal RConsoleView View { get; } = new() { Dock = DockStyle.Fill };
 
-    /// <summary>Opens the .r file at <paramref name="path"/>, or a new script with <paramref name="script"/> reading <paramref name="dataFile"/>.</summary>
-    internal frmScript(string? path, string script = "", string? dataFile = null)
+    /// <summary>
+    /// Opens the .r file at <paramref name="path"/>, or a new script with <paramref name="script"/>
+    /// reading <paramref name="dataFile"/>; <paramref name="run"/> submits it once R has started.
+    /// </summary>
+    internal frmScript(string? path, string script = "", string? dataFile = null, bool run = false)
     {
         ClientSize = new Size(900, 640);
         if (path != null)
@@ -47,7 +50,11 @@ internal sealed class frmScript : AlriMexForm
             else if (action == "print") Print();
             else if (action == "help") ShowHelp();
         };
-        Shown += async (_, _) => await ReportAsync(View.StartAsync);
+        Shown += async (_, _) => await ReportAsync(async () =>
+        {
+            await View.StartAsync();
+            if (run) await View.SubmitAsync(View.Script, "script");
+        });
         FormClosing += async (_, _) => await View.ShutdownAsync();
     }
 
