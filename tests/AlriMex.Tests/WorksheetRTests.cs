@@ -26,13 +26,13 @@ public class WorksheetRTests
         return sheet;
     }
 
-    private static string Rscript(string code)
+    private static string Rscript(string code, string? profile = null)
     {
         var r = RController.PreferredRVersion()!;
         var file = Path.GetTempFileName();
         File.WriteAllText(file, code);
         using var process = Process.Start(new ProcessStartInfo(Path.Combine(r.BinPath, RVersion.RscriptName), "\"" + file + "\"")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, EnvironmentVariables = { ["R_PROFILE_USER"] = profile } })!;
         var errors = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
@@ -51,7 +51,9 @@ public class WorksheetRTests
         try
         {
             var script = options.EntireSheet.WriteImportScript(true, WorksheetRDataFormat.DataFrame, false, folder);
-            var output = Rscript(script + "\nstr(worksheet_data)\ncat(sum(is.na(worksheet_data$age)), '\\n')\n");
+            // As external R starts: the launcher's startup profile loads the data.
+            var profile = WorksheetRLauncher.WriteStartupFiles(script, folder);
+            var output = Rscript("str(worksheet_data)\ncat(sum(is.na(worksheet_data$age)), '\\n')\n", profile);
             Assert.Contains("$ name: chr  \"Ann\" \"Bob\" \"Cy\"", output);
             Assert.Contains("$ age : num  31 NA 45.5", output);
             Assert.Contains("$ born: Date, format: \"1993-04-02\" \"1988-11-30\"", output);

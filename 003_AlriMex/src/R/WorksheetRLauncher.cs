@@ -105,7 +105,8 @@ internal static partial class WorksheetRLauncher
         // even when evaluation fails.
         var profile = Path.Combine(importFolder, ProfileName);
         // R_PROFILE_USER replaces the user's startup profile, so that profile is sourced before the analysis. The analysis
-        // script is found in the temporary folder that holds this startup profile.
+        // script is found in the temporary folder that holds this startup profile. R skips a profile's last line unless a
+        // line end closes it.
         File.WriteAllText(profile, $$"""
             local({
                 folder <- dirname(Sys.getenv("R_PROFILE_USER"))
@@ -119,7 +120,7 @@ internal static partial class WorksheetRLauncher
                     eval(parse(text = lines, encoding = "UTF-8"), envir = .GlobalEnv)
                 }, finally = unlink(c(script, file.path(folder, "worksheet-data.csv"))))
             })
-            """);
+            """ + "\n");
         return profile;
     }
 
