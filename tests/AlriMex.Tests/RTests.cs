@@ -48,6 +48,17 @@ public class RTests : IDisposable
     }
 
     [Fact]
+    public void ChartSizeComesFromTheSvgUnitsOrItsViewBox()
+    {
+        var points = RResultsParser.VectorPicture("<?xml version=\"1.0\"?>\n<svg width=\"504pt\" height=\"5in\"><g/></svg>\n");
+        Assert.Equal((672, 480), (points.Width, points.Height));
+        Assert.StartsWith("<svg", points.Svg);
+        var box = RResultsParser.VectorPicture("<svg viewBox=\"0 0 300 150\"></svg>");
+        Assert.Equal((300, 150), (box.Width, box.Height));
+        Assert.Throws<InvalidDataException>(() => RResultsParser.VectorPicture("<svg></svg>"));
+    }
+
+    [Fact]
     public void RIsFoundAndReady()
     {
         var r = RController.PreferredRVersion();

@@ -48,7 +48,7 @@ public class ScriptWindowTests
         using var main = new frmMain([]);
         main.Show();
         var window = new frmScript(null);
-        main.Show(window);
+        main.ShowDocument(window);
         var page = window.View.Browser.CoreWebView2!;
         Assert.Equal(Page, page.Source!.AbsoluteUri);
         page.RaiseWebMessageReceived("{\"channel\":\"alrimex-r-console\",\"action\":\"ready\"}", Page);

@@ -20,4 +20,25 @@ public class WorksheetTests
         Assert.Equal(45.5, sheet.Cells[2, 1].Value);
         Assert.Null(sheet.Cells[2, 2].Value);
     }
+
+    [Fact]
+    public void ImportedFileSavesAsAWorkbookThatReopensWithTheSameCells()
+    {
+        Licensed.Trial();
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrimex-save-" + Guid.NewGuid().ToString("N"))).FullName;
+        var csv = Path.Combine(folder, "people.csv");
+        File.WriteAllText(csv, "name,age,code\nAnn,31,007\n");
+        using (var window = new frmSpreadsheetGear(csv))
+        {
+            Assert.Equal("people.csv", window.Text);
+            SpreadsheetFiles.SetLiteral(window.Workbook.Worksheets[0], 1, 3, new DateTime(2020, 2, 29));
+            window.SaveAs(Path.Combine(folder, "people.xlsx"));
+            Assert.Equal("people.xlsx", window.Text);
+        }
+        var sheet = SpreadsheetFiles.Open(Factory.GetWorkbookSet(System.Globalization.CultureInfo.InvariantCulture), Path.Combine(folder, "people.xlsx")).Worksheets[0];
+        Assert.Equal(("people", "Ann", 31.0, "007"), (sheet.Name, sheet.Cells[1, 0].Value, sheet.Cells[1, 1].Value, sheet.Cells[1, 2].Value));
+        Assert.Equal(new DateTime(2020, 2, 29).ToOADate(), sheet.Cells[1, 3].Value);
+        Assert.Equal(NumberFormatType.DateTime, sheet.Cells[1, 3].NumberFormatType);
+        Directory.Delete(folder, true);
+    }
 }

@@ -44,7 +44,7 @@ internal sealed class frmMain : Form
         var help = Menu("&Help");
         menu.MdiWindowListItem = window;
 
-        Command(file, "new", "&New", Keys.Control | Keys.N, (_, _) => Show(new frmSpreadsheetGear(null)));
+        Command(file, "new", "&New", Keys.Control | Keys.N, (_, _) => ShowDocument(new frmSpreadsheetGear(null)));
         Command(file, "open", "&Open…", Keys.Control | Keys.O, (_, _) => OpenWithDialog());
         Command(file, "save", "&Save", Keys.Control | Keys.S, (_, _) => ActiveDocument?.SaveContents(), document: true);
         file.DropDownItems.Add(new ToolStripMenuItem("Save &As…", null, (_, _) => ActiveDocument?.SaveAsContents()) { Name = "saveAsMenuItem", Enabled = false });
@@ -62,7 +62,7 @@ internal sealed class frmMain : Form
         toolbar.Items.Add(new ToolStripSeparator());
         Command(tools, "run", "&Run", Keys.F5, (_, _) => ActiveDocument?.Run(), document: true);
         Command(tools, "analyse", "&Analyse…", Keys.None, null);
-        Command(tools, "r", "New &R Script", Keys.None, (_, _) => Show(new frmScript(null)));
+        Command(tools, "r", "New &R Script", Keys.None, (_, _) => ShowDocument(new frmScript(null)));
         Command(tools, "rPlus", WorksheetRPrompt.InternalTitle, Keys.None, (_, _) => OpenInR(false));
         tools.DropDownItems.Add(new ToolStripMenuItem(WorksheetRPrompt.ExternalTitle, null, (_, _) => OpenInR(true)) { Name = "externalRMenuItem" });
         Command(tools, "ai", "Ask &AI", Keys.None, null);
@@ -141,7 +141,7 @@ internal sealed class frmMain : Form
             if (!external)
             {
                 var data = folder == null ? null : Path.Combine(folder, WorksheetRData.CsvFileName);
-                Show(new frmScript(null, script ?? "", data, run: script != null));
+                ShowDocument(new frmScript(null, script ?? "", data, run: script != null));
             }
             else if (WorksheetRLauncher.FindRGui() is { } r)
                 WorksheetRLauncher.Launch(r, script, folder);
@@ -156,7 +156,7 @@ internal sealed class frmMain : Form
     }
 
     /// <summary>Shows a child window inside the main window.</summary>
-    internal void Show(AlriMexForm form)
+    internal void ShowDocument(AlriMexForm form)
     {
         form.Tag = new WindowInformation(form);
         form.MdiParent = this;
@@ -192,9 +192,9 @@ internal sealed class frmMain : Form
         try
         {
             if (SpreadsheetFiles.CanOpen(Path.GetExtension(path).ToLowerInvariant()))
-                Show(new frmSpreadsheetGear(path));
+                ShowDocument(new frmSpreadsheetGear(path));
             else if (Path.GetExtension(path).Equals(".r", StringComparison.OrdinalIgnoreCase))
-                Show(new frmScript(path));
+                ShowDocument(new frmScript(path));
             else
                 MessageBox.Show(this, "AlriMex cannot open " + Path.GetFileName(path) + ".", "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
