@@ -14,7 +14,7 @@ namespace SpreadsheetGear.Windows.Forms
         private readonly TextBox editor = new() { Visible = false, BorderStyle = BorderStyle.FixedSingle };
         private IWorkbook? workbook;
         private (int Row, int Column) anchor, active;
-        private int topRow, leftColumn;
+        private int topRow, leftColumn, sheetIndex;
 
         public WorkbookView()
         {
@@ -31,10 +31,23 @@ namespace SpreadsheetGear.Windows.Forms
         public IWorkbook? ActiveWorkbook
         {
             get => workbook;
-            set { workbook = value; anchor = active = (0, 0); topRow = leftColumn = 0; Invalidate(); }
+            set { workbook = value; anchor = active = (0, 0); topRow = leftColumn = sheetIndex = 0; Invalidate(); }
         }
 
-        public IWorksheet? ActiveWorksheet => workbook?.Worksheets[0];
+        public IWorksheet? ActiveWorksheet => workbook?.Worksheets[sheetIndex];
+
+        /// <summary>The sheet tabs along the bottom edge, one a sheet.</summary>
+        private IEnumerable<(Rectangle Bounds, int Index, string Name)> Tabs()
+        {
+            var x = HeaderWidth;
+            var index = 0;
+            foreach (var sheet in (IEnumerable<IWorksheet>?)workbook?.Worksheets ?? [])
+            {
+                var width = TextRenderer.MeasureText(sheet.Name, Font).Width + 16;
+                yield return (new Rectangle(x, Height - RowHeight, width, RowHeight), index++, sheet.Name);
+                x += width;
+            }
+        }
 
         public IRange? RangeSelection => ActiveWorksheet?.Cells[Math.Min(anchor.Row, active.Row), Math.Min(anchor.Column, active.Column),
             Math.Max(anchor.Row, active.Row), Math.Max(anchor.Column, active.Column)];
@@ -78,7 +91,7 @@ namespace SpreadsheetGear.Windows.Forms
             : bool.TryParse(text, out var logical) ? logical : text;
 
         private int RowHeight => Font.Height + 6;
-        private int VisibleRows => Math.Max(1, (Height - RowHeight) / RowHeight);
+        private int VisibleRows => Math.Max(1, (Height - 2 * RowHeight) / RowHeight);
         private int VisibleColumns => Math.Max(1, (Width - HeaderWidth) / CellWidth);
 
         private Rectangle CellBounds(int row, int column) =>
@@ -119,6 +132,13 @@ namespace SpreadsheetGear.Windows.Forms
                 }
             }
             g.DrawRectangle(Pens.Black, CellBounds(active.Row, active.Column));
+            g.FillRectangle(header, 0, Height - RowHeight, Width, RowHeight);
+            foreach (var (bounds, index, name) in Tabs())
+            {
+                if (index == sheetIndex) g.FillRectangle(Brushes.White, bounds);
+                g.DrawRectangle(grid, bounds);
+                TextRenderer.DrawText(g, name, Font, bounds, Color.Black);
+            }
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
@@ -126,7 +146,15 @@ namespace SpreadsheetGear.Windows.Forms
             base.OnMouseDown(e);
             Focus();
             Commit();
-            if (e.X < HeaderWidth || e.Y < RowHeight) return;
+            if (Tabs().FirstOrDefault(t => t.Bounds.Contains(e.Location)) is { Name: not null } tab)
+            {
+                sheetIndex = tab.Index;
+                anchor = active = (0, 0);
+                topRow = leftColumn = 0;
+                Invalidate();
+                return;
+            }
+            if (e.X < HeaderWidth || e.Y < RowHeight || e.Y >= Height - RowHeight) return;
             var cell = (topRow + (e.Y - RowHeight) / RowHeight, leftColumn + (e.X - HeaderWidth) / CellWidth);
             active = cell;
             if ((ModifierKeys & Keys.Shift) == 0) anchor = cell;
