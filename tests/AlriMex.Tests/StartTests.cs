@@ -80,4 +80,24 @@ public class StartTests : IDisposable
         Assert.Equal(["new", "open", "save", "print", "undo", "redo", "cut", "copy", "paste", "find", "run", "analyse", "r", "rPlus", "ai", "help"], names);
         Assert.IsType<SharpToolbarRenderer>(toolbar.Renderer);
     }
+
+    [Fact]
+    public void FileHandedOverBySecondStartOpensInTheRunningWindow()
+    {
+        Licensed.Trial();
+        var csv = Path.Combine(Path.GetTempPath(), "handed-" + Guid.NewGuid().ToString("N") + ".csv");
+        File.WriteAllText(csv, "a\n1\n");
+        using var main = new frmMain([]);
+        main.Show();
+        Assert.True(IpcSender.TryToTellAnotherAlriMexToOpen(csv));
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (main.MdiChildren.Length == 0 && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        Assert.Equal(Path.GetFileName(csv), Assert.Single(main.MdiChildren).Text);
+        main.Close();
+        File.Delete(csv);
+    }
 }

@@ -27,6 +27,7 @@ internal sealed class frmMain : Form
     private readonly HashSet<string> documentCommands = new();
     private Semaphore? ipcWait;
     private MemoryMappedFile? ipcMap;
+    private volatile bool ipcClosing;
     private HelpIndexMenu? helpIndex;
     private IReadOnlyList<HelpIndexEntry>? helpEntries;
 
@@ -229,12 +230,25 @@ internal sealed class frmMain : Form
         }
         var wait = ipcWait;
         var map = ipcMap;
+        // Closing wakes the receiver, which then lets go of the names, so a later start owns them.
+        Disposed += (_, _) =>
+        {
+            ipcClosing = true;
+            try { wait.Release(); }
+            catch (SemaphoreFullException) { }
+        };
         new Thread(() =>
         {
             using var access = new Semaphore(1, 1, "AlriMex3IPCMemoryAccess");
             while (true)
             {
                 wait.WaitOne();
+                if (ipcClosing)
+                {
+                    wait.Dispose();
+                    map.Dispose();
+                    return;
+                }
                 string? path;
                 access.WaitOne();
                 try
