@@ -25,8 +25,6 @@ internal sealed class frmMain : Form
     private readonly ToolStrip toolbar = new() { Renderer = new SharpToolbarRenderer(), ImageScalingSize = new Size(20, 20) };
     private readonly Dictionary<string, (ToolStripButton Button, ToolStripMenuItem Item)> commands = new();
     private readonly HashSet<string> documentCommands = new();
-    private Semaphore? ipcWait;
-    private MemoryMappedFile? ipcMap;
     private volatile bool ipcClosing;
     private HelpIndexMenu? helpIndex;
     private IReadOnlyList<HelpIndexEntry>? helpEntries;
@@ -213,23 +211,22 @@ internal sealed class frmMain : Form
     /// </summary>
     private void StartIpc()
     {
+        Semaphore wait;
+        MemoryMappedFile map;
         try
         {
-            ipcWait = new Semaphore(0, 1, "AlriMex3IPCWait", out var createdNew);
+            wait = new Semaphore(0, 1, "AlriMex3IPCWait", out var createdNew);
             if (!createdNew)
             {
-                ipcWait.Dispose();
-                ipcWait = null;
+                wait.Dispose();
                 return;
             }
-            ipcMap = MemoryMappedFile.CreateOrOpen("AlriMex3IPCMemoryFile", IpcMapSize);
+            map = MemoryMappedFile.CreateOrOpen("AlriMex3IPCMemoryFile", IpcMapSize);
         }
         catch (Exception e) when (e is IOException or NotSupportedException or UnauthorizedAccessException or WaitHandleCannotBeOpenedException)
         {
             return;
         }
-        var wait = ipcWait;
-        var map = ipcMap;
         // Closing wakes the receiver, which then lets go of the names, so a later start owns them.
         Disposed += (_, _) =>
         {
@@ -260,13 +257,20 @@ internal sealed class frmMain : Form
                 {
                     access.Release();
                 }
-                if (!string.IsNullOrEmpty(path) && IsHandleCreated)
-                    BeginInvoke(new Action(() =>
-                    {
-                        if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
-                        Activate();
-                        Open(path);
-                    }));
+                try
+                {
+                    if (!string.IsNullOrEmpty(path) && IsHandleCreated)
+                        BeginInvoke(new Action(() =>
+                        {
+                            if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+                            Activate();
+                            Open(path);
+                        }));
+                }
+                catch (InvalidOperationException)
+                {
+                    // The window went while the path was read.
+                }
             }
         }) { IsBackground = true, Name = "AlriMex IPC" }.Start();
     }
