@@ -6,6 +6,8 @@ namespace AlriMex.Tests;
 
 public class HelpTests
 {
+    public HelpTests() => Licensed.Trial();
+
     [Fact]
     public void TopicsResolveToPagesInTheHelpFolder()
     {

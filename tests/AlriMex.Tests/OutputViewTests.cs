@@ -6,6 +6,8 @@ namespace AlriMex.Tests;
 
 public class OutputViewTests
 {
+    public OutputViewTests() => Licensed.Trial();
+
     [Fact]
     public void AppendedTextReachesThePageWithLinksAndALinkClickComesBack()
     {

@@ -8,6 +8,8 @@ namespace AlriMex.Tests;
 
 public class RTests : IDisposable
 {
+    public RTests() => Licensed.Trial();
+
     private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrimex-r-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly BlockingCollection<JsonElement> events = new();
 

@@ -5,6 +5,8 @@ namespace AlriMex.Tests;
 
 public class ReportTests
 {
+    public ReportTests() => Licensed.Trial();
+
     [Fact]
     public void ClosedRBlockIsTakenOutOfAReply()
     {

@@ -9,6 +9,8 @@ namespace AlriMex.Tests;
 /// <summary>The R script window, with this test doing the page's part through the WebView2 stand-in.</summary>
 public class ScriptWindowTests
 {
+    public ScriptWindowTests() => Licensed.Trial();
+
     private const string Page = "https://rconsole.alrimex.invalid/index.html";
 
     private static void Pump(Func<bool> done, int seconds = 30)
@@ -44,7 +46,6 @@ public class ScriptWindowTests
     [Fact]
     public void ScriptRunsShowsOutputAndPlotsAndOpensAChart()
     {
-        Licensed.Trial();
         using var main = new frmMain([]);
         main.Show();
         var window = new frmScript(null);
@@ -80,6 +81,8 @@ public class ScriptWindowTests
         }
         Finish(chart.SaveChartAsync("png", saved + ".png"));
         using (var image = Image.FromFile(saved + ".png")) Assert.Equal(new Size(4, 3), image.Size);
+        Finish(chart.CopyChartAsync());
+        Assert.True(Clipboard.GetDataObject()!.GetDataPresent("image/svg+xml"));
         window.Close();
     }
 

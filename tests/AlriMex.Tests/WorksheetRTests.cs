@@ -8,6 +8,8 @@ namespace AlriMex.Tests;
 
 public class WorksheetRTests
 {
+    public WorksheetRTests() => Licensed.Trial();
+
     /// <summary>name, age and born (dates formatted yyyy-mm-dd), with one empty cell.</summary>
     private static IWorksheet People()
     {

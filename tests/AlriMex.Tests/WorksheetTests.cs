@@ -6,6 +6,8 @@ namespace AlriMex.Tests;
 
 public class WorksheetTests
 {
+    public WorksheetTests() => Licensed.Trial();
+
     [Fact]
     public void CsvOpensWithNumbersAsNumbersAndCodesAsText()
     {
@@ -24,7 +26,6 @@ public class WorksheetTests
     [Fact]
     public void ImportedFileSavesAsAWorkbookThatReopensWithTheSameCells()
     {
-        Licensed.Trial();
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrimex-save-" + Guid.NewGuid().ToString("N"))).FullName;
         var csv = Path.Combine(folder, "people.csv");
         File.WriteAllText(csv, "name,age,code\nAnn,31,007\n");

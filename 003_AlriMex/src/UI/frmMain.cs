@@ -230,6 +230,7 @@ internal sealed class frmMain : Form
         // Closing wakes the receiver, which then lets go of the names, so a later start owns them.
         Disposed += (_, _) =>
         {
+            if (ipcClosing) return;
             ipcClosing = true;
             try { wait.Release(); }
             catch (SemaphoreFullException) { }
