@@ -23,7 +23,7 @@ namespace SpreadsheetGear.Windows.Forms
             Controls.Add(editor);
             editor.KeyDown += (_, e) =>
             {
-                if (e.KeyCode is Keys.Enter or Keys.Tab) { Commit(); Move(e.KeyCode == Keys.Tab ? 0 : 1, e.KeyCode == Keys.Tab ? 1 : 0, false); e.SuppressKeyPress = true; }
+                if (e.KeyCode is Keys.Enter or Keys.Tab) { Commit(); MoveActive(e.KeyCode == Keys.Tab ? 0 : 1, e.KeyCode == Keys.Tab ? 1 : 0, false); e.SuppressKeyPress = true; }
                 else if (e.KeyCode == Keys.Escape) { editor.Visible = false; Focus(); }
             };
         }
@@ -176,10 +176,10 @@ namespace SpreadsheetGear.Windows.Forms
             base.OnKeyDown(e);
             switch (e.KeyCode)
             {
-                case Keys.Up: Move(-1, 0, e.Shift); break;
-                case Keys.Down: case Keys.Enter: Move(1, 0, e.Shift); break;
-                case Keys.Left: Move(0, -1, e.Shift); break;
-                case Keys.Right: case Keys.Tab: Move(0, 1, e.Shift); break;
+                case Keys.Up: MoveActive(-1, 0, e.Shift); break;
+                case Keys.Down: case Keys.Enter: MoveActive(1, 0, e.Shift); break;
+                case Keys.Left: MoveActive(0, -1, e.Shift); break;
+                case Keys.Right: case Keys.Tab: MoveActive(0, 1, e.Shift); break;
                 case Keys.Delete: if (RangeSelection is { } range) range.Value = null; Invalidate(); break;
                 case Keys.F2: BeginEdit(ActiveWorksheet?.Cells[active.Row, active.Column].Value is { } v ? Range.Text(v) : ""); break;
             }
@@ -210,7 +210,7 @@ namespace SpreadsheetGear.Windows.Forms
             Invalidate();
         }
 
-        private void Move(int rows, int columns, bool extend)
+        private void MoveActive(int rows, int columns, bool extend)
         {
             active = (Math.Max(0, Math.Min(SpreadsheetGear.Worksheet.MaxRows - 1, active.Row + rows)),
                 Math.Max(0, Math.Min(SpreadsheetGear.Worksheet.MaxColumns - 1, active.Column + columns)));

@@ -36,11 +36,11 @@ internal sealed class frmMain : Form
         IsMdiContainer = true;
         Size = new Size(1200, 800);
         WindowState = FormWindowState.Maximized;
-        var file = Menu("&File");
-        var edit = Menu("&Edit");
-        var tools = Menu("&Tools");
-        var window = Menu("&Window");
-        var help = Menu("&Help");
+        var file = AddMenu("&File");
+        var edit = AddMenu("&Edit");
+        var tools = AddMenu("&Tools");
+        var window = AddMenu("&Window");
+        var help = AddMenu("&Help");
         menu.MdiWindowListItem = window;
 
         Command(file, "new", "&New", Keys.Control | Keys.N, (_, _) => ShowDocument(new frmSpreadsheetGear(null)));
@@ -91,7 +91,7 @@ internal sealed class frmMain : Form
         helpIndex.Show(toolbar, new Point(button.Bounds.Left, button.Bounds.Bottom));
     }
 
-    private ToolStripMenuItem Menu(string text)
+    private ToolStripMenuItem AddMenu(string text)
     {
         var item = new ToolStripMenuItem(text);
         menu.Items.Add(item);
