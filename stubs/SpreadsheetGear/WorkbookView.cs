@@ -171,6 +171,9 @@ namespace SpreadsheetGear.Windows.Forms
         protected override bool IsInputKey(Keys keyData) => keyData is Keys.Up or Keys.Down or Keys.Left or Keys.Right
             or (Keys.Shift | Keys.Up) or (Keys.Shift | Keys.Down) or (Keys.Shift | Keys.Left) or (Keys.Shift | Keys.Right) || base.IsInputKey(keyData);
 
+        // Plain characters start editing the cell rather than reaching a menu's access key.
+        protected override bool IsInputChar(char charCode) => !char.IsControl(charCode) || base.IsInputChar(charCode);
+
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);

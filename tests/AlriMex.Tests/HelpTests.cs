@@ -16,6 +16,7 @@ public class HelpTests
         Assert.Equal("/1403.htm", catalog.Resolve("1403")!.AbsolutePath);
         Assert.Null(catalog.Resolve("no such topic"));
         Assert.Null(catalog.Resolve("../index"));
+        Assert.EndsWith("/rscript.htm#setup", catalog.PageAddress(new Uri(HelpCatalog.Root, "rscript.htm#setup")));
         Assert.All(catalog.Entries, entry => Assert.True(File.Exists(catalog.PagePath(new Uri(HelpCatalog.Root, entry.Path)))));
     }
 
@@ -35,6 +36,7 @@ public class HelpTests
         owner.Show();
         menu.Show(owner, Point.Empty);
         var panel = ((ToolStripControlHost)menu.Items[0]).Control;
+        Assert.Equal(new Point(menu.Padding.Left, menu.Padding.Top), panel.Location);
         var list = panel.Controls.OfType<ListBox>().Single();
         Assert.Equal(catalog.Entries.Count, list.Items.Count);
         panel.Controls.OfType<TextBox>().Single().Text = "SET UP";

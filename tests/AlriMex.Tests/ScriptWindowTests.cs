@@ -61,6 +61,8 @@ public class ScriptWindowTests
         Assert.Contains("[1] 5", string.Concat(events.Where(e => e.GetProperty("type").GetString() == "output").Select(e => e.GetProperty("text").GetString())));
         var plot = events.Single(e => e.GetProperty("type").GetString() == "plot");
         Assert.True(File.Exists(plot.GetProperty("path").GetString()));
+        // The page marks each chart as the view's copy script looks for it.
+        Assert.Contains("figure.className = 'plot'", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "RConsole", "index.html")));
 
         Post(page, "openPlot", new { plotId = plot.GetProperty("plotId").GetString(), revision = plot.GetProperty("revision").GetInt64() });
         Pump(() => Application.OpenForms.OfType<RChartWindow>().Any());
@@ -108,5 +110,9 @@ public class ScriptWindowTests
         Assert.True(reopened.Save(Path.Combine(folder, "moved.r")));
         Assert.True(WorksheetRImport.ReadsAsImport(File.ReadAllText(Path.Combine(folder, "moved.r")), Path.Combine(folder, "moved.csv")));
         Directory.Delete(folder, true);
+        var told = new List<string>();
+        reopened.View.Notice += told.Add;
+        Assert.False(reopened.SaveContents());
+        Assert.Contains("moved.r", Assert.Single(told));
     }
 }

@@ -42,4 +42,20 @@ public class WorksheetTests
         Assert.Equal(NumberFormatType.DateTime, sheet.Cells[1, 3].NumberFormatType);
         Directory.Delete(folder, true);
     }
+
+    [Fact]
+    public void TypingIntoACellEditsItAndSaveAsFollowsTheActiveWindow()
+    {
+        using var main = new frmMain([]);
+        main.Show();
+        var saveAs = ((ToolStripMenuItem)main.MainMenuStrip!.Items[0]).DropDownItems["saveAsMenuItem"]!;
+        Assert.False(saveAs.Enabled);
+        var window = new frmSpreadsheetGear(null);
+        main.ShowDocument(window);
+        Assert.True(saveAs.Enabled);
+        // "h" is the Help menu's access key; in a cell it is the start of an entry.
+        var message = Message.Create(window.View.Handle, 0x0102, (IntPtr)'h', IntPtr.Zero);
+        Assert.Equal(PreProcessControlState.MessageNeeded, window.View.PreProcessControlMessage(ref message));
+        main.Close();
+    }
 }

@@ -95,7 +95,7 @@ internal sealed class SdApplication
     internal void ShowHelp(Form owner, string topic)
     {
         var catalog = new HelpCatalog(SDConfiguration.HelpDirectory);
-        if (catalog.Resolve(topic) is { } page) OpenPage(catalog.PagePath(page));
+        if (catalog.Resolve(topic) is { } page) OpenPage(catalog.PageAddress(page));
         else MessageBox.Show(owner, "No help page was found for " + topic + ".", "AlriMex Help", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 

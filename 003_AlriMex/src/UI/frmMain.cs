@@ -24,7 +24,7 @@ internal sealed class frmMain : Form
     private readonly MenuStrip menu = new();
     private readonly ToolStrip toolbar = new() { Renderer = new SharpToolbarRenderer(), ImageScalingSize = new Size(20, 20) };
     private readonly Dictionary<string, (ToolStripButton Button, ToolStripMenuItem Item)> commands = new();
-    private readonly HashSet<string> documentCommands = new();
+    private readonly List<ToolStripItem> documentItems = new();
     private volatile bool ipcClosing;
     private HelpIndexMenu? helpIndex;
     private IReadOnlyList<HelpIndexEntry>? helpEntries;
@@ -46,8 +46,9 @@ internal sealed class frmMain : Form
         Command(file, "new", "&New", Keys.Control | Keys.N, (_, _) => ShowDocument(new frmSpreadsheetGear(null)));
         Command(file, "open", "&Open…", Keys.Control | Keys.O, (_, _) => OpenWithDialog());
         Command(file, "save", "&Save", Keys.Control | Keys.S, (_, _) => ActiveDocument?.SaveContents(), document: true);
-        file.DropDownItems.Add(new ToolStripMenuItem("Save &As…", null, (_, _) => ActiveDocument?.SaveAsContents()) { Name = "saveAsMenuItem", Enabled = false });
-        documentCommands.Add("saveAs");
+        var saveAs = new ToolStripMenuItem("Save &As…", null, (_, _) => ActiveDocument?.SaveAsContents()) { Name = "saveAsMenuItem", Enabled = false };
+        file.DropDownItems.Add(saveAs);
+        documentItems.Add(saveAs);
         Command(file, "print", "&Print", Keys.Control | Keys.P, (_, _) => ActiveDocument?.Print(), document: true);
         file.DropDownItems.Add(new ToolStripSeparator());
         file.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, (_, _) => Close()));
@@ -84,7 +85,7 @@ internal sealed class frmMain : Form
         if (helpIndex == null)
         {
             helpIndex = new HelpIndexMenu();
-            helpIndex.TopicChosen += entry => SdApplication.OpenPage(catalog.PagePath(new Uri(HelpCatalog.Root, entry.Path)));
+            helpIndex.TopicChosen += entry => SdApplication.OpenPage(catalog.PageAddress(new Uri(HelpCatalog.Root, entry.Path)));
         }
         var button = commands["help"].Button;
         helpIndex.Prepare(helpEntries ??= catalog.Entries, this, button);
@@ -109,7 +110,7 @@ internal sealed class frmMain : Form
         var button = new ToolStripButton(tip, new Bitmap(20, 20)) { Name = name + "ToolStripButton", DisplayStyle = ToolStripItemDisplayStyle.Image, Enabled = run != null && !document };
         var item = new ToolStripMenuItem(text, null, run) { Name = name + "MenuItem", ShortcutKeys = keys, Enabled = button.Enabled };
         if (run != null) button.Click += run;
-        if (document) documentCommands.Add(name);
+        if (document) documentItems.AddRange([button, item]);
         toolbar.Items.Add(button);
         parent.DropDownItems.Add(item);
         commands[name] = (button, item);
@@ -118,11 +119,7 @@ internal sealed class frmMain : Form
     private void UpdateCommands()
     {
         var active = ActiveDocument != null;
-        foreach (var name in documentCommands)
-        {
-            if (commands.TryGetValue(name, out var command)) command.Button.Enabled = command.Item.Enabled = active;
-            else if (menu.Items.Find(name + "MenuItem", true).FirstOrDefault() is { } item) item.Enabled = active;
-        }
+        foreach (var item in documentItems) item.Enabled = active;
     }
 
     /// <summary>

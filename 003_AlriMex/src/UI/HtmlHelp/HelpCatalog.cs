@@ -40,4 +40,7 @@ internal sealed class HelpCatalog
 
     /// <summary>The file behind a resolved page.</summary>
     internal string PagePath(Uri page) => Path.Combine(Directory, Uri.UnescapeDataString(page.AbsolutePath).TrimStart('/'));
+
+    /// <summary>The address that opens a resolved page at the section it names.</summary>
+    internal string PageAddress(Uri page) => new Uri(PagePath(page)).AbsoluteUri + page.Fragment;
 }

@@ -27,7 +27,7 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
         panel.Controls.Add(target);
         panel.Controls.Add(count);
         panel.Controls.Add(filter);
-        host = new(panel) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty };
+        host = new(panel) { AutoSize = false, ControlAlign = ContentAlignment.TopLeft, Margin = Padding.Empty, Padding = Padding.Empty };
         Items.Add(host);
         filter.TextChanged += (_, _) => ApplyFilter();
         filter.KeyDown += (_, e) => { if (e.KeyData is Keys.Down or Keys.Up) { HandleKey(e.KeyData); e.SuppressKeyPress = true; } };

@@ -73,10 +73,25 @@ internal sealed class frmScript : AlriMexForm
         return dialog.ShowDialog(this) == DialogResult.OK && Save(dialog.FileName);
     }
 
-    /// <summary>Writes the script; a worksheet data file it reads goes beside it as name.csv.</summary>
+    /// <summary>
+    /// Writes the script; a worksheet data file it reads goes beside it as name.csv. A file that
+    /// can't be written is told in the page's notice.
+    /// </summary>
     internal bool Save(string target)
     {
-        target = Path.GetFullPath(target);
+        try
+        {
+            return Write(Path.GetFullPath(target));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            View.ReportNotice(e.Message);
+            return false;
+        }
+    }
+
+    private bool Write(string target)
+    {
         var source = View.Script;
         if (dataFile != null && File.Exists(dataFile) && WorksheetRImport.HoldsDataFile(source, dataFile))
         {
