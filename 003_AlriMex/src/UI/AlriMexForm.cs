@@ -78,7 +78,7 @@ public sealed record WindowInformation(AlriMexForm Form);
 public sealed record Pane(string Name, WindowInformation? Window, AlriMexForm Form);
 
 /// <summary>The application's single instance: which window is active, and help.</summary>
-internal sealed class SdApplication
+internal sealed partial class SdApplication
 {
     internal static SdApplication SoleInstance { get; } = new();
 

@@ -67,6 +67,7 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 		host = new ToolStripControlHost(panel)
 		{
 			AutoSize = false,
+			ControlAlign = ContentAlignment.TopLeft,
 			Margin = Padding.Empty,
 			Padding = Padding.Empty
 		};
@@ -121,18 +122,22 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 		Rectangle workArea = Screen.FromPoint((button.GetCurrentParent() ?? owner)
 			.PointToScreen(button.Bounds.Location)).WorkingArea;
 		Font = panel.Font = owner.Font;
+		float dpi;
+		using(Graphics graphics = owner.CreateGraphics())
+			dpi = graphics.DpiX / 96f;
+		int LogicalToDeviceUnits(int value) => (int)Math.Round(value * dpi);
 		Padding = new Padding(1);
-		panel.Padding = new Padding(owner.LogicalToDeviceUnits(9));
-		searchCaption.Margin = new Padding(0, 0, 0, owner.LogicalToDeviceUnits(4));
-		search.Margin = new Padding(0, 0, 0, owner.LogicalToDeviceUnits(6));
+		panel.Padding = new Padding(LogicalToDeviceUnits(9));
+		searchCaption.Margin = new Padding(0, 0, 0, LogicalToDeviceUnits(4));
+		search.Margin = new Padding(0, 0, 0, LogicalToDeviceUnits(6));
 		commands.Margin = Padding.Empty;
-		commands.Indent = owner.LogicalToDeviceUnits(18);
-		commands.ItemHeight = Math.Max(panel.Font.Height + owner.LogicalToDeviceUnits(5),
-			owner.LogicalToDeviceUnits(23));
-		help.Height = owner.LogicalToDeviceUnits(25);
+		commands.Indent = LogicalToDeviceUnits(18);
+		commands.ItemHeight = Math.Max(panel.Font.Height + LogicalToDeviceUnits(5),
+			LogicalToDeviceUnits(23));
+		help.Height = LogicalToDeviceUnits(25);
 		// Capped to the screen work area so a small display never cuts off the drop-down.
-		Size = new Size(Math.Min(workArea.Width, owner.LogicalToDeviceUnits(420)),
-			Math.Min(workArea.Height, owner.LogicalToDeviceUnits(370)));
+		Size = new Size(Math.Min(workArea.Width, LogicalToDeviceUnits(420)),
+			Math.Min(workArea.Height, LogicalToDeviceUnits(370)));
 		// Host and panel fill the drop-down inside its 1-pixel padding, e.g. 420x370 gives
 		// 418x368.
 		host.Size = panel.Size = new Size(Width - Padding.Horizontal, Height - Padding.Vertical);

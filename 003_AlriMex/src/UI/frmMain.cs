@@ -10,6 +10,8 @@ using AlriMex.Configuration;
 using AlriMex.UI.HtmlHelp;
 using AlriMex.R;
 using AlriMex.UI.Scripting;
+using AlriMex.UI.Reporting;
+using AlriMex.Templates;
 
 /// <summary>
 /// The main window: an MDI frame whose toolbar holds the sixteen commands that
@@ -26,6 +28,9 @@ internal sealed class frmMain : Form
     private readonly Dictionary<string, (ToolStripButton Button, ToolStripMenuItem Item)> commands = new();
     private readonly List<ToolStripItem> documentItems = new();
     private volatile bool ipcClosing;
+    private readonly List<WorksheetCommand> analyses = new();
+    private WorksheetCommandPicker? picker;
+    private frmReportWebView? selectedReport;
     private HelpIndexMenu? helpIndex;
     private IReadOnlyList<HelpIndexEntry>? helpEntries;
 
@@ -39,6 +44,7 @@ internal sealed class frmMain : Form
         var file = AddMenu("&File");
         var edit = AddMenu("&Edit");
         var tools = AddMenu("&Tools");
+        var analyse = AddMenu("&Analyse");
         var window = AddMenu("&Window");
         var help = AddMenu("&Help");
         menu.MdiWindowListItem = window;
@@ -61,22 +67,107 @@ internal sealed class frmMain : Form
         Command(edit, "find", "&Find…", Keys.Control | Keys.F, (_, _) => ActiveDocument?.Find(), document: true);
         toolbar.Items.Add(new ToolStripSeparator());
         Command(tools, "run", "&Run", Keys.F5, (_, _) => ActiveDocument?.Run(), document: true);
-        Command(tools, "analyse", "&Analyse…", Keys.None, null);
+        Command(tools, "analyse", "&Analyse…", Keys.None, (_, _) => ShowAnalysePicker());
         Command(tools, "r", "New &R Script", Keys.None, (_, _) => ShowDocument(new frmScript(null)));
         Command(tools, "rPlus", WorksheetRPrompt.InternalTitle, Keys.None, (_, _) => OpenInR(false));
         tools.DropDownItems.Add(new ToolStripMenuItem(WorksheetRPrompt.ExternalTitle, null, (_, _) => OpenInR(true)) { Name = "externalRMenuItem" });
         Command(tools, "ai", "Ask &AI", Keys.None, null);
         Command(help, "help", "&Help", Keys.F1, (_, _) => ShowHelpIndex());
 
+        AddAnalyses(analyse);
+        UpdateCommands();
+
         Controls.Add(toolbar);
         Controls.Add(menu);
         MainMenuStrip = menu;
-        MdiChildActivate += (_, _) => UpdateCommands();
+        MdiChildActivate += (_, _) =>
+        {
+            if (ActiveMdiChild is frmReportWebView report) selectedReport = report;
+            UpdateCommands();
+        };
         Shown += (_, _) => OpenArguments();
         StartIpc();
     }
 
     private AlriMexForm? ActiveDocument => ActiveMdiChild as AlriMexForm;
+
+    /// <summary>True while an analysis asks its questions or runs.</summary>
+    internal bool InOperation { get; private set; }
+
+    /// <summary>The report window last active, or else any open one.</summary>
+    internal IReport? SelectedReportWindow =>
+        selectedReport is { IsDisposed: false } ? selectedReport : MdiChildren.OfType<frmReportWebView>().LastOrDefault();
+
+    internal frmReportWebView OpenReportWindow()
+    {
+        var report = new frmReportWebView();
+        ShowDocument(report);
+        return report;
+    }
+
+    /// <summary>
+    /// The analysis menu (Menus/Analyse.xml beside AlriMex.exe): one item per operation under its
+    /// groups, each running that operation on the active worksheet.
+    /// </summary>
+    private void AddAnalyses(ToolStripMenuItem parent)
+    {
+        SDMenuItem root;
+        using (var reader = File.OpenRead(Path.Combine(SDConfiguration.InstallationDirectory, "Menus", "Analyse.xml")))
+            root = (SDMenuItem)new System.Xml.Serialization.XmlSerializer(typeof(SDMenuItem)).Deserialize(reader);
+        void Add(ToolStripMenuItem into, SDMenuItem[]? items, string[] path)
+        {
+            foreach (var item in items ?? [])
+            {
+                var entry = new ToolStripMenuItem(item.Label) { ToolTipText = item.Tooltip };
+                into.DropDownItems.Add(entry);
+                if (item.Operation is { } name && TemplateFactory.Operations.TryGetValue(name, out var operation))
+                {
+                    entry.Enabled = false;
+                    entry.Click += (_, _) => { if (ActiveMdiChild is frmSpreadsheetGear grid) RunOperation(operation, grid); };
+                    analyses.Add(new WorksheetCommand(entry, item.Label, path, name));
+                }
+                else Add(entry, item.SubItems, [.. path, item.Label]);
+            }
+        }
+        Add(parent, root.SubItems, []);
+    }
+
+    private void RunOperation(Operation operation, frmSpreadsheetGear grid)
+    {
+        if (InOperation) return;
+        InOperation = true;
+        UpdateCommands();
+        try
+        {
+            SdApplication.SoleInstance.Run(operation, grid);
+        }
+        finally
+        {
+            InOperation = false;
+            UpdateCommands();
+        }
+    }
+
+    /// <summary>Opens an analysis on a worksheet as the tutor asks: its questions come from its own forms.</summary>
+    internal void OpenLearningAnalysis(string operation, AlriMexForm document)
+    {
+        if (TemplateFactory.Operations.TryGetValue(operation, out var found) && document is frmSpreadsheetGear grid)
+            BeginInvoke(new Action(() => RunOperation(found, grid)));
+    }
+
+    /// <summary>The analyse button's search over the Analyse menu.</summary>
+    private void ShowAnalysePicker()
+    {
+        if (picker == null)
+        {
+            picker = new WorksheetCommandPicker();
+            picker.CommandChosen += command => command.Item.PerformClick();
+            picker.HelpSearchRequested += _ => ShowHelpIndex();
+        }
+        var button = commands["analyse"].Button;
+        picker.Prepare([.. analyses], this, button);
+        picker.Show(toolbar, new Point(button.Bounds.Left, button.Bounds.Bottom));
+    }
 
     /// <summary>The help button's keyword drop-down over the help folder's index; a chosen topic opens in the browser.</summary>
     private void ShowHelpIndex()
@@ -120,6 +211,9 @@ internal sealed class frmMain : Form
     {
         var active = ActiveDocument != null;
         foreach (var item in documentItems) item.Enabled = active;
+        var analysable = ActiveMdiChild is frmSpreadsheetGear && !InOperation;
+        commands["analyse"].Button.Enabled = commands["analyse"].Item.Enabled = analysable;
+        foreach (var command in analyses) command.Item.Enabled = analysable;
     }
 
     /// <summary>

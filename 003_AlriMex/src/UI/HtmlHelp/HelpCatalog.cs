@@ -30,9 +30,12 @@ internal sealed class HelpCatalog
     /// <summary>
     /// The page for a topic: a page of that name (a topic number such as 1403 names 1403.htm), else
     /// the page of the index keyword; a Uri whose path is the page relative to the folder, or null.
+    /// A page named with a section (analyses.htm#tpaired) keeps it.
     /// </summary>
     internal Uri? Resolve(string topic)
     {
+        var hash = topic.IndexOf('#');
+        if (hash > 0 && Resolve(topic.Substring(0, hash)) is { } whole) return new Uri(whole, topic.Substring(hash));
         var page = new[] { topic, topic + ".htm" }.FirstOrDefault(name => name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && File.Exists(Path.Combine(Directory, name)))
             ?? Entries.FirstOrDefault(entry => string.Equals(entry.Term, topic, StringComparison.OrdinalIgnoreCase))?.Path;
         return page == null ? null : new Uri(Root, page);
