@@ -28,31 +28,8 @@ public class AnalysisTests
     {
         using var main = new frmMain([]);
         main.Show();
-        var grid = new frmSpreadsheetGear(null);
-        main.ShowDocument(grid);
-        var sheet = grid.Workbook.Worksheets[0];
-        for (var c = 0; c < columns.Length; c++)
-            for (var r = 0; r < columns[c].Length; r++) sheet.Cells[r, c].Value = columns[c][r];
-        var press = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        for (var r = 1; r < columns.Max(c => c.Length); r++) press.Invoke(grid.View, [new KeyEventArgs(Keys.Shift | Keys.Down)]);
-        for (var c = 1; c < columns.Length; c++) press.Invoke(grid.View, [new KeyEventArgs(Keys.Shift | Keys.Right)]);
-        var told = new List<string>();
-        void Answer(object? sender, EventArgs e)
-        {
-            foreach (var form in Application.OpenForms.Cast<Form>().ToArray())
-                if (form is frmParameters dialog && dialog.Visible)
-                {
-                    answer?.Invoke(dialog);
-                    ((Button)dialog.AcceptButton!).PerformClick();
-                }
-                else if (form.GetType().Name == "MessageBoxForm" && form.Visible)
-                {
-                    told.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!);
-                    form.Close();
-                }
-        }
-        Application.Idle += Answer;
-        try
+        User.Worksheet(main, columns);
+        var told = User.Answering(() =>
         {
             if (search)
             {
@@ -71,11 +48,7 @@ public class AnalysisTests
                 Assert.True(item.Enabled);
                 item.PerformClick();
             }
-        }
-        finally
-        {
-            Application.Idle -= Answer;
-        }
+        }, answer);
         var report = main.SelectedReportWindow as frmReportWebView;
         var outcome = new Outcome(report?.Entries.LastOrDefault()?.Html ?? "", told, report?.Entries.Count ?? 0);
         main.Close();

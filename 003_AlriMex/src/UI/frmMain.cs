@@ -260,7 +260,7 @@ internal sealed class frmMain : Form
     {
         using var dialog = new OpenFileDialog
         {
-            Filter = "Spreadsheets and text tables|*.xls;*.xlt;*.csv;*.tsv;*.tab;*.xlsx;*.xltx;*.xlsm;*.xltm;*.xlsb|R scripts|*.r|All files|*.*",
+            Filter = "Spreadsheets and text tables|*.xls;*.xlt;*.csv;*.tsv;*.tab;*.xlsx;*.xltx;*.xlsm;*.xltm;*.xlsb|R scripts|*.r|Reports|*.rtf|All files|*.*",
         };
         if (dialog.ShowDialog(this) == DialogResult.OK) Open(dialog.FileName);
     }
@@ -285,6 +285,8 @@ internal sealed class frmMain : Form
                 ShowDocument(new frmSpreadsheetGear(path));
             else if (Path.GetExtension(path).Equals(".r", StringComparison.OrdinalIgnoreCase))
                 ShowDocument(new frmScript(path));
+            else if (Path.GetExtension(path).Equals(".rtf", StringComparison.OrdinalIgnoreCase))
+                ShowDocument(frmReportWebView.OpenLegacy(path));
             else
                 MessageBox.Show(this, "AlriMex cannot open " + Path.GetFileName(path) + ".", "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }

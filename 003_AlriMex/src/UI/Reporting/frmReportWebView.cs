@@ -7,7 +7,10 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using AlriMex.Templates;
+using AlriMex.UI.WebReports;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -21,6 +24,7 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
     private const string Origin = "https://report.alrimex.invalid";
     private static int reports;
     private readonly List<Entry> entries = [];
+    private readonly TaskCompletionSource<bool> ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private string? path;
     private bool pageReady;
 
@@ -33,12 +37,44 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
 
     internal string? SelectedEntryId { get; private set; }
 
+    /// <summary>The report as the tutor reads it: the page once loaded, its revision (one more each entry) and each entry's record.</summary>
+    internal sealed class ReportView(frmReportWebView report)
+    {
+        internal Task Ready => report.ready.Task;
+        internal long Revision => report.entries.Count;
+        internal WebView2 Browser => report.Browser;
+
+        internal Task<JsonElement> RecordAsync(string resultId) =>
+            Task.FromResult(JsonSerializer.SerializeToElement(report.entries.Where(e => e.Id == resultId)
+                .Select(e => new { id = e.Id, title = e.Title, operation = e.Operation, record = e.Record }).FirstOrDefault()));
+    }
+
+    internal ReportView LearningReport { get; }
+
     internal frmReportWebView()
     {
         Text = "Report " + ++reports;
         ClientSize = new Size(800, 600);
+        LearningReport = new ReportView(this);
         Controls.Add(Browser);
         _ = InitializePageAsync();
+    }
+
+    /// <summary>
+    /// An old report saved as RTF, as one entry: each picture marker becomes its PNG or JPEG
+    /// picture, or a placeholder naming a format the page can't show.
+    /// </summary>
+    internal static frmReportWebView OpenLegacy(string path)
+    {
+        var document = LegacyReport.Read(path);
+        var html = document.html;
+        foreach (var picture in document.pictures)
+            html = html.Replace(picture.marker, picture.format is "png" or "jpeg"
+                ? "<img src=\"data:image/" + picture.format + ";base64," + picture.data + "\" width=\"" + Math.Round(picture.width) + "\" height=\"" + Math.Round(picture.height) + "\" alt=\"Picture\">"
+                : "<span class=\"picture-unsupported\">[" + picture.format.ToUpperInvariant() + " picture, not shown]</span>");
+        var report = new frmReportWebView { Text = Path.GetFileNameWithoutExtension(path) };
+        report.Add(Path.GetFileName(path), "LegacyReport", html, 0, null);
+        return report;
     }
 
     private async System.Threading.Tasks.Task InitializePageAsync()
@@ -54,6 +90,7 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
             if (type == "ready")
             {
                 pageReady = true;
+                ready.TrySetResult(true);
                 Post(new { type = "entries", entries = entries.Select(entry => new { id = entry.Id, html = entry.Html }) });
             }
             else if (type == "select") SelectedEntryId = message.RootElement.GetProperty("id").GetString();
@@ -66,12 +103,35 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
         if (pageReady) Browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(message));
     }
 
-    public void AppendRenderable(IRenderable renderable, int helpContextId, Operation operation, object run)
+    public void AppendRenderable(IRenderable renderable, int helpContextId, Operation operation, object run) =>
+        Add(operation.Title, operation.Name, new HtmlRenderer(SdApplication.SoleInstance).Render(renderable), helpContextId, (run as OperationRun)?.Record);
+
+    private string Add(string title, string operation, string html, int helpContextId, string? record)
     {
-        var html = new HtmlRenderer(SdApplication.SoleInstance).Render(renderable);
-        var entry = new Entry("result-" + (entries.Count + 1), operation.Title, operation.Name, html, helpContextId, (run as OperationRun)?.Record);
+        var entry = new Entry("result-" + (entries.Count + 1), title, operation, html, helpContextId, record);
         entries.Add(entry);
         Post(new { type = "append", id = entry.Id, html });
+        return entry.Id;
+    }
+
+    /// <summary>A result the tutor calculated; <paramref name="recheck"/> refuses it when its data changed meanwhile.</summary>
+    internal Task<string> AppendLearningResultAsync(string html, string operation, string? recordJson, Action recheck)
+    {
+        recheck();
+        var title = TemplateFactory.Operations.TryGetValue(operation, out var found) ? found.Title : operation;
+        return Task.FromResult(Add(title, operation, html, found?.HelpContext.ChmId ?? 0, recordJson));
+    }
+
+    /// <summary>Copies the selected entry (else the last) as HTML and text; its chart goes as SVG with text as outlines, or as PNG.</summary>
+    internal override void EditCopy()
+    {
+        if ((entries.FirstOrDefault(e => e.Id == SelectedEntryId) ?? entries.LastOrDefault()) is not { } entry) return;
+        var data = new DataObject();
+        data.SetData(DataFormats.Html, ReportClipboard.EncodeHtml(entry.Html));
+        data.SetData(DataFormats.UnicodeText, WebUtility.HtmlDecode(Regex.Replace(entry.Html, "<[^>]+>", " ")).Trim());
+        var svg = Regex.Match(entry.Html, "<svg\\b.*?</svg>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+        var png = Regex.Match(entry.Html, "data:image/png;base64,[A-Za-z0-9+/=]+");
+        ReportClipboard.Publish(data, svg.Success ? OfficeSvg.ForClipboard(svg.Value) : null, png.Success ? png.Value : null);
     }
 
     /// <summary>The report as a page of its own, each entry a section with its result id.</summary>
