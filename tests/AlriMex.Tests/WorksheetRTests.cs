@@ -28,7 +28,7 @@ public class WorksheetRTests
         return sheet;
     }
 
-    private static string Rscript(string code, string? profile = null)
+    internal static string Rscript(string code, string? profile = null)
     {
         var r = RController.PreferredRVersion()!;
         var file = Path.GetTempFileName();

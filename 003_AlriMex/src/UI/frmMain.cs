@@ -11,6 +11,7 @@ using AlriMex.UI.HtmlHelp;
 using AlriMex.R;
 using AlriMex.UI.Scripting;
 using AlriMex.UI.Reporting;
+using AlriMex.UI.WebReports;
 using AlriMex.Templates;
 
 /// <summary>
@@ -260,7 +261,7 @@ internal sealed class frmMain : Form
     {
         using var dialog = new OpenFileDialog
         {
-            Filter = "Spreadsheets and text tables|*.xls;*.xlt;*.csv;*.tsv;*.tab;*.xlsx;*.xltx;*.xlsm;*.xltm;*.xlsb|R scripts|*.r|Reports|*.rtf|All files|*.*",
+            Filter = "Spreadsheets and text tables|*.xls;*.xlt;*.csv;*.tsv;*.tab;*.xlsx;*.xltx;*.xlsm;*.xltm;*.xlsb|R scripts|*.r|Reports|*.rtf;*.ipynb|All files|*.*",
         };
         if (dialog.ShowDialog(this) == DialogResult.OK) Open(dialog.FileName);
     }
@@ -287,14 +288,39 @@ internal sealed class frmMain : Form
                 ShowDocument(new frmScript(path));
             else if (Path.GetExtension(path).Equals(".rtf", StringComparison.OrdinalIgnoreCase))
                 ShowDocument(frmReportWebView.OpenLegacy(path));
+            else if (Path.GetExtension(path).Equals(".ipynb", StringComparison.OrdinalIgnoreCase))
+                OpenNotebook(ReportNotebookImport.Read(path));
             else
                 MessageBox.Show(this, "AlriMex cannot open " + Path.GetFileName(path) + ".", "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException
-                                     or ExcelDataReader.Exceptions.ExcelReaderException)
+                                     or ExcelDataReader.Exceptions.ExcelReaderException or InvalidOperationException)
         {
             MessageBox.Show(this, "Could not open " + Path.GetFileName(path) + ":\n" + e.Message, "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
+    }
+
+    /// <summary>A notebook AlriMex exported: its report in a report window, its datasets as worksheets of one workbook, its code in an R script window.</summary>
+    private void OpenNotebook(ReportNotebookImport.ImportPlan plan)
+    {
+        ShowDocument(frmReportWebView.FromNotebook(plan));
+        if (plan.Tables.Length > 0)
+        {
+            var data = new frmSpreadsheetGear(null) { Text = plan.Title + " data" };
+            for (var t = 0; t < plan.Tables.Length; t++)
+            {
+                var sheet = t == 0 ? data.Workbook.Worksheets[0] : data.Workbook.Worksheets.Add();
+                sheet.Name = plan.Tables[t].Title;
+                for (var c = 0; c < plan.Tables[t].Columns.Length; c++)
+                {
+                    sheet.Cells[0, c].Value = plan.Tables[t].Columns[c].Title;
+                    for (var r = 0; r < plan.Tables[t].Columns[c].Values.Length; r++) sheet.Cells[r + 1, c].Value = plan.Tables[t].Columns[c].Values[r];
+                }
+            }
+            ShowDocument(data);
+        }
+        if (plan.Script.Trim().Length > 0) ShowDocument(new frmScript(null, plan.Script));
+        if (plan.Warnings.Length > 0) MessageBox.Show(this, string.Join("\n", plan.Warnings), plan.Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     /// <summary>

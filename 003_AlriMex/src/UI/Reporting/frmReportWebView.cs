@@ -9,6 +9,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Text.Json.Nodes;
+using AlriMex.R;
 using AlriMex.Templates;
 using AlriMex.UI.WebReports;
 using Microsoft.Web.WebView2.Core;
@@ -144,24 +146,86 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
 
     internal override bool SaveAsContents()
     {
-        using var dialog = new SaveFileDialog { Filter = "Web page (*.htm)|*.htm", DefaultExt = "htm", FileName = Text + ".htm" };
+        using var dialog = new SaveFileDialog { Filter = "Web page (*.htm)|*.htm|Jupyter notebook (*.ipynb)|*.ipynb", DefaultExt = "htm", FileName = Text + ".htm" };
         return dialog.ShowDialog(this) == DialogResult.OK && Save(dialog.FileName);
     }
 
+    /// <summary>Writes the report as a page, or as a Jupyter notebook when the name ends in .ipynb.</summary>
     internal bool Save(string target)
     {
+        var notebook = Path.GetExtension(target).Equals(".ipynb", StringComparison.OrdinalIgnoreCase);
         try
         {
-            File.WriteAllText(target, Document(), Encoding.UTF8);
+            File.WriteAllText(target, notebook
+                ? ReportNotebook.Write(Snapshot(), Text, Read, typeof(frmReportWebView).Assembly.GetName().Version!.ToString())
+                : Document(), new UTF8Encoding(false));
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or InvalidOperationException)
         {
             MessageBox.Show(this, "The report could not be saved: " + e.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
+        if (notebook) return true;
         path = Path.GetFullPath(target);
         Text = Path.GetFileNameWithoutExtension(target);
         return true;
+    }
+
+    /// <summary>The report in the form the notebook export reads: its entries, each with its HTML as one report cell and its run record.</summary>
+    internal JsonElement Snapshot() => JsonSerializer.SerializeToElement(new JsonObject
+    {
+        ["version"] = 1, ["reportHtml"] = Document(), ["revision"] = entries.Count,
+        ["engineVersion"] = typeof(TemplateFactory).Assembly.GetName().Version!.ToString(),
+        ["entries"] = new JsonArray([.. entries.Select(entry => (JsonNode)new JsonObject
+        {
+            ["id"] = entry.Id, ["title"] = entry.Title, ["operation"] = entry.Operation, ["html"] = entry.Html, ["helpContextId"] = entry.HelpContextId,
+            ["cells"] = new JsonArray(new JsonObject { ["source"] = entry.Html }), ["record"] = entry.Record == null ? null : JsonNode.Parse(entry.Record),
+        })]),
+    });
+
+    /// <summary>
+    /// The values a run's frame pointer names, read from the open worksheet window of its
+    /// workbook; a column no longer where it was is looked for nearby by its values' hash.
+    /// </summary>
+    private FrameValues? Read(FramePointer pointer)
+    {
+        var grid = MdiParent?.MdiChildren.OfType<frmSpreadsheetGear>().FirstOrDefault(g => string.Equals(g.WorkbookPath ?? g.Text, pointer.Path, StringComparison.OrdinalIgnoreCase));
+        var sheet = grid?.Workbook.Worksheets.FirstOrDefault(w => w.Name == pointer.Sheet);
+        if (sheet == null) return new FrameValues { Unavailable = "open " + (pointer.File ?? "its workbook") + " with its sheet " + pointer.Sheet };
+        object?[] Values(int column, ColumnPointer at) => [.. Enumerable.Range(at.FirstRow - 1, at.LastRow - at.FirstRow + 1)
+            .Select(row => sheet.Cells[row, column - 1].Value is var value && value is "" || value is double number && RunRecord.Missing(number) ? null : value)];
+        var frame = new FrameValues();
+        foreach (var column in pointer.Columns)
+        {
+            var found = ColumnLocator.Find(column, index => index > 16384 ? null
+                : ((column.HasTitle && column.FirstRow > 1 ? sheet.Cells[column.FirstRow - 2, index - 1].Value as string : null) ?? "", RunRecord.Hash(Values(index, column))));
+            frame.Columns.Add(new ColumnValues { Title = column.Title, Values = Values(found ?? column.Column, column), Moved = found != null && found != column.Column, Changed = found == null });
+        }
+        return frame;
+    }
+
+    /// <summary>A notebook's report: each section's cells become its HTML, images from their attachments.</summary>
+    internal static frmReportWebView FromNotebook(ReportNotebookImport.ImportPlan plan)
+    {
+        var report = new frmReportWebView { Text = plan.Title };
+        foreach (var entry in plan.Entries.EnumerateArray())
+        {
+            var html = new StringBuilder();
+            foreach (var cell in entry.GetProperty("cells").EnumerateArray())
+            {
+                var source = cell.GetProperty("source").GetString()!;
+                if (cell.TryGetProperty("attachments", out var attachments))
+                    foreach (var attachment in attachments.EnumerateObject())
+                        foreach (var image in attachment.Value.EnumerateObject().Take(1))
+                            source = source.Replace("attachment:" + attachment.Name, "data:" + image.Name + ";base64," + (image.Name == "image/svg+xml"
+                                ? Convert.ToBase64String(Encoding.UTF8.GetBytes(image.Value.GetString()!)) : image.Value.GetString()));
+                html.Append(cell.GetProperty("cellType").GetString() == "raw" ? "<pre>" + WebUtility.HtmlEncode(source) + "</pre>" : source);
+            }
+            var record = entry.GetProperty("record");
+            report.entries.Add(new Entry(entry.GetProperty("id").GetString()!, entry.GetProperty("title").GetString()!, entry.GetProperty("operation").GetString()!,
+                html.ToString(), entry.GetProperty("helpContextId").GetInt32(), record.ValueKind == JsonValueKind.Null ? null : record.GetRawText()));
+        }
+        return report;
     }
 
     internal override void Print() => Browser.CoreWebView2?.ShowPrintUI();

@@ -57,6 +57,100 @@ internal static class ReportNotebookImport
     }
 
     /// <summary>
+    /// Reads a notebook that AlriMex exported: its kernel must be R and its AlriMex metadata
+    /// whole. Each saved analysis is checked against its datasets (ReadSavedEntry); the report
+    /// cells and any outputs of an executed notebook go back to their section, the code cells
+    /// become one R script and every dataset a worksheet.
+    /// </summary>
+    internal static ImportPlan Read(string path)
+    {
+        if (new FileInfo(path).Length > MaximumJsonBytes)
+            throw Error("the notebook exceeds the 90 MB limit");
+        JsonElement root;
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllBytes(path), new JsonDocumentOptions { MaxDepth = 256 });
+            root = document.RootElement.Clone();
+        }
+        catch (JsonException) { throw Error("the notebook is not valid JSON"); }
+        RequireObject(root, "the notebook");
+        int nodes = 0;
+        ValidateJson(root, ref nodes);
+        var metadata = Property(root, "metadata", "the notebook");
+        RequireObject(metadata, "notebook metadata");
+        ValidateKernel(metadata);
+        var provenance = Property(metadata, "alrimex", "notebook metadata");
+        RequireObject(provenance, "AlriMex metadata");
+        if (Integer(provenance, "version", "AlriMex metadata") != 1)
+            throw Error("its AlriMex metadata version is unsupported");
+        var entries = Property(provenance, "entries", "AlriMex metadata");
+        RequireArray(entries, "AlriMex report sections");
+        if (entries.GetArrayLength() > MaximumSections)
+            throw Error("the notebook has more than 1,000 report sections");
+        var cells = Property(root, "cells", "the notebook");
+        RequireArray(cells, "notebook cells");
+        if (cells.GetArrayLength() > MaximumCells)
+            throw Error("the notebook has more than 20,000 cells");
+        var reader = new Reader();
+        var saved = entries.EnumerateArray().Select(entry => ReadSavedEntry(entry, provenance, reader)).ToList();
+        if (saved.Select(entry => entry.Id).Distinct(StringComparer.Ordinal).Count() != saved.Count)
+            throw Error("report section identifiers repeat");
+        if (saved.Sum(entry => entry.RecordCost) > MaximumExpandedRecords) throw ExpandedError();
+        var content = saved.ToDictionary(entry => entry.Id, _ => new JsonArray(), StringComparer.Ordinal);
+        var script = new StringBuilder();
+        var outputs = 0;
+        foreach (var cell in cells.EnumerateArray())
+        {
+            RequireObject(cell, "a notebook cell");
+            var type = String(cell, "cell_type", "a notebook cell");
+            var source = Multiline(Property(cell, "source", "a notebook cell"), "notebook cell source");
+            JsonElement alrimex = default;
+            var tagged = cell.TryGetProperty("metadata", out var cellMetadata) && cellMetadata.ValueKind == JsonValueKind.Object &&
+                cellMetadata.TryGetProperty("alrimex", out alrimex);
+            if (tagged) RequireObject(alrimex, "AlriMex cell metadata");
+            var entryId = tagged ? String(alrimex, "entryId", "AlriMex cell metadata", false) : null;
+            var section = entryId != null && content.TryGetValue(entryId, out var found) ? found : null;
+            if (type == "code")
+            {
+                script.Append(source.TrimEnd('\n')).Append("\n\n");
+                if (cell.TryGetProperty("outputs", out var results))
+                {
+                    RequireArray(results, "saved R outputs");
+                    foreach (var output in results.EnumerateArray())
+                        foreach (var node in ReadOutput(output, ++outputs, reader))
+                            if (section != null) section.Add(node);
+                            else reader.Warn("Saved R output outside the report sections was not added to the report.");
+                }
+                continue;
+            }
+            // An export note the user left as it was is the exporter's own text, not report content.
+            if (tagged && String(alrimex, "role", "AlriMex cell metadata", false) == "export note" &&
+                String(alrimex, "digest", "AlriMex cell metadata", false) == Digest(source))
+                continue;
+            var restored = new JsonObject { ["cellType"] = type == "markdown" ? "markdown" : "raw", ["source"] = source };
+            if (type == "markdown" && cell.TryGetProperty("attachments", out var attachments)) restored["attachments"] = ReadAttachments(attachments);
+            if (section != null) section.Add(restored);
+            else if (source.Trim().Length > 0) reader.Warn("Notebook cells outside the report sections were not added to the report.");
+        }
+        var restoredEntries = new JsonArray([.. saved.Select(entry => (JsonNode)new JsonObject
+        {
+            ["id"] = entry.Id, ["title"] = entry.Title, ["operation"] = entry.Operation, ["helpContextId"] = entry.HelpContextId,
+            ["cells"] = content[entry.Id], ["record"] = entry.Record,
+        })]);
+        JsonCost(restoredEntries);
+        StringCost(script.ToString());
+        return new ImportPlan
+        {
+            Title = String(provenance, "title", "AlriMex metadata", false) ?? Path.GetFileNameWithoutExtension(path),
+            Entries = JsonSerializer.SerializeToElement(restoredEntries),
+            Script = script.ToString(),
+            Tables = [.. reader.Tables],
+            Warnings = [.. reader.Warnings],
+            Provenance = provenance.Clone(),
+        };
+    }
+
+    /// <summary>
     /// Holds the state shared by one import: the tables collected so far, the deduplicated
     /// warnings, and a running count of values checked against MaximumValues. It is meant for a
     /// single notebook only, because the counters never reset.
