@@ -1,6 +1,7 @@
 // Stand-in for the SpreadsheetGear component's WorkbookView (not served by any registry): a plain
 // control that draws the active sheet's cells in a grid with row and column headers, keeps a
 // selection and lets a cell be typed into. No formulas and no calculation.
+using System;
 using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
@@ -52,6 +53,15 @@ namespace SpreadsheetGear.Windows.Forms
         public IRange? RangeSelection => ActiveWorksheet?.Cells[Math.Min(anchor.Row, active.Row), Math.Min(anchor.Column, active.Column),
             Math.Max(anchor.Row, active.Row), Math.Max(anchor.Column, active.Column)];
 
+        /// <summary>Raised after cells are typed, deleted, cut or pasted.</summary>
+        public event EventHandler? RangeChanged;
+
+        private void Changed()
+        {
+            Invalidate();
+            RangeChanged?.Invoke(this, EventArgs.Empty);
+        }
+
         public void GetLock() => System.Threading.Monitor.Enter(sync);
 
         public void ReleaseLock() => System.Threading.Monitor.Exit(sync);
@@ -69,7 +79,7 @@ namespace SpreadsheetGear.Windows.Forms
         {
             Copy();
             if (RangeSelection is { } range) range.Value = null;
-            Invalidate();
+            Changed();
         }
 
         /// <summary>Pastes tab-separated text from the clipboard at the active cell.</summary>
@@ -82,7 +92,7 @@ namespace SpreadsheetGear.Windows.Forms
                 var fields = lines[r].Split('\t');
                 for (var c = 0; c < fields.Length; c++) sheet.Cells[active.Row + r, active.Column + c].Value = Parse(fields[c]);
             }
-            Invalidate();
+            Changed();
         }
 
         private static object? Parse(string text) =>
@@ -183,7 +193,7 @@ namespace SpreadsheetGear.Windows.Forms
                 case Keys.Down: case Keys.Enter: MoveActive(1, 0, e.Shift); break;
                 case Keys.Left: MoveActive(0, -1, e.Shift); break;
                 case Keys.Right: case Keys.Tab: MoveActive(0, 1, e.Shift); break;
-                case Keys.Delete: if (RangeSelection is { } range) range.Value = null; Invalidate(); break;
+                case Keys.Delete: if (RangeSelection is { } range) range.Value = null; Changed(); break;
                 case Keys.F2: BeginEdit(ActiveWorksheet?.Cells[active.Row, active.Column].Value is { } v ? Range.Text(v) : ""); break;
             }
         }
@@ -210,7 +220,7 @@ namespace SpreadsheetGear.Windows.Forms
             editor.Visible = false;
             sheet.Cells[active.Row, active.Column].Value = Parse(editor.Text);
             Focus();
-            Invalidate();
+            Changed();
         }
 
         private void MoveActive(int rows, int columns, bool extend)

@@ -1,6 +1,5 @@
 using System.Reflection;
 using AlriMex.UI;
-using AlriMex.UI.Reporting;
 using Xunit;
 
 namespace AlriMex.Tests;

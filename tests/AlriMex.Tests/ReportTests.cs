@@ -1,7 +1,6 @@
 using System.Text.Json;
 using AlriMex.Templates;
 using AlriMex.UI;
-using AlriMex.UI.Reporting;
 using AlriMex.UI.WebReports;
 using Xunit;
 

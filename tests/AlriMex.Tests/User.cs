@@ -52,4 +52,22 @@ internal static class User
         }
         return told;
     }
+
+    /// <summary>Waits for a task that continues on the window thread, pumping its messages.</summary>
+    internal static T Wait<T>(Task<T> task, int seconds = 60)
+    {
+        Until(() => task.IsCompleted, seconds);
+        return task.GetAwaiter().GetResult();
+    }
+
+    internal static void Until(Func<bool> done, int seconds = 60)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException();
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
 }

@@ -13,4 +13,10 @@ internal static class SDConfiguration
     /// <summary>A per-user writable folder for R work, created when first asked for.</summary>
     internal static string MyAlriMexRFolder =>
         Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AlriMex", "R")).FullName;
+
+    /// <summary>
+    /// The tutor's app server, when one is named (environment variable ALRIMEX_TUTOR_APP_SERVER);
+    /// otherwise the component is downloaded on demand.
+    /// </summary>
+    internal static string? TutorAppServer => Environment.GetEnvironmentVariable("ALRIMEX_TUTOR_APP_SERVER");
 }

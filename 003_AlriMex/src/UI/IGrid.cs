@@ -1,4 +1,4 @@
-namespace AlriMex.UI.DataSheets;
+namespace AlriMex.UI;
 
 /// <summary>A window that shows a workbook.</summary>
 internal interface IGrid

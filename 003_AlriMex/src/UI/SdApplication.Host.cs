@@ -7,7 +7,6 @@ using System.Linq;
 using AlriMex.Data;
 using AlriMex.Templates;
 using AlriMex.TemplateProcessing;
-using AlriMex.UI.Reporting;
 using SpreadsheetGear;
 
 /// <summary>
@@ -133,7 +132,7 @@ internal sealed partial class SdApplication : ITemplateHost, IProgressBar
         };
     }
 
-    private static string ColumnName(int column) => column < 26 ? ((char)('A' + column)).ToString() : ColumnName(column / 26 - 1) + (char)('A' + column % 26);
+    internal static string ColumnName(int column) => column < 26 ? ((char)('A' + column)).ToString() : ColumnName(column / 26 - 1) + (char)('A' + column % 26);
 
     public ParameterBag Amend(IFillable options, ParameterBag context)
     {

@@ -10,8 +10,8 @@ using AlriMex.Configuration;
 using AlriMex.UI.HtmlHelp;
 using AlriMex.R;
 using AlriMex.UI.Scripting;
-using AlriMex.UI.Reporting;
 using AlriMex.UI.WebReports;
+using AlriMex.UI.Learning;
 using AlriMex.Templates;
 
 /// <summary>
@@ -33,6 +33,7 @@ internal sealed class frmMain : Form
     private WorksheetCommandPicker? picker;
     private frmReportWebView? selectedReport;
     private HelpIndexMenu? helpIndex;
+    private LearningService? learning;
     private IReadOnlyList<HelpIndexEntry>? helpEntries;
 
     internal frmMain(string[] args)
@@ -72,7 +73,7 @@ internal sealed class frmMain : Form
         Command(tools, "r", "New &R Script", Keys.None, (_, _) => ShowDocument(new frmScript(null)));
         Command(tools, "rPlus", WorksheetRPrompt.InternalTitle, Keys.None, (_, _) => OpenInR(false));
         tools.DropDownItems.Add(new ToolStripMenuItem(WorksheetRPrompt.ExternalTitle, null, (_, _) => OpenInR(true)) { Name = "externalRMenuItem" });
-        Command(tools, "ai", "Ask &AI", Keys.None, null);
+        Command(tools, "ai", "Ask &AI", Keys.None, (_, _) => AskAI());
         Command(help, "help", "&Help", Keys.F1, (_, _) => ShowHelpIndex());
 
         AddAnalyses(analyse);
@@ -91,6 +92,30 @@ internal sealed class frmMain : Form
     }
 
     private AlriMexForm? ActiveDocument => ActiveMdiChild as AlriMexForm;
+
+    /// <summary>The main window's AI services, made when first asked for.</summary>
+    internal LearningService Learning => learning ??= new LearningService(this);
+
+    /// <summary>The Script AI pane, once opened.</summary>
+    internal ScriptAIPane? ScriptAI { get; private set; }
+
+    /// <summary>True while the tutor runs an analysis.</summary>
+    internal bool LearningCalculationRunning { get; set; }
+
+    /// <summary>
+    /// The ai button: the Script AI pane for the active script or report window, hidden again by
+    /// a second press.
+    /// </summary>
+    private void AskAI()
+    {
+        if (ActiveMdiChild is frmScript or frmReportWebView)
+        {
+            if (ScriptAI is { IsOpen: true }) ScriptAI.Hide();
+            else ShowScriptAI((AlriMexForm)ActiveMdiChild);
+        }
+    }
+
+    internal void ShowScriptAI(AlriMexForm document) => (ScriptAI ??= new ScriptAIPane(this, Learning)).Open(document);
 
     /// <summary>True while an analysis asks its questions or runs.</summary>
     internal bool InOperation { get; private set; }
@@ -253,7 +278,9 @@ internal sealed class frmMain : Form
         form.MdiParent = this;
         form.Activated += (_, _) => SdApplication.SoleInstance.NoteFormActivated((WindowInformation)form.Tag);
         form.FormClosing += (_, e) => SdApplication.SoleInstance.NoteFormClosing(form, e);
+        form.FormClosed += (_, _) => learning?.RefreshWorkspace();
         form.Show();
+        learning?.RefreshWorkspace();
         UpdateCommands();
     }
 

@@ -3,7 +3,9 @@ namespace AlriMex.UI;
 using System;
 using System.Globalization;
 using System.IO;
-using AlriMex.UI.DataSheets;
+using System.Linq;
+using System.Text.Json.Nodes;
+using AlriMex.UI.Learning;
 using SpreadsheetGear;
 
 /// <summary>A worksheet window: one workbook, opened from a file or new, shown in an SDWorkbookView.</summary>
@@ -20,6 +22,67 @@ internal sealed class frmSpreadsheetGear : AlriMexForm, IGrid
         Text = path == null ? View.ActiveWorkbook.FullName : Path.GetFileName(path);
         ClientSize = new Size(800, 500);
         Controls.Add(View);
+        View.RangeChanged += (_, _) => LearningVersion++;
+    }
+
+    /// <summary>One more for every edit of the workbook's cells.</summary>
+    internal int LearningVersion { get; private set; }
+
+    /// <summary>The workbook's sheets as the tutor sees them: each one's name and used rows and columns.</summary>
+    internal JsonObject LearningInfo() => new()
+    {
+        ["workbook"] = Text, ["activeSheet"] = Workbook.Worksheets.ToList().IndexOf(View.ActiveWorksheet!),
+        ["sheets"] = new JsonArray([.. Workbook.Worksheets.Select((sheet, index) => (JsonNode)new JsonObject
+        {
+            ["sheetIndex"] = index, ["name"] = sheet.Name,
+            ["rows"] = sheet.UsedRange.Row + sheet.UsedRange.RowCount, ["columns"] = sheet.UsedRange.Column + sheet.UsedRange.ColumnCount,
+        })]),
+    };
+
+    /// <summary>
+    /// Cells as they stand, for the tutor: the sheet, rows (from 1) and columns (from 0) asked
+    /// for, by default the used range; at most 32 columns and 4,000 cells, never sampled. Each
+    /// column has its letter as title, or the text of row 1 above a range starting lower.
+    /// </summary>
+    internal JsonObject LearningRead(JsonObject arguments)
+    {
+        View.GetLock();
+        try
+        {
+            var index = arguments.I("sheetIndex");
+            if (index >= Workbook.Worksheets.Count()) throw new ArgumentException("This workbook has no worksheet " + index + ".");
+            var sheet = Workbook.Worksheets[index];
+            var used = sheet.UsedRange;
+            int first = arguments.I("firstRow", 1), last = arguments.I("lastRow", Math.Max(first, used.Row + used.RowCount));
+            var columns = arguments["columns"] is JsonArray asked ? asked.Select(c => (int)c!).ToArray() : Enumerable.Range(0, used.Column + used.ColumnCount).ToArray();
+            if (last < first || columns.Length == 0 || columns.Length > 32 || (long)(last - first + 1) * columns.Length > 4000)
+                throw new ArgumentException("Read at most 32 columns and 4,000 cells, with the last row at or after the first.");
+            JsonNode? Value(int row, int column) => sheet.Cells[row, column].Value switch
+            {
+                double number => number,
+                string text => text,
+                bool flag => flag,
+                DateTime date => date.ToString("o", CultureInfo.InvariantCulture),
+                _ => null,
+            };
+            return new JsonObject
+            {
+                ["documentId"] = Id(), ["workbook"] = WorkbookPath ?? Text, ["sheet"] = sheet.Name, ["sheetIndex"] = index,
+                ["firstRow"] = first, ["lastRow"] = last, ["rowCount"] = last - first + 1,
+                ["range"] = SdApplication.ColumnName(columns.Min()) + first + ":" + SdApplication.ColumnName(columns.Max()) + last,
+                ["complete"] = true, ["hasErrors"] = false, ["hasStaleFormulas"] = false,
+                ["columns"] = new JsonArray([.. columns.Select(column => (JsonNode)new JsonObject
+                {
+                    ["index"] = column,
+                    ["title"] = first > 1 && sheet.Cells[0, column].Value is string title ? title : SdApplication.ColumnName(column),
+                    ["values"] = new JsonArray([.. Enumerable.Range(first - 1, last - first + 1).Select(row => Value(row, column))]),
+                })]),
+            };
+        }
+        finally
+        {
+            View.ReleaseLock();
+        }
     }
 
     public string? WorkbookPath { get; private set; }

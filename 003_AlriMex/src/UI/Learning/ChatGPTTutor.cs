@@ -216,7 +216,7 @@ namespace AlriMex.UI.Learning
             {
                 WorkingDirectory = work, UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardInputEncoding = encoding, StandardOutputEncoding = encoding, StandardErrorEncoding = encoding
+                StandardOutputEncoding = encoding, StandardErrorEncoding = encoding
             };
             // Command lines are for fixed, location-independent options.
             foreach (var argument in prefixArguments) start.ArgumentList.Add(argument);

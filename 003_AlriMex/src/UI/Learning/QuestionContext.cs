@@ -2,7 +2,6 @@ using SpreadsheetGear;
 using SpreadsheetGear.Windows.Forms;
 using AlriMex.Configuration;
 using AlriMex.Templates;
-using AlriMex.Utility;
 using AlriMex.UI.HtmlHelp;
 using AlriMex.UI.Scripting;
 using AlriMex.UI.Reporting;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Formats.Tar;
+using ICSharpCode.SharpZipLib.Tar;
 using System.IO.Compression;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -85,7 +85,7 @@ internal sealed class TutorRuntimeInstallation(string root, string notices) {
 
     internal static async Task VerifyHashAsync(string path, string hash,
         CancellationToken token) {
-        await using FileStream stream = File.OpenRead(path);
+        using FileStream stream = File.OpenRead(path);
         // The hex comparison ignores case because Convert.ToHexString returns upper case while the
         // pinned hashes are lower case.
         if (!Convert.ToHexString(await SHA256.HashDataAsync(stream, token)
@@ -125,7 +125,7 @@ internal sealed class TutorRuntimeInstallation(string root, string notices) {
         progress?.Report(new("Checking ChatGPT component…", 0, null));
         // The lock is an exclusive handle on install.lock and is held until the install finishes
         // or fails.
-        await using var mutex =
+        using var mutex =
             await AcquireLockAsync(token).ConfigureAwait(false);
         // Validity is checked again after taking the lock, because another process may have
         // finished the same install while this one waited.
@@ -202,7 +202,7 @@ internal sealed class TutorRuntimeInstallation(string root, string notices) {
             if (response.StatusCode is HttpStatusCode.MovedPermanently or
                 HttpStatusCode.Redirect or HttpStatusCode.RedirectMethod or
                 HttpStatusCode.TemporaryRedirect or
-                HttpStatusCode.PermanentRedirect) {
+                (HttpStatusCode)308) {
                 Uri? target = response.Headers.Location;
                 // A relative Location is resolved against the address that returned it.
                 if (target is not null && !target.IsAbsoluteUri)
@@ -228,13 +228,13 @@ internal sealed class TutorRuntimeInstallation(string root, string notices) {
                     "retry.");
             progress?.Report(new("Downloading ChatGPT component", 0,
                 DownloadBytes));
-            await using Stream source = await response.Content
+            using Stream source = await response.Content
                 .ReadAsStreamAsync(token).ConfigureAwait(false);
             Exception? failure = null;
             try {
                 // CreateNew fails if the archive path already exists. Each install uses a fresh
                 // stage folder, so this path starts out empty.
-                await using FileStream output = new(path, FileMode.CreateNew,
+                using FileStream output = new(path, FileMode.CreateNew,
                     FileAccess.Write, FileShare.None, 81920, useAsync: true);
                 byte[] buffer = new byte[81920];
                 long total = 0;
@@ -278,13 +278,13 @@ internal sealed class TutorRuntimeInstallation(string root, string notices) {
 
     internal static async Task ExtractAsync(string archive, string destination,
         CancellationToken token) {
-        await using FileStream file = File.OpenRead(archive);
-        await using GZipStream gzip = new(file, CompressionMode.Decompress);
-        await using TarReader reader = new(gzip);
+        using FileStream file = File.OpenRead(archive);
+        using GZipStream gzip = new(file, CompressionMode.Decompress);
+        using TarInputStream reader = new(gzip, System.Text.Encoding.UTF8);
         HashSet<string> seen = new(StringComparer.Ordinal);
         int entries = 0;
-        while (await reader.GetNextEntryAsync(cancellationToken: token)
-            .ConfigureAwait(false) is { } entry) {
+        while (reader.GetNextEntry() is { } entry) {
+            token.ThrowIfCancellationRequested();
             // The manifest has eight files and three directories, so 16 entries leaves room while
             // stopping an archive that floods the reader with entries.
             if (++entries > 16)
@@ -293,27 +293,26 @@ internal sealed class TutorRuntimeInstallation(string root, string notices) {
             string name = entry.Name;
             // Only these exact directory entries are tolerated; no directory is created from them,
             // since each file's directory is created when that file is written.
-            if (entry.EntryType == TarEntryType.Directory &&
+            if (entry.IsDirectory &&
                 name is "bin/" or "codex-path/" or "codex-resources/")
                 continue;
             // Only regular files named in the manifest may appear, each once and at its listed
             // size. Links, devices and any other path are refused, so nothing can be written
             // outside the destination.
-            if (entry.EntryType is not (TarEntryType.RegularFile or
-                    TarEntryType.V7RegularFile) ||
+            if (entry.TarHeader.TypeFlag is not (TarHeader.LF_NORMAL or
+                    TarHeader.LF_OLDNORM) ||
                 !Files.TryGetValue(name, out var expected) ||
                 (name is "LICENSE" or "NOTICE") || !seen.Add(name) ||
-                entry.Length != expected.Size)
+                entry.Size != expected.Size)
                 throw new IOException("Unexpected file in the ChatGPT " +
                     "package.");
             string output = Path.Combine(destination, name);
             Directory.CreateDirectory(Path.GetDirectoryName(output)!);
             // CreateNew makes a second write to the same path fail rather than overwrite an
             // earlier file.
-            await using FileStream target = new(output, FileMode.CreateNew,
+            using FileStream target = new(output, FileMode.CreateNew,
                 FileAccess.Write, FileShare.None, 81920, useAsync: true);
-            await entry.DataStream!.CopyToAsync(target, token)
-                .ConfigureAwait(false);
+            reader.CopyEntryContents(target);
         }
         // LICENSE and NOTICE are rejected inside the archive and copied from the local notices
         // folder instead, so a complete package yields every listed file except those two.
@@ -348,7 +347,7 @@ internal sealed class TutorRuntimeInstallation(string root, string notices) {
             Guid action = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
             // An unsigned or untrusted file gives a nonzero result. The certificate subject is
             // then checked as well, so the file must also come from the expected publisher.
-            int result = WinVerifyTrust(new nint(-1), ref action, ref data);
+            int result = WinVerifyTrust((nint)(-1), ref action, ref data);
             using X509Certificate2 certificate = new(
                 X509Certificate.CreateFromSignedFile(path));
             if (result != 0 ||

@@ -43,6 +43,7 @@ internal sealed class frmScript : AlriMexForm
         View.HelpRequested += ShowHelp;
         View.OpenInRRequested += () => Report(OpenInR);
         View.MoreRequested += ShowMore;
+        View.AIRequested += () => (MdiParent as frmMain)?.ShowScriptAI(this);
         View.CommandRequested += action =>
         {
             if (action == "save") SaveContents();

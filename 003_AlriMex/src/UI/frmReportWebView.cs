@@ -1,4 +1,4 @@
-namespace AlriMex.UI.Reporting;
+namespace AlriMex.UI;
 
 using System;
 using System.Collections.Generic;
@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Text.Json.Nodes;
 using AlriMex.R;
 using AlriMex.Templates;
+using AlriMex.UI.Reporting;
 using AlriMex.UI.WebReports;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -37,19 +38,11 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
 
     internal IReadOnlyList<Entry> Entries => entries;
 
+    /// <summary>The record of an entry as the tutor reads it: its id, title, operation and run record.</summary>
+    internal JsonElement EntryRecord(string resultId) =>
+        JsonSerializer.SerializeToElement(entries.Where(e => e.Id == resultId).Select(e => new { id = e.Id, title = e.Title, operation = e.Operation, record = e.Record }).FirstOrDefault());
+
     internal string? SelectedEntryId { get; private set; }
-
-    /// <summary>The report as the tutor reads it: the page once loaded, its revision (one more each entry) and each entry's record.</summary>
-    internal sealed class ReportView(frmReportWebView report)
-    {
-        internal Task Ready => report.ready.Task;
-        internal long Revision => report.entries.Count;
-        internal WebView2 Browser => report.Browser;
-
-        internal Task<JsonElement> RecordAsync(string resultId) =>
-            Task.FromResult(JsonSerializer.SerializeToElement(report.entries.Where(e => e.Id == resultId)
-                .Select(e => new { id = e.Id, title = e.Title, operation = e.Operation, record = e.Record }).FirstOrDefault()));
-    }
 
     internal ReportView LearningReport { get; }
 
@@ -57,7 +50,7 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
     {
         Text = "Report " + ++reports;
         ClientSize = new Size(800, 600);
-        LearningReport = new ReportView(this);
+        LearningReport = new ReportView(this, ready.Task);
         Controls.Add(Browser);
         _ = InitializePageAsync();
     }
