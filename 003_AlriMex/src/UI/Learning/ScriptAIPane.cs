@@ -82,10 +82,9 @@ internal sealed class ScriptAIPane : IDisposable
         var pop = new ToolStripButton("Pop out");
         var close = new ToolStripButton("Close");
         toolStrip.Items.AddRange([title, new ToolStripButton("New conversation", null, (_, _) => NewConversation()), pop, close]);
-        // Row 4 (the composer) has a height set in ResizeWidth and row 8 (the transcript)
-        // auto-sizes. The other rows have 0 absolute height, but AutoSize controls in them still
-        // size their rows.
-        for (var i = 0; i < 10; i++) layout.RowStyles.Add(new RowStyle(i == 8 ? SizeType.AutoSize : i == 4 ? SizeType.Percent : SizeType.Absolute, i == 8 ? 100 : i == 4 ? 100 : 0));
+        // Row 4 (the composer) has a height set in ResizeWidth; the other rows, the transcript's
+        // among them, size to their controls.
+        for (var i = 0; i < 10; i++) layout.RowStyles.Add(new RowStyle(i == 4 ? SizeType.Absolute : SizeType.AutoSize, i == 4 ? 100 : 0));
         layout.Controls.Add(connection, 0, 0);
         layout.Controls.Add(SharingOptions, 0, 1);
         var warning = new Label { AutoSize = true, Text = "Workbook sharing includes every open workbook. Do not share person-identifiable data: remove names, dates of birth, patient IDs and identifying free text." };
