@@ -2,8 +2,9 @@
 // same JSON-RPC over stdio, one object a line: initialize, account read, sign-in and sign-out (a
 // made-up account, kept in the home folder it is given), threads and turns. A turn calls the tools
 // it was offered (alrimex_workspace, then alrimex_read_data or alrimex_read_document on what that
-// returned) and answers with text built from the question and those results, ending in an R block
-// that uses them. No model: the answer is assembled, not generated.
+// returned, then alrimex_run_analysis on the data read when the question names one of the analyses)
+// and answers with text built from the question, the course excerpts it was given and those
+// results, ending in an R block that uses them. No model: the answer is assembled, not generated.
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -109,8 +110,11 @@ internal static class Program
         return new JsonObject { ["turn"] = new JsonObject { ["id"] = turn, ["status"] = "inProgress" } };
     }
 
-    /// <summary>Calls a tool of the client and waits for its result, parsed from the text it returns.</summary>
-    private static async Task<JsonNode?> CallAsync(string thread, string turn, string tool, JsonObject arguments)
+    /// <summary>Calls a tool of the client and waits for its result, parsed from the text it returns; null when it failed.</summary>
+    private static async Task<JsonNode?> CallAsync(string thread, string turn, string tool, JsonObject arguments) =>
+        await ToolAsync(thread, turn, tool, arguments) is (true, var text) ? JsonNode.Parse(text) : null;
+
+    private static async Task<(bool Success, string Text)> ToolAsync(string thread, string turn, string tool, JsonObject arguments)
     {
         var id = Interlocked.Increment(ref next) + 100000;
         var answer = new TaskCompletionSource<JsonNode?>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -121,8 +125,16 @@ internal static class Program
             ["params"] = new JsonObject { ["threadId"] = thread, ["turnId"] = turn, ["callId"] = "call-" + id, ["tool"] = tool, ["arguments"] = arguments },
         });
         var result = await answer.Task;
-        var text = (string?)result?["contentItems"]?[0]?["text"];
-        return result?["success"]?.GetValue<bool>() == true && text != null ? JsonNode.Parse(text) : null;
+        return (result?["success"]?.GetValue<bool>() == true, (string?)result?["contentItems"]?[0]?["text"] ?? "");
+    }
+
+    /// <summary>The analysis a question names, if any, as the engine's operation.</summary>
+    private static string? Analysis(string question)
+    {
+        var q = question.ToLowerInvariant();
+        return q.Contains("unpaired") ? "TUnpaired" : q.Contains("paired t") ? "TPaired" : q.Contains("wilcoxon") ? "Wilcoxon"
+            : q.Contains("spearman") ? "Spearman" : q.Contains("agreement") ? "Agreement" : q.Contains("normal") ? "Normality"
+            : q.Contains("chi") ? "Chi2by2" : q.Contains("fisher") ? "ExactFisher" : q.Contains("summary") ? "UnivariateSummary" : null;
     }
 
     private static async Task AnswerAsync(string thread, string turn, string prompt)
@@ -133,13 +145,19 @@ internal static class Program
         var reference = start < 0 ? null : JsonNode.Parse(prompt.Substring(start + 1));
         var question = (reference?["conversation"] as JsonArray ?? []).LastOrDefault(m => (string?)m?["role"] == "user")?["text"]?.ToString() ?? "";
         var text = new StringBuilder("You asked: ").Append(question).Append("\n\n");
+        var context = reference?["referenceContext"] is JsonValue value && value.TryGetValue<string>(out var json) ? JsonNode.Parse(json) : null;
+        foreach (var excerpt in (context?["courseExcerpts"] as JsonArray ?? []).Take(1))
+            text.Append("From your course, ").Append((string?)excerpt?["title"]).Append(": ").Append(((string?)excerpt?["text"] ?? "").Trim()).Append("\n\n");
         var code = "sessionInfo()";
         var documents = tools.Contains("alrimex_workspace") ? (await CallAsync(thread, turn, "alrimex_workspace", [])) ?["documents"] as JsonArray : null;
         var worksheet = documents?.FirstOrDefault(d => (string?)d?["kind"] == "worksheet");
         var document = documents?.FirstOrDefault(d => (string?)d?["kind"] is "script" or "report");
         if (worksheet != null && tools.Contains("alrimex_read_data")
-            && await CallAsync(thread, turn, "alrimex_read_data", new JsonObject { ["documentId"] = (string?)worksheet["documentId"] }) is JsonObject data)
+            && await CallAsync(thread, turn, "alrimex_read_data", new JsonObject { ["documentId"] = (string?)worksheet["documentId"] }) is JsonObject firstRead)
         {
+            // A first row of text is headings: the values start below it.
+            var data = (firstRead["columns"] as JsonArray ?? []).Any(c => c?["values"]?[0] is JsonValue cell && cell.TryGetValue<string>(out _))
+                && await CallAsync(thread, turn, "alrimex_read_data", new JsonObject { ["documentId"] = (string?)worksheet["documentId"], ["firstRow"] = 2 }) is JsonObject below ? below : firstRead;
             text.Append("The shared worksheet ").Append((string?)worksheet["title"]).Append(" has these columns:\n\n");
             foreach (var column in data["columns"] as JsonArray ?? [])
             {
@@ -148,13 +166,20 @@ internal static class Program
                     .Append(numbers.Length > 0 ? ", mean " + numbers.Average().ToString("0.####", CultureInfo.InvariantCulture) : "").Append('\n');
             }
             code = "data <- .alrimex_data[[\"" + (string?)data["datasetId"] + "\"]]\nsummary(data)";
+            if (Analysis(question) is { } operation && tools.Contains("alrimex_run_analysis"))
+            {
+                var arguments = new JsonObject { ["datasetId"] = (string?)data["datasetId"], ["operation"] = operation };
+                if (operation is "Chi2by2" or "ExactFisher") arguments["studyType"] = "neither";
+                var (ran, result) = await ToolAsync(thread, turn, "alrimex_run_analysis", arguments);
+                text.Append(ran ? "\nAlriMex ran " + operation + " and added it to your report:\n" + (string?)JsonNode.Parse(result)?["text"] + "\n" : "\nThe analysis could not run: " + result + "\n");
+            }
         }
         else if (document != null && tools.Contains("alrimex_read_document")
-            && await CallAsync(thread, turn, "alrimex_read_document", new JsonObject { ["documentId"] = (string?)document["documentId"] }) is JsonObject read)
+            && await CallAsync(thread, turn, "alrimex_read_document", new JsonObject { ["documentId"] = (string?)document["documentId"] }) is JsonObject snapshot)
         {
-            var script = (string?)read["script"];
+            var script = (string?)snapshot["script"];
             text.Append("The shared ").Append((string?)document["kind"]).Append(' ').Append((string?)document["title"]).Append(script != null
-                ? " has " + script.Split('\n').Length + " lines of R.\n" : " reads:\n\n" + (string?)read["text"] + "\n");
+                ? " has " + script.Split('\n').Length + " lines of R.\n" : " reads:\n\n" + (string?)snapshot["text"] + "\n");
             var assigned = script?.Split('\n').Select(l => l.Split(["<-"], StringSplitOptions.None)).FirstOrDefault(p => p.Length > 1)?[0].Trim();
             if (!string.IsNullOrEmpty(assigned)) code = "str(" + assigned + ")";
         }

@@ -104,7 +104,7 @@ internal sealed class frmMain : Form
 
     /// <summary>
     /// The ai button: the Script AI pane for the active script or report window, hidden again by
-    /// a second press.
+    /// a second press; with a worksheet or no window, the Learning window.
     /// </summary>
     private void AskAI()
     {
@@ -113,6 +113,7 @@ internal sealed class frmMain : Form
             if (ScriptAI is { IsOpen: true }) ScriptAI.Hide();
             else ShowScriptAI((AlriMexForm)ActiveMdiChild);
         }
+        else if (ActiveMdiChild is null or frmSpreadsheetGear) Learning.OpenLearning();
     }
 
     internal void ShowScriptAI(AlriMexForm document) => (ScriptAI ??= new ScriptAIPane(this, Learning)).Open(document);

@@ -91,17 +91,134 @@ internal sealed class LearningService : IDisposable
             await Tutor.SignOutAsync();
     }
 
-    /// <summary>The open windows changed: the pane checks which workbooks it shares.</summary>
-    internal void RefreshWorkspace() => main.ScriptAI?.RefreshWorkbooks();
+    private LearningView? view;
+    private CancellationTokenSource? asking;
 
-    internal void LearningClosed(LearningView view)
+    private string RecordPath => Path.Combine(Storage, "learning-record.json");
+
+    /// <summary>The Learning window, one at a time.</summary>
+    internal LearningView OpenLearning()
     {
+        if (view is { IsDisposed: false })
+        {
+            view.Activate();
+            return view;
+        }
+        view = new LearningView(this, Storage);
+        main.ShowDocument(view);
+        return view;
     }
 
-    internal bool SaveCurrent() => false;
+    /// <summary>The open windows changed: the pane checks which workbooks it shares, the Learning page lists them.</summary>
+    internal void RefreshWorkspace()
+    {
+        main.ScriptAI?.RefreshWorkbooks();
+        if (view is { IsDisposed: false, NeedsRecovery: false } current && current.Ready.Task.IsCompleted)
+            _ = current.CallAsync("workspace", new JsonArray([.. Documents.OfType<frmSpreadsheetGear>().Select(g => (JsonNode)g.Text)]));
+    }
 
-    internal Task HandleAsync(LearningView view, JsonObject message) =>
-        throw new NotSupportedException("The Learning window is not available in this version.");
+    internal void LearningClosed(LearningView closed)
+    {
+        if (view == closed) view = null;
+        asking?.Cancel();
+    }
 
-    public void Dispose() => Tutor.Dispose();
+    /// <summary>The learning record is saved by the page at each change; Save asks it to save now.</summary>
+    internal bool SaveCurrent()
+    {
+        if (view == null) return false;
+        _ = view.CallAsync("save");
+        return true;
+    }
+
+    /// <summary>The learning record as last saved, or a new one.</summary>
+    internal JsonNode Record() => File.Exists(RecordPath) ? LearningJson.Read(RecordPath, 10000000) : new JsonObject { ["conversation"] = new JsonArray(), ["packs"] = new JsonArray() };
+
+    /// <summary>
+    /// The Learning page's messages: loaded, save (its record), ask (a question with its lesson),
+    /// importPack, export (its record, to a file the user names) and openWeb.
+    /// </summary>
+    internal async Task HandleAsync(LearningView from, JsonObject message)
+    {
+        switch (message.S("type"))
+        {
+            case "loaded":
+                from.Loaded();
+                await from.CallAsync("state", Record());
+                RefreshWorkspace();
+                break;
+            case "save":
+                LearningJson.Save(RecordPath, message["state"]!.DeepClone());
+                from.AcknowledgeReply(message["state"]);
+                break;
+            case "ask":
+                await AskAsync(from, message.S("id"), message.S("text"), message.S("lessonId"), message.B("shareWorkbooks"));
+                break;
+            case "importPack":
+                using (var dialog = new OpenFileDialog { Multiselect = true, Filter = "Course files|*.json;*.pdf;*.txt;*.md" })
+                    if (dialog.ShowDialog(from) == DialogResult.OK) await ImportPackAsync(from, dialog.FileNames);
+                break;
+            case "export":
+                using (var dialog = new SaveFileDialog { Filter = "Learning record (*.json)|*.json", FileName = "learning-record.json" })
+                    if (dialog.ShowDialog(from) == DialogResult.OK) LearningJson.Save(dialog.FileName, message["state"]!.DeepClone());
+                break;
+        }
+    }
+
+    /// <summary>A course pack from files (JSON, searchable PDF, text, Markdown) goes to the page, which keeps it in its record.</summary>
+    internal async Task ImportPackAsync(LearningView to, string[] paths)
+    {
+        JsonObject pack;
+        try { pack = CoursePack.Import(paths); }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException or UglyToad.PdfPig.Core.PdfDocumentFormatException)
+        {
+            await to.CallAsync("notice", e.Message);
+            return;
+        }
+        await to.CallAsync("pack", pack);
+    }
+
+    /// <summary>
+    /// A question of the Learning page: its lesson's course excerpts go with it, and with the
+    /// workbooks shared the tutor may read them, open an analysis or run one of the ten into the
+    /// selected report window. The reply streams to the page.
+    /// </summary>
+    internal async Task AskAsync(LearningView to, string id, string question, string lessonId, bool shareWorkbooks)
+    {
+        if (asking != null) throw new InvalidOperationException("Wait for the current reply or stop it first.");
+        to.BeginReply(id, lessonId);
+        using var request = asking = new CancellationTokenSource();
+        try
+        {
+            var guidanceOnly = Tutor.DataSharingDisabled;
+            var shared = shareWorkbooks && !guidanceOnly ? Documents.OfType<frmSpreadsheetGear>().ToArray() : [];
+            if (shared.Length > 0) Sharing.Approve(shared.Select(g => g.Id()));
+            var context = new QuestionContext(shared, false, request.Token, Sharing, Tutor, guidanceOnly);
+            var reference = guidanceOnly ? new JsonObject() : context.InitialContext(20000);
+            var record = Record();
+            var pack = LearningJson.A(record, "packs").LastOrDefault();
+            if (pack != null) reference["courseExcerpts"] = CoursePack.Excerpts(pack, question + " " + lessonId);
+            var messages = new JsonArray(new JsonObject { ["role"] = "user", ["text"] = question });
+            var reply = await Tutor.ConverseAsync(reference.ToJsonString(), messages, context.Tools, false,
+                text => _ = to.CallAsync("partial", new JsonObject { ["id"] = id, ["text"] = text }), context.CallAsync, request.Token, false, guidanceOnly);
+            to.ReplyEvent!["action"] = "reply";
+            to.ReplyEvent["value"] = new JsonObject { ["id"] = id, ["text"] = reply.Text };
+            await to.CallAsync("reply", to.ReplyEvent["value"]!.DeepClone());
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            to.ReplyEvent!["action"] = "failed";
+            await to.CallAsync("notice", e is OperationCanceledException ? "Reply stopped." : e.Message);
+        }
+        finally
+        {
+            asking = null;
+        }
+    }
+
+    public void Dispose()
+    {
+        asking?.Cancel();
+        Tutor.Dispose();
+    }
 }

@@ -134,7 +134,7 @@ sealed class TutorCalculation : ITemplateHost, IProgressBar, IDisposable
                 if (counts.Any(n => (double.IsNaN(n) || double.IsInfinity(n)) || n == double.MinValue || n < 0 || n != Math.Truncate(n)) || counts.Sum() <= 0) throw new ArgumentException("A contingency table requires nonnegative whole counts, no missing cells, and a positive total.");
                 var names = new[] { table.TopLeftName, table.TopRightName, table.BottomLeftName, table.BottomRightName };
                 for (int i = 0; i < names.Length; i++) bag.AddInput(names[i], counts[i]);
-                captured.Note(parameter, parameter.Prompt(processor, context, parameter.Name), string.Empty);
+                captured.Note(parameter, parameter.Prompt(processor, context, parameter.Name), string.Empty, null, bag);
                 return bag;
             case ConfidenceIntervalParameter confidence:
                 // The preference default wins only when both the parameter and preferences allow
