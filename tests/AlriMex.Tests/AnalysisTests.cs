@@ -12,8 +12,8 @@ public class AnalysisTests
 {
     public AnalysisTests() => Licensed.Trial();
 
-    private static readonly object[] Before = ["before", 12.1, 14.3, 11.8, 15.2, 13.9, 12.7, 16.1, 14.8];
-    private static readonly object[] After = ["after", 11.4, 13.9, 12.2, 14.1, 13.1, 12.9, 15.0, 13.6];
+    internal static readonly object[] Before = ["before", 12.1, 14.3, 11.8, 15.2, 13.9, 12.7, 16.1, 14.8];
+    internal static readonly object[] After = ["after", 11.4, 13.9, 12.2, 14.1, 13.1, 12.9, 15.0, 13.6];
 
     private sealed record Outcome(string Html, List<string> Told, int Entries);
 

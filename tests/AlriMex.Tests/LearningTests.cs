@@ -16,8 +16,6 @@ public class LearningTests
         Environment.SetEnvironmentVariable("ALRIMEX_TUTOR_APP_SERVER", Path.Combine(AppContext.BaseDirectory, "TutorServer.exe"));
     }
 
-    private static readonly object[] Before = ["before", 12.1, 14.3, 11.8, 15.2, 13.9, 12.7, 16.1, 14.8];
-    private static readonly object[] After = ["after", 11.4, 13.9, 12.2, 14.1, 13.1, 12.9, 15.0, 13.6];
 
     /// <summary>The page of the Learning window the ai button opens over the active worksheet, loaded, with the tutor signed in.</summary>
     private static (LearningView View, CoreWebView2 Page, List<string> Calls) Open(frmMain main, frmSpreadsheetGear grid)
@@ -62,7 +60,7 @@ public class LearningTests
     {
         using var main = new frmMain([]);
         main.Show();
-        var grid = User.Worksheet(main, [Before, After]);
+        var grid = User.Worksheet(main, [AnalysisTests.Before, AnalysisTests.After]);
         var report = main.OpenReportWindow();
         User.Answering(() => SdApplication.SoleInstance.Run(TemplateFactory.Operations["TPaired"], grid));
         var (view, _, calls) = Open(main, grid);
@@ -98,7 +96,7 @@ public class LearningTests
         File.WriteAllBytes(pdf, builder.Build());
         using var main = new frmMain([]);
         main.Show();
-        var grid = User.Worksheet(main, [Before, After]);
+        var grid = User.Worksheet(main, [AnalysisTests.Before, AnalysisTests.After]);
         var (view, _, calls) = Open(main, grid);
 
         User.Wait(main.Learning.ImportPackAsync(view, [pdf]).ContinueWith(_ => 0));

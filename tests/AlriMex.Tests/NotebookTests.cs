@@ -11,8 +11,6 @@ public class NotebookTests
 {
     public NotebookTests() => Licensed.Trial();
 
-    private static readonly object[] Before = ["before", 12.1, 14.3, 11.8, 15.2, 13.9, 12.7, 16.1, 14.8];
-    private static readonly object[] After = ["after", 11.4, 13.9, 12.2, 14.1, 13.1, 12.9, 15.0, 13.6];
 
     [Fact]
     public void ExportedReportOpensAgainWithItsEntriesTablesAndAScriptThatRedoesIt()
@@ -20,7 +18,7 @@ public class NotebookTests
         var file = Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid().ToString("N") + ".ipynb");
         using var main = new frmMain([]);
         main.Show();
-        var grid = User.Worksheet(main, [Before, After]);
+        var grid = User.Worksheet(main, [AnalysisTests.Before, AnalysisTests.After]);
         User.Answering(() =>
         {
             SdApplication.SoleInstance.Run(TemplateFactory.Operations["TPaired"], grid);

@@ -13,21 +13,10 @@ public class ScriptWindowTests
 
     private const string Page = "https://rconsole.alrimex.invalid/index.html";
 
-    private static void Pump(Func<bool> done, int seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException();
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
     /// <summary>Waits for a task that continues on the window's thread.</summary>
     private static void Finish(Task task)
     {
-        Pump(() => task.IsCompleted);
+        User.Until(() => task.IsCompleted);
         task.GetAwaiter().GetResult();
     }
 
@@ -53,10 +42,10 @@ public class ScriptWindowTests
         var page = window.View.Browser.CoreWebView2!;
         Assert.Equal(Page, page.Source!.AbsoluteUri);
         page.RaiseWebMessageReceived("{\"channel\":\"alrimex-r-console\",\"action\":\"ready\"}", Page);
-        Pump(() => window.View.NativeState == "ready" && window.View.Session != null);
+        User.Until(() => window.View.NativeState == "ready" && window.View.Session != null);
 
         Post(page, "submit", new { source = "x <- c(2, 4, 9); mean(x); plot(x)", origin = "script" });
-        Pump(() => page.PostedMessages.Any(m => m.Contains("\"commandFinished\"")));
+        User.Until(() => page.PostedMessages.Any(m => m.Contains("\"commandFinished\"")));
         var events = page.PostedMessages.Select(m => JsonDocument.Parse(m).RootElement).ToList();
         Assert.Contains("[1] 5", string.Concat(events.Where(e => e.GetProperty("type").GetString() == "output").Select(e => e.GetProperty("text").GetString())));
         var plot = events.Single(e => e.GetProperty("type").GetString() == "plot");
@@ -65,9 +54,9 @@ public class ScriptWindowTests
         Assert.Contains("figure.className = 'plot'", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "RConsole", "index.html")));
 
         Post(page, "openPlot", new { plotId = plot.GetProperty("plotId").GetString(), revision = plot.GetProperty("revision").GetInt64() });
-        Pump(() => Application.OpenForms.OfType<RChartWindow>().Any());
+        User.Until(() => Application.OpenForms.OfType<RChartWindow>().Any());
         var chart = Application.OpenForms.OfType<RChartWindow>().Single();
-        Pump(() => chart.Browser.CoreWebView2?.Source != null);
+        User.Until(() => chart.Browser.CoreWebView2?.Source != null);
         var chartPage = chart.Browser.CoreWebView2!;
         chartPage.RaiseWebMessageReceived("{\"type\":\"ready\",\"zoom\":1}", chartPage.Source!.AbsoluteUri);
         var saved = Path.Combine(Path.GetTempPath(), "chart-" + Guid.NewGuid().ToString("N"));
