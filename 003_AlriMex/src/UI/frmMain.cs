@@ -88,6 +88,11 @@ internal sealed class frmMain : Form
             UpdateCommands();
         };
         Shown += (_, _) => OpenArguments();
+        Disposed += (_, _) =>
+        {
+            ScriptAI?.Dispose();
+            learning?.Dispose();
+        };
         StartIpc();
     }
 
