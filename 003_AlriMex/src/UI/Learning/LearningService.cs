@@ -190,6 +190,15 @@ internal sealed class LearningService : IDisposable
         using var request = asking = new CancellationTokenSource();
         try
         {
+            // As the pane's Send: without an account the sign-in starts and the question waits.
+            await Tutor.RefreshAccountAsync();
+            if (Tutor.Email is null)
+            {
+                await ConfigureTutorAsync(to);
+                to.ReplyEvent!["action"] = "failed";
+                await to.CallAsync("notice", "Finish signing in to ChatGPT in your browser, then ask again.");
+                return;
+            }
             var guidanceOnly = Tutor.DataSharingDisabled;
             var shared = shareWorkbooks && !guidanceOnly ? Documents.OfType<frmSpreadsheetGear>().ToArray() : [];
             if (shared.Length > 0) Sharing.Approve(shared.Select(g => g.Id()));
