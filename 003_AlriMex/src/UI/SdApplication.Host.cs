@@ -110,7 +110,7 @@ internal sealed partial class SdApplication : ITemplateHost, IProgressBar
         int column = selection.Column + offset, top = selection.Row;
         var last = selection.RowCount == 1 ? Math.Max(top, sheet.UsedRange.Row + sheet.UsedRange.RowCount - 1) : top + selection.RowCount - 1;
         var hasTitle = sheet.Cells[top, column].Value is string;
-        var title = hasTitle ? (string)sheet.Cells[top, column].Value! : "Column " + ColumnName(column);
+        var title = hasTitle ? (string)sheet.Cells[top, column].Value! : "Column " + WorksheetRImport.ColumnName(column);
         var first = hasTitle ? top + 1 : top;
         var values = new List<double>();
         for (var row = first; row <= last; row++)
@@ -123,7 +123,7 @@ internal sealed partial class SdApplication : ITemplateHost, IProgressBar
                     if (mode == DataAcquisitionMode.NumericKeepMissing) values.Add(double.MinValue);
                     break;
                 default:
-                    Error(title + " holds text in cell " + ColumnName(column) + (row + 1) + "; the analysis needs numbers.", Operation.Title);
+                    Error(title + " holds text in cell " + WorksheetRImport.ColumnName(column) + (row + 1) + "; the analysis needs numbers.", Operation.Title);
                     return null;
             }
         return new DoubleVariable([.. values], title)
@@ -131,8 +131,6 @@ internal sealed partial class SdApplication : ITemplateHost, IProgressBar
             Origin = new WorksheetOrigin(worksheet!.WorkbookPath ?? worksheet.Text, sheet.Name, column, first, last - first + 1, mode, hasTitle, false, 1),
         };
     }
-
-    internal static string ColumnName(int column) => column < 26 ? ((char)('A' + column)).ToString() : ColumnName(column / 26 - 1) + (char)('A' + column % 26);
 
     public ParameterBag Amend(IFillable options, ParameterBag context)
     {

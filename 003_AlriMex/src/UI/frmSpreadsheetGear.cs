@@ -69,12 +69,12 @@ internal sealed class frmSpreadsheetGear : AlriMexForm, IGrid
             {
                 ["documentId"] = Id(), ["workbook"] = WorkbookPath ?? Text, ["sheet"] = sheet.Name, ["sheetIndex"] = index,
                 ["firstRow"] = first, ["lastRow"] = last, ["rowCount"] = last - first + 1,
-                ["range"] = SdApplication.ColumnName(columns.Min()) + first + ":" + SdApplication.ColumnName(columns.Max()) + last,
+                ["range"] = WorksheetRImport.ColumnName(columns.Min()) + first + ":" + WorksheetRImport.ColumnName(columns.Max()) + last,
                 ["complete"] = true, ["hasErrors"] = false, ["hasStaleFormulas"] = false,
                 ["columns"] = new JsonArray([.. columns.Select(column => (JsonNode)new JsonObject
                 {
                     ["index"] = column,
-                    ["title"] = first > 1 && sheet.Cells[0, column].Value is string title ? title : SdApplication.ColumnName(column),
+                    ["title"] = first > 1 && sheet.Cells[0, column].Value is string title ? title : WorksheetRImport.ColumnName(column),
                     ["values"] = new JsonArray([.. Enumerable.Range(first - 1, last - first + 1).Select(row => Value(row, column))]),
                 })]),
             };
