@@ -34,7 +34,7 @@ internal sealed class frmMain : Form
     private frmReportWebView? selectedReport;
     private HelpIndexMenu? helpIndex;
     private LearningService? learning;
-    private IReadOnlyList<HelpIndexEntry>? helpEntries;
+    private HelpCatalog? helpCatalog;
 
     internal frmMain(string[] args)
     {
@@ -204,14 +204,14 @@ internal sealed class frmMain : Form
     /// <summary>The help button's keyword drop-down over the help folder's index; a chosen topic opens in the browser.</summary>
     private void ShowHelpIndex()
     {
-        var catalog = new HelpCatalog(SDConfiguration.HelpDirectory);
+        var catalog = helpCatalog ??= new HelpCatalog(SDConfiguration.HelpDirectory);
         if (helpIndex == null)
         {
             helpIndex = new HelpIndexMenu();
             helpIndex.TopicChosen += entry => SdApplication.OpenPage(catalog.PageAddress(new Uri(HelpCatalog.Root, entry.Path)));
         }
         var button = commands["help"].Button;
-        helpIndex.Prepare(helpEntries ??= catalog.Entries, this, button);
+        helpIndex.Prepare(catalog.Entries, this, button);
         helpIndex.Show(toolbar, new Point(button.Bounds.Left, button.Bounds.Bottom));
     }
 
