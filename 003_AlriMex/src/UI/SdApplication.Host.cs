@@ -80,10 +80,9 @@ internal sealed partial class SdApplication : ITemplateHost, IProgressBar
                 return answers;
             }
             var frame = (FrameParameter)parameter;
-            if (selection.ColumnCount < frame.MinimumColumns(processor, context) || selection.ColumnCount > frame.MaximumColumns(processor, context))
+            int least = frame.MinimumColumns(processor, context), most = frame.MaximumColumns(processor, context);
+            if (selection.ColumnCount < least || selection.ColumnCount > most)
             {
-                var least = frame.MinimumColumns(processor, context);
-                var most = frame.MaximumColumns(processor, context);
                 Error("Select " + (least == most ? least.ToString(CultureInfo.InvariantCulture) : least + " to " + most) + (most == 1 ? " column" : " columns")
                     + " for " + Operation.Title + "; " + selection.ColumnCount + " selected.", Operation.Title);
                 return null!;
