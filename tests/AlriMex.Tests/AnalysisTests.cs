@@ -1,4 +1,5 @@
 using System.Reflection;
+using AlriMex.Templates;
 using AlriMex.UI;
 using Xunit;
 
@@ -69,6 +70,54 @@ public class AnalysisTests
         // t.test(x, y, paired = TRUE, conf.level = 0.9): 0.5875, t 2.7325, df 7, p 0.0292, CI 0.1802 to 0.9948;
         // mean(d) -/+ 1.96 * sd(d): -0.6044 to 1.7794
         Holds(outcome.Html, "0.5875", "2.7325", ">7<", "0.0292", "90% confidence interval", "0.1802 to 0.9948", "-0.6044 to 1.7794");
+    }
+
+    [Fact]
+    public void WindowChosenFromTheWindowMenuGetsTheCommandsAndTheNextResult()
+    {
+        using var main = new frmMain([]);
+        main.Show();
+        var grid = User.Worksheet(main, [Before, After]);
+        User.Answering(() => SdApplication.SoleInstance.Run(TemplateFactory.Operations["TPaired"], grid));
+        var first = (frmReportWebView)main.SelectedReportWindow!;
+        var second = main.OpenReportWindow();
+        // Mono activates a window chosen from the Window menu (as a click on its title bar) without MdiChildActivate.
+        ToolStripItem Window(Form form) => main.MainMenuStrip!.MdiWindowListItem!.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text.EndsWith(" " + form.Text));
+        Window(first).PerformClick();
+        Window(grid).PerformClick();
+        var item = main.MainMenuStrip!.Items.Cast<ToolStripMenuItem>().Single(i => i.Text == "&Analyse").DropDownItems.Cast<ToolStripMenuItem>()
+            .SelectMany(group => group.DropDownItems.Cast<ToolStripMenuItem>()).Single(i => i.Text == "Spearman's rank correlation");
+        Assert.True(item.Enabled);
+        User.Answering(item.PerformClick);
+        Assert.Equal(["Paired t test", "Spearman's rank correlation"], first.Entries.Select(e => e.Title));
+        Assert.Empty(second.Entries);
+        main.Close();
+    }
+
+    [Fact]
+    public void SearchHelpLinkOpensTheHelpIndexOnTheTypedWords()
+    {
+        using var main = new frmMain([]);
+        main.Show();
+        var grid = User.Worksheet(main, [Before, After]);
+        main.Controls.OfType<ToolStrip>().Single(t => t is not MenuStrip).Items["analyseToolStripButton"]!.PerformClick();
+        var picker = (WorksheetCommandPicker)typeof(frmMain).GetField("picker", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!;
+        var panel = ((ToolStripControlHost)picker.Items[0]).Control;
+        panel.Controls.Find("worksheetCommandSearch", true).Single().Text = "wilcox";
+        var link = panel.Controls.OfType<LinkLabel>().Single();
+        Assert.True(link.Visible);
+        // A click on the link's right end, where its right-aligned text is drawn.
+        var click = new MouseEventArgs(MouseButtons.Left, 1, link.Width - 5, link.Height / 2, 0);
+        typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(link, [click]);
+        typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(link, [click]);
+        Assert.False(picker.Visible);
+        var index = (ToolStripDropDown)typeof(frmMain).GetField("helpIndex", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(main)!;
+        Assert.True(index.Visible);
+        Assert.Equal(["Wilcoxon"], ((ToolStripControlHost)index.Items[0]).Control.Controls.OfType<ListBox>().Single().Items.Cast<object>().Select(i => i.ToString()));
+        index.Close();
+        Assert.False(User.KeysHeld);
+        Assert.True(grid.View.Focused);
+        main.Close();
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using AlriMex.Configuration;
+using AlriMex.UI;
 using AlriMex.UI.HtmlHelp;
 using Xunit;
 
@@ -45,5 +46,24 @@ public class HelpTests
         typeof(HelpIndexMenu).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(menu, [message, Keys.Enter]);
         Assert.Equal("rscript.htm#setup", chosen!.Path);
+    }
+
+    [Fact]
+    public void EscapeGivesTheKeysBackToTheWindowTheIndexOpenedOver()
+    {
+        using var main = new frmMain([]);
+        main.Show();
+        var grid = User.Worksheet(main, [["x", 1.0]]);
+        main.Controls.OfType<ToolStrip>().Single(t => t is not MenuStrip).Items["helpToolStripButton"]!.PerformClick();
+        var menu = (HelpIndexMenu)typeof(frmMain).GetField("helpIndex", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(main)!;
+        var filter = ((ToolStripControlHost)menu.Items[0]).Control.Controls.OfType<TextBox>().Single();
+        User.Until(() => filter.Focused);
+        Assert.True(User.KeysHeld);
+        typeof(HelpIndexMenu).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(menu, [new Message(), Keys.Escape]);
+        Assert.False(menu.Visible);
+        Assert.False(User.KeysHeld);
+        Assert.True(grid.View.Focused);
+        main.Close();
     }
 }

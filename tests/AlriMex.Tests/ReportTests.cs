@@ -55,6 +55,34 @@ public class ReportTests
     }
 
     [Fact]
+    public void SaveAsAndOpenClosedOverAReportGiveItTheFocusBack()
+    {
+        using var main = new frmMain([]);
+        main.Show();
+        var report = main.OpenReportWindow();
+        Assert.True(report.Browser.Focused);
+        var file = main.MainMenuStrip!.Items.Cast<ToolStripMenuItem>().Single(i => i.Text == "&File").DropDownItems;
+        void Cancel(object? sender, EventArgs e)
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "DialogForm").ToArray()) dialog.Close();
+        }
+        Application.Idle += Cancel;
+        try
+        {
+            foreach (var item in new[] { "saveAsMenuItem", "openMenuItem" })
+            {
+                file[item]!.PerformClick();
+                Assert.True(report.Browser.Focused, item);
+            }
+        }
+        finally
+        {
+            Application.Idle -= Cancel;
+        }
+        main.Close();
+    }
+
+    [Fact]
     public void OldRtfReportOpensWithItsPictureAndADamagedOneIsTold()
     {
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrimex-rtf-" + Guid.NewGuid().ToString("N"))).FullName;

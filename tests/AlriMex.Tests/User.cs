@@ -53,6 +53,9 @@ internal static class User
         return told;
     }
 
+    /// <summary>True while Mono sends every key to a tool strip (its Application.KeyboardCapture), as it does while a drop-down is open.</summary>
+    internal static bool KeysHeld => typeof(Application).GetProperty("KeyboardCapture", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null) != null;
+
     /// <summary>Waits for a task that continues on the window thread, pumping its messages.</summary>
     internal static T Wait<T>(Task<T> task, int seconds = 60)
     {

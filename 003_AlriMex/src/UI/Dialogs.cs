@@ -25,8 +25,10 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 	private readonly LinkLabel help = new()
 	{
 		Text = "Search Help",
-		TextAlign = ContentAlignment.MiddleRight,
-		Dock = DockStyle.Bottom,
+		// Sized to its text and anchored right: Mono draws a MiddleRight link's text off the label.
+		TextAlign = ContentAlignment.MiddleLeft,
+		AutoSize = true,
+		Anchor = AnchorStyles.Right,
 		Visible = false
 	};
 	private readonly ToolStripControlHost host;
@@ -45,6 +47,7 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 	};
 	private WorksheetCommand[] source = Array.Empty<WorksheetCommand>();
 	private bool rebuilding;
+	private Control? focusBefore;
 	internal event Action<WorksheetCommand>? CommandChosen;
 	internal event Action<string>? HelpSearchRequested;
 
@@ -113,6 +116,8 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 	internal void Prepare(WorksheetCommand[] available, Control owner, ToolStripItem button)
 	{
 		source = available;
+		// Under Mono the focus would stay in the closed picker's search box: it is given back on close.
+		for(focusBefore = owner; focusBefore is ContainerControl { ActiveControl: { } inner }; focusBefore = inner) { }
 		// Clearing a non-empty box fires TextChanged, which already rebuilds; an empty box fires
 		// nothing, so the rebuild is called directly.
 		if(search.TextLength == 0)
@@ -134,7 +139,7 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 		commands.Indent = LogicalToDeviceUnits(18);
 		commands.ItemHeight = Math.Max(panel.Font.Height + LogicalToDeviceUnits(5),
 			LogicalToDeviceUnits(23));
-		help.Height = LogicalToDeviceUnits(25);
+		help.MinimumSize = new Size(0, LogicalToDeviceUnits(25));
 		// Capped to the screen work area so a small display never cuts off the drop-down.
 		Size = new Size(Math.Min(workArea.Width, LogicalToDeviceUnits(420)),
 			Math.Min(workArea.Height, LogicalToDeviceUnits(370)));
@@ -153,6 +158,15 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 			if(Visible && !IsDisposed)
 				search.Focus();
 		}));
+	}
+
+	protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
+	{
+		base.OnClosed(e);
+		// Mono keeps sending keys to a drop-down shut by Close until an item click lets go of them.
+		OnItemClicked(new ToolStripItemClickedEventArgs(host));
+		if(focusBefore is { IsDisposed: false })
+			focusBefore.Focus();
 	}
 
 	protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

@@ -52,9 +52,9 @@ internal sealed class frmMain : Form
         menu.MdiWindowListItem = window;
 
         Command(file, "new", "&New", Keys.Control | Keys.N, (_, _) => ShowDocument(new frmSpreadsheetGear(null)));
-        Command(file, "open", "&Open…", Keys.Control | Keys.O, (_, _) => OpenWithDialog());
-        Command(file, "save", "&Save", Keys.Control | Keys.S, (_, _) => ActiveDocument?.SaveContents(), document: true);
-        var saveAs = new ToolStripMenuItem("Save &As…", null, (_, _) => ActiveDocument?.SaveAsContents()) { Name = "saveAsMenuItem", Enabled = false };
+        Command(file, "open", "&Open…", Keys.Control | Keys.O, (_, _) => Refocus(OpenWithDialog));
+        Command(file, "save", "&Save", Keys.Control | Keys.S, (_, _) => Refocus(() => ActiveDocument?.SaveContents()), document: true);
+        var saveAs = new ToolStripMenuItem("Save &As…", null, (_, _) => Refocus(() => ActiveDocument?.SaveAsContents())) { Name = "saveAsMenuItem", Enabled = false };
         file.DropDownItems.Add(saveAs);
         documentItems.Add(saveAs);
         Command(file, "print", "&Print", Keys.Control | Keys.P, (_, _) => ActiveDocument?.Print(), document: true);
@@ -82,11 +82,7 @@ internal sealed class frmMain : Form
         Controls.Add(toolbar);
         Controls.Add(menu);
         MainMenuStrip = menu;
-        MdiChildActivate += (_, _) =>
-        {
-            if (ActiveMdiChild is frmReportWebView report) selectedReport = report;
-            UpdateCommands();
-        };
+        MdiChildActivate += (_, _) => ChildActivated();
         Shown += (_, _) => OpenArguments();
         Disposed += (_, _) =>
         {
@@ -194,15 +190,15 @@ internal sealed class frmMain : Form
         {
             picker = new WorksheetCommandPicker();
             picker.CommandChosen += command => command.Item.PerformClick();
-            picker.HelpSearchRequested += _ => ShowHelpIndex();
+            picker.HelpSearchRequested += text => ShowHelpIndex(text);
         }
         var button = commands["analyse"].Button;
         picker.Prepare([.. analyses], this, button);
         picker.Show(toolbar, new Point(button.Bounds.Left, button.Bounds.Bottom));
     }
 
-    /// <summary>The help button's keyword drop-down over the help folder's index; a chosen topic opens in the browser.</summary>
-    private void ShowHelpIndex()
+    /// <summary>The help button's keyword drop-down over the help folder's index, filtered on <paramref name="query"/> if given; a chosen topic opens in the browser.</summary>
+    private void ShowHelpIndex(string? query = null)
     {
         var catalog = helpCatalog ??= new HelpCatalog(SDConfiguration.HelpDirectory);
         if (helpIndex == null)
@@ -211,7 +207,7 @@ internal sealed class frmMain : Form
             helpIndex.TopicChosen += entry => SdApplication.OpenPage(catalog.PageAddress(new Uri(HelpCatalog.Root, entry.Path)));
         }
         var button = commands["help"].Button;
-        helpIndex.Prepare(catalog.Entries, this, button);
+        helpIndex.Prepare(catalog.Entries, this, button, query);
         helpIndex.Show(toolbar, new Point(button.Bounds.Left, button.Bounds.Bottom));
     }
 
@@ -237,6 +233,12 @@ internal sealed class frmMain : Form
         toolbar.Items.Add(button);
         parent.DropDownItems.Add(item);
         commands[name] = (button, item);
+    }
+
+    private void ChildActivated()
+    {
+        if (ActiveMdiChild is frmReportWebView report) selectedReport = report;
+        UpdateCommands();
     }
 
     private void UpdateCommands()
@@ -282,12 +284,29 @@ internal sealed class frmMain : Form
     {
         form.Tag = new WindowInformation(form);
         form.MdiParent = this;
-        form.Activated += (_, _) => SdApplication.SoleInstance.NoteFormActivated((WindowInformation)form.Tag);
+        // Mono raises MdiChildActivate when a child is shown, not when it is activated again; the child's Activated it raises.
+        form.Activated += (_, _) =>
+        {
+            ChildActivated();
+            SdApplication.SoleInstance.NoteFormActivated((WindowInformation)form.Tag);
+        };
         form.FormClosing += (_, e) => SdApplication.SoleInstance.NoteFormClosing(form, e);
         form.FormClosed += (_, _) => learning?.RefreshWorkspace();
         form.Show();
         learning?.RefreshWorkspace();
         UpdateCommands();
+    }
+
+    /// <summary>
+    /// Shows a file dialog, then gives the focus to the active window's control: under Mono with no
+    /// window manager the closed dialog keeps it, and the keys with it.
+    /// </summary>
+    private void Refocus(Action dialog)
+    {
+        dialog();
+        Control focus = this;
+        while (focus is ContainerControl { ActiveControl: { } active }) focus = active;
+        if (!focus.IsDisposed) focus.Focus();
     }
 
     private void OpenWithDialog()

@@ -14,6 +14,7 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
     private readonly Panel panel = new() { TabStop = false };
     private IndexRow[] rows = [];
     private IReadOnlyList<HelpIndexEntry>? source;
+    private Control? focusBefore;
     internal event Action<HelpIndexEntry>? TopicChosen;
 
     internal HelpIndexMenu()
@@ -36,8 +37,10 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
         // nothing.
         list.MouseUp += (_, e) => { int index = list.IndexFromPoint(e.Location); if (e.Button == MouseButtons.Left && index >= 0 && list.GetItemRectangle(index).Contains(e.Location)) Choose(); };
     }
-    internal void Prepare(IReadOnlyList<HelpIndexEntry> entries, Control owner, ToolStripItem button)
+    internal void Prepare(IReadOnlyList<HelpIndexEntry> entries, Control owner, ToolStripItem button, string? query = null)
     {
+        // Under Mono the focus would stay in the closed menu's filter box: it is given back on close.
+        for (focusBefore = owner; focusBefore is ContainerControl { ActiveControl: { } active }; focusBefore = active) { }
         // Rows are rebuilt only when a different list instance is passed, so changes made inside
         // the same list are not picked up.
         if (!ReferenceEquals(source, entries))
@@ -64,6 +67,7 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
         filter.Height = Math.Max(filter.PreferredHeight, (int)Math.Ceiling(26 * dpi));
         count.Height = (int)Math.Ceiling(26 * dpi);
         target.Height = (int)Math.Ceiling(42 * dpi);
+        if (query != null) filter.Text = query;
     }
     protected override void OnOpened(EventArgs e)
     {
@@ -71,6 +75,13 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
         // Focus is deferred until the drop-down has finished opening. It is skipped if the menu
         // closed or was disposed in the meantime.
         BeginInvoke(() => { if (!IsDisposed && Visible) { filter.Focus(); filter.SelectAll(); } });
+    }
+    protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
+    {
+        base.OnClosed(e);
+        // Mono keeps sending keys to a drop-down shut by Close until an item click lets go of them.
+        OnItemClicked(new ToolStripItemClickedEventArgs(host));
+        if (focusBefore is { IsDisposed: false }) focusBefore.Focus();
     }
     private void ApplyFilter()
     {
