@@ -95,17 +95,23 @@ public class ReportTests
         }
         File.WriteAllText(Path.Combine(folder, "old.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Mean 12.5\par{\pict\pngblip\picw4\pich3 " + BitConverter.ToString(png).Replace("-", "") + "}}");
         File.WriteAllText(Path.Combine(folder, "damaged.rtf"), @"{\rtf1 {\b unclosed");
+        File.WriteAllText(Path.Combine(folder, "codepage.rtf"), @"{\rtf1\ansi\ansicpg99999{\fonttbl{\f0 Arial;}}\f0 Mean\par}");
+        File.WriteAllText(Path.Combine(folder, "hex.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Mean \'zz\par}");
         using var main = new frmMain([]);
         main.Show();
         var told = User.Answering(() =>
         {
             main.Open(Path.Combine(folder, "old.rtf"));
             main.Open(Path.Combine(folder, "damaged.rtf"));
+            main.Open(Path.Combine(folder, "codepage.rtf"));
+            main.Open(Path.Combine(folder, "hex.rtf"));
         });
         var entry = Assert.Single(((frmReportWebView)Assert.Single(main.MdiChildren)).Entries);
         Assert.Contains("Mean 12.5", entry.Html);
         Assert.Contains("data:image/png;base64," + Convert.ToBase64String(png), entry.Html);
-        Assert.Contains("unbalanced groups", Assert.Single(told));
+        Assert.Equal(3, told.Count);
+        Assert.Contains("unbalanced groups", told[0]);
+        Assert.All(told, message => Assert.StartsWith("Could not open", message));
         main.Close();
         Directory.Delete(folder, true);
     }

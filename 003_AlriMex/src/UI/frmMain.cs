@@ -346,7 +346,8 @@ internal sealed class frmMain : Form
                 MessageBox.Show(this, "AlriMex cannot open " + Path.GetFileName(path) + ".", "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException
-                                     or ExcelDataReader.Exceptions.ExcelReaderException or InvalidOperationException)
+                                     or ExcelDataReader.Exceptions.ExcelReaderException or InvalidOperationException
+                                     or KeyNotFoundException or FormatException)
         {
             MessageBox.Show(this, "Could not open " + Path.GetFileName(path) + ":\n" + e.Message, "AlriMex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
