@@ -30,6 +30,7 @@ public class AITests
         var tutor = main.Learning.Tutor;
         User.Wait(tutor.SignInAsync());
         User.Until(() => tutor.Email != null);
+        User.Until(() => pane.Send.Text == "Send", 10);
 
         pane.Composer.Text = "What does my script compute?";
         pane.ShareScript.Checked = true;
@@ -51,6 +52,9 @@ public class AITests
         var opened = main.MdiChildren.OfType<frmScript>().Single(s => s != script);
         Assert.Contains("str(heights)", opened.View.Script);
         Assert.Contains("heights <- c(150, 162, 171)", opened.View.Script);
+
+        User.Wait(tutor.SignOutAsync().ContinueWith(_ => 0));
+        User.Until(() => pane.Send.Text == "Use my ChatGPT", 10);
         main.Close();
     }
 

@@ -24,15 +24,16 @@ internal sealed class LearningService : IDisposable
         Storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlriMex", "Learning");
         Directory.CreateDirectory(Storage);
         var server = Configuration.SDConfiguration.TutorAppServer;
-        if (string.IsNullOrEmpty(server))
+        if (string.IsNullOrEmpty(server)) Tutor = ChatGPTTutor.OnDemand(Storage);
+        else
         {
-            Tutor = ChatGPTTutor.OnDemand(Storage);
-            return;
+            // Under Mono a managed .exe runs through the runtime itself.
+            var managed = Type.GetType("Mono.Runtime") != null && server.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+            Tutor = new ChatGPTTutor(managed ? System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName : server,
+                Path.Combine(Storage, "ChatGPT Tutor"), Path.Combine(Configuration.SDConfiguration.InstallationDirectory, "Tutor"), managed ? [server] : []);
         }
-        // Under Mono a managed .exe runs through the runtime itself.
-        var managed = Type.GetType("Mono.Runtime") != null && server.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
-        Tutor = new ChatGPTTutor(managed ? System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName : server,
-            Path.Combine(Storage, "ChatGPT Tutor"), Path.Combine(Configuration.SDConfiguration.InstallationDirectory, "Tutor"), managed ? [server] : []);
+        // The pane follows the account; the tutor tells of a sign-in, sign-out or lost connection from any thread.
+        Tutor.Changed += () => { if (main.IsHandleCreated) main.BeginInvoke(new Action(() => main.ScriptAI?.UpdateConnection())); };
     }
 
     internal ChatGPTTutor Tutor { get; }
