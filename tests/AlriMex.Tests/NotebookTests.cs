@@ -48,6 +48,51 @@ public class NotebookTests
     }
 
     [Fact]
+    public void NotebookRunAndSavedAgainByJupyterOpensWithItsPlot()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "jupyter-" + Guid.NewGuid().ToString("N") + ".ipynb");
+        using var main = new frmMain([]);
+        main.Show();
+        var grid = User.Worksheet(main, [AnalysisTests.Before, AnalysisTests.After]);
+        User.Answering(() => SdApplication.SoleInstance.Run(TemplateFactory.Operations["TPaired"], grid));
+        var report = (frmReportWebView)main.SelectedReportWindow!;
+        Assert.True(report.Save(file));
+        report.Close();
+        grid.Close();
+        string png;
+        using (var bitmap = new Bitmap(2, 2))
+        using (var stream = new MemoryStream())
+        {
+            bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+            png = Convert.ToBase64String(stream.ToArray());
+        }
+        // Jupyter keeps the R cell's plot and saves the notebook as Python's json writes it (14.3, not 14.300000000000001).
+        const string save = "import json, sys\nnotebook = json.load(open(sys.argv[1], encoding='utf-8'))\n"
+            + "next(c for c in notebook['cells'] if c['cell_type'] == 'code')['outputs'] = [{'output_type': 'display_data', 'metadata': {}, 'data': {'image/png': sys.argv[2] + '\\n'}}]\n"
+            + "json.dump(notebook, open(sys.argv[1], 'w', encoding='utf-8'), indent=1, sort_keys=True, ensure_ascii=False)\n"
+            + "notebook['metadata']['alrimex']['entries'][0]['record']['data']['data']['before'][1] = 14.4\n"
+            + "json.dump(notebook, open(sys.argv[1] + '.changed.ipynb', 'w', encoding='utf-8'))\n";
+        using (var python = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "- \"" + file + "\" " + png) { UseShellExecute = false, RedirectStandardInput = true })!)
+        {
+            python.StandardInput.Write(save);
+            python.StandardInput.Close();
+            python.WaitForExit();
+            Assert.Equal(0, python.ExitCode);
+        }
+        Assert.DoesNotContain("14.300000000000001", File.ReadAllText(file));
+
+        var told = User.Answering(() => main.Open(file + ".changed.ipynb"));
+        Assert.Contains("conflicts with the original held input values", Assert.Single(told));
+        told = User.Answering(() => main.Open(file));
+        Assert.True(told.Count == 0, string.Join("\n", told));
+        var entry = main.MdiChildren.OfType<frmReportWebView>().Single().Entries.Single();
+        Assert.Contains("<img src=\"data:image/png;base64," + png + "\" alt=\"Saved notebook R output\">", entry.Html);
+        main.Close();
+        File.Delete(file);
+        File.Delete(file + ".changed.ipynb");
+    }
+
+    [Fact]
     public void ChangedWorksheetValueRefusesTheExportAndAnotherKernelRefusesTheImport()
     {
         // Past 5000 values a run holds no copy of them, so the export reads the worksheet again.

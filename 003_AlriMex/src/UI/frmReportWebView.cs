@@ -212,7 +212,12 @@ internal sealed class frmReportWebView : AlriMexForm, IReport
                         foreach (var image in attachment.Value.EnumerateObject().Take(1))
                             source = source.Replace("attachment:" + attachment.Name, "data:" + image.Name + ";base64," + (image.Name == "image/svg+xml"
                                 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(image.Value.GetString()!)) : image.Value.GetString()));
-                html.Append(cell.GetProperty("cellType").GetString() == "raw" ? "<pre>" + WebUtility.HtmlEncode(source) + "</pre>" : source);
+                var type = cell.GetProperty("cellType").GetString();
+                // A markdown picture (a saved R output's image) is shown as the picture.
+                if (type == "markdown")
+                    source = Regex.Replace(source, @"!\[([^\]]*)\]\((data:image/[^)]+)\)", image => "<img src=\"" + Regex.Replace(image.Groups[2].Value, @"\s", "")
+                        + "\" alt=\"" + WebUtility.HtmlEncode(image.Groups[1].Value) + "\">");
+                html.Append(type == "raw" ? "<pre>" + WebUtility.HtmlEncode(source) + "</pre>" : source);
             }
             var record = entry.GetProperty("record");
             report.entries.Add(new Entry(entry.GetProperty("id").GetString()!, entry.GetProperty("title").GetString()!, entry.GetProperty("operation").GetString()!,

@@ -786,7 +786,18 @@ internal static class ReportNotebookImport
             throw Error("the notebook contains non-finite numeric data");
     }
 
-    private static bool Equal(JsonElement first, JsonElement second) => JsonElement.DeepEquals(first, second);
+    /// <summary>
+    /// Numbers compare as doubles: on net48 System.Text.Json writes 14.3 as 14.300000000000001,
+    /// where a notebook saved again by Jupyter holds 14.3.
+    /// </summary>
+    private static bool Equal(JsonElement first, JsonElement second) => (first.ValueKind, second.ValueKind) switch
+    {
+        (JsonValueKind.Number, JsonValueKind.Number) => first.GetDouble() == second.GetDouble(),
+        (JsonValueKind.Array, JsonValueKind.Array) => first.GetArrayLength() == second.GetArrayLength() && first.EnumerateArray().Zip(second.EnumerateArray(), Equal).All(same => same),
+        (JsonValueKind.Object, JsonValueKind.Object) => first.EnumerateObject().Count() == second.EnumerateObject().Count()
+            && first.EnumerateObject().All(property => second.TryGetProperty(property.Name, out var other) && Equal(property.Value, other)),
+        _ => JsonElement.DeepEquals(first, second),
+    };
 
     /// <summary>
     /// Estimates the serialized length of the node so the limit can be enforced before anything is
