@@ -284,7 +284,8 @@ internal sealed class frmMain : Form
     {
         form.Tag = new WindowInformation(form);
         form.MdiParent = this;
-        // Mono raises MdiChildActivate when a child is shown, not when it is activated again; the child's Activated it raises.
+        // Mono raises MdiChildActivate when a child is shown, not when it is activated again (its title bar, the
+        // Window menu, Ctrl+Tab); the child's own Activated it does raise.
         form.Activated += (_, _) =>
         {
             ChildActivated();
