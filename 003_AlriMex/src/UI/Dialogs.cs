@@ -2,7 +2,30 @@ using System.Text;
 
 namespace AlriMex.UI;
 
-internal sealed class WorksheetCommandPicker : ToolStripDropDown
+/// <summary>
+/// A drop-down that gives the keyboard back when it closes: under Mono one shut by Close keeps every
+/// key (its keyboard capture) until an item click lets go of them, and the focus stays in its box.
+/// </summary>
+internal abstract class KeyboardReturningDropDown : ToolStripDropDown
+{
+	private Control? focusBefore;
+
+	/// <summary>Notes the control inside <paramref name="owner"/> that has the focus, to give it back on close.</summary>
+	protected void NoteFocus(Control owner)
+	{
+		for(focusBefore = owner; focusBefore is ContainerControl { ActiveControl: { } active }; focusBefore = active) { }
+	}
+
+	protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
+	{
+		base.OnClosed(e);
+		OnItemClicked(new ToolStripItemClickedEventArgs(Items[0]));
+		if(focusBefore is { IsDisposed: false })
+			focusBefore.Focus();
+	}
+}
+
+internal sealed class WorksheetCommandPicker : KeyboardReturningDropDown
 {
 	private readonly TextBox search = new()
 	{
@@ -47,7 +70,6 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 	};
 	private WorksheetCommand[] source = Array.Empty<WorksheetCommand>();
 	private bool rebuilding;
-	private Control? focusBefore;
 	internal event Action<WorksheetCommand>? CommandChosen;
 	internal event Action<string>? HelpSearchRequested;
 
@@ -116,8 +138,7 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 	internal void Prepare(WorksheetCommand[] available, Control owner, ToolStripItem button)
 	{
 		source = available;
-		// Under Mono the focus would stay in the closed picker's search box: it is given back on close.
-		for(focusBefore = owner; focusBefore is ContainerControl { ActiveControl: { } inner }; focusBefore = inner) { }
+		NoteFocus(owner);
 		// Clearing a non-empty box fires TextChanged, which already rebuilds; an empty box fires
 		// nothing, so the rebuild is called directly.
 		if(search.TextLength == 0)
@@ -158,15 +179,6 @@ internal sealed class WorksheetCommandPicker : ToolStripDropDown
 			if(Visible && !IsDisposed)
 				search.Focus();
 		}));
-	}
-
-	protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
-	{
-		base.OnClosed(e);
-		// Mono keeps sending keys to a drop-down shut by Close until an item click lets go of them.
-		OnItemClicked(new ToolStripItemClickedEventArgs(host));
-		if(focusBefore is { IsDisposed: false })
-			focusBefore.Focus();
 	}
 
 	protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

@@ -4,7 +4,7 @@ namespace AlriMex.UI.HtmlHelp;
 
 internal sealed record HelpIndexEntry(string Term, string Title, string Path);
 
-internal sealed class HelpIndexMenu : ToolStripDropDown
+internal sealed class HelpIndexMenu : KeyboardReturningDropDown
 {
     private readonly TextBox filter = new() { Dock = DockStyle.Top, AccessibleName = "Filter index keywords", TabIndex = 0 };
     private readonly ListBox list = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true, AccessibleName = "Help keyword index", TabIndex = 1 };
@@ -14,7 +14,6 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
     private readonly Panel panel = new() { TabStop = false };
     private IndexRow[] rows = [];
     private IReadOnlyList<HelpIndexEntry>? source;
-    private Control? focusBefore;
     internal event Action<HelpIndexEntry>? TopicChosen;
 
     internal HelpIndexMenu()
@@ -39,8 +38,7 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
     }
     internal void Prepare(IReadOnlyList<HelpIndexEntry> entries, Control owner, ToolStripItem button, string? query = null)
     {
-        // Under Mono the focus would stay in the closed menu's filter box: it is given back on close.
-        for (focusBefore = owner; focusBefore is ContainerControl { ActiveControl: { } active }; focusBefore = active) { }
+        NoteFocus(owner);
         // Rows are rebuilt only when a different list instance is passed, so changes made inside
         // the same list are not picked up.
         if (!ReferenceEquals(source, entries))
@@ -75,13 +73,6 @@ internal sealed class HelpIndexMenu : ToolStripDropDown
         // Focus is deferred until the drop-down has finished opening. It is skipped if the menu
         // closed or was disposed in the meantime.
         BeginInvoke(() => { if (!IsDisposed && Visible) { filter.Focus(); filter.SelectAll(); } });
-    }
-    protected override void OnClosed(ToolStripDropDownClosedEventArgs e)
-    {
-        base.OnClosed(e);
-        // Mono keeps sending keys to a drop-down shut by Close until an item click lets go of them.
-        OnItemClicked(new ToolStripItemClickedEventArgs(host));
-        if (focusBefore is { IsDisposed: false }) focusBefore.Focus();
     }
     private void ApplyFilter()
     {
