@@ -88,6 +88,8 @@ internal sealed class frmMain : Form
         {
             ScriptAI?.Dispose();
             learning?.Dispose();
+            picker?.Dispose();
+            helpIndex?.Dispose();
         };
         StartIpc();
     }
