@@ -61,6 +61,19 @@ public class RTests : IDisposable
     }
 
     [Fact]
+    public void ConsolePlotFilesBecomeImagesInTheirNumberOrderAndAHalfWrittenOneIsLeftOut()
+    {
+        var session = Guid.NewGuid().ToString("N");
+        foreach (var number in new[] { 2, 10, 3, 11 })
+            using (var bitmap = new Bitmap(number, 1))
+                bitmap.Save(Path.Combine(folder, $"console-plots-1-{session}-7-{number}.png"), System.Drawing.Imaging.ImageFormat.Png);
+        File.WriteAllBytes(Path.Combine(folder, $"console-plots-1-{session}-7-12.png"), [0x89, 0x50, 0x4E, 0x47]);
+        long plot = 0;
+        var images = ROutputFiles.ChangedAsync(folder, new Dictionary<string, ROutputFiles.FileStamp>(), session, 7, () => ++plot, () => true).Result;
+        Assert.Equal([2, 3, 10, 11], images.Select(image => Image.FromStream(new MemoryStream(Convert.FromBase64String(((string)image.Fields["data"]!).Substring(22)))).Width));
+    }
+
+    [Fact]
     public void RIsFoundAndReady()
     {
         var r = RController.PreferredRVersion();

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 namespace AlriMex.R.Interactive;
@@ -62,7 +64,9 @@ internal static class ROutputFiles
         var pattern = new Regex(
             @"^console-plots-\d+-" + sessionId + @"-" + generation + @"-(\d+)\.png$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        foreach (var entry in Snapshot(workingDirectory))
+        // Plots are taken in the order of the number captured at the end of their names, not the
+        // directory's listing order, where 10 can come before 2.
+        foreach (var entry in Snapshot(workingDirectory).OrderBy(entry => long.TryParse(pattern.Match(Path.GetFileName(entry.Key)).Groups[1].Value, out var number) ? number : 0))
         {
             // A path missing from before counts as changed, so new files and rewritten files are
             // both considered.
@@ -103,7 +107,8 @@ internal static class ROutputFiles
                     }
                     finally { File.Delete(snapshot); }
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                // A half-written file fails to decode with OutOfMemoryException or ExternalException.
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is OutOfMemoryException || e is ExternalException)
                 {
                     await Task.Delay(50);
                 }
