@@ -39,7 +39,7 @@ namespace AlriMex.Templates
                         try
                         {
                             // A reused snapshot is added through Copy() because LimitHeldValues
-                            // may reset Held on every snapshot this run gathers. A value whose
+                            // may reset Held on the earliest snapshots this run gathers. A value whose
                             // capture throws is left out.
                             InheritedInputs[pair.Key] = earlier != null && earlier.TryGetValue(pair.Key, out var previous) ? previous.Copy() : RunRecord.Capture(pair.Value, pair.Value.IsDataFrame ? "frame" : "frame2d");
                         }
@@ -99,16 +99,20 @@ namespace AlriMex.Templates
                 if (input.Snapshot != null)
                     snapshots.Add(input.Snapshot);
             // An inherited snapshot counts only when no input of that name has been noted,
-            // whatever its pass.
+            // whatever its pass. Inherited ones come from earlier steps, so they go first.
             foreach (var pair in InheritedInputs)
                 if (!Inputs.Any(input => input.Name == pair.Key) && pair.Value != null)
-                    snapshots.Add(pair.Value);
-            // The limit is on total HeldCount. For example, 3000 and 2500 give 5500, so Held is
-            // reset on every gathered snapshot; exactly 5000 keeps them all.
-            if (snapshots.Sum(snapshot => snapshot.HeldCount) <= 5000)
-                return;
+                    snapshots.Insert(0, pair.Value);
+            // The limit is on total HeldCount. For example, 3000 then 2500 give 5500, so Held is
+            // reset on the 3000 and the 2500 is kept; exactly 5000 keeps them all.
+            var held = snapshots.Sum(snapshot => snapshot.HeldCount);
             foreach (var snapshot in snapshots)
+            {
+                if (held <= 5000)
+                    return;
+                held -= snapshot.HeldCount;
                 snapshot.Held = default;
+            }
         }
 
         /// <summary>
