@@ -82,7 +82,12 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
-            if (Start(uri)) return;
+            if (Start(uri))
+            {
+                // A cancelled navigation completes unsuccessfully, as the browser reports it.
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false));
+                return;
+            }
             Source = new Uri(uri);
             Html = null;
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));

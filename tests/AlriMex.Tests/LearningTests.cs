@@ -97,7 +97,10 @@ public class LearningTests
         using var main = new frmMain([]);
         main.Show();
         var grid = User.Worksheet(main, [AnalysisTests.Before, AnalysisTests.After]);
-        var (view, _, calls) = Open(main, grid);
+        var (view, page, calls) = Open(main, grid);
+        // An outside link on the course page is cancelled there, and Learning goes on.
+        page.Navigate("http://example.org/");
+        Assert.False(view.NeedsRecovery);
 
         User.Wait(main.Learning.ImportPackAsync(view, [pdf]).ContinueWith(_ => 0));
         var pack = Value(calls.Last());

@@ -58,6 +58,7 @@ public class ScriptWindowTests
         var chart = Application.OpenForms.OfType<RChartWindow>().Single();
         User.Until(() => chart.Browser.CoreWebView2?.Source != null);
         var chartPage = chart.Browser.CoreWebView2!;
+        chartPage.Navigate("https://example.org/"); // a link inside the chart, cancelled
         chartPage.RaiseWebMessageReceived("{\"type\":\"ready\",\"zoom\":1}", chartPage.Source!.AbsoluteUri);
         var saved = Path.Combine(Path.GetTempPath(), "chart-" + Guid.NewGuid().ToString("N"));
         Finish(chart.SaveChartAsync("svg", saved + ".svg"));

@@ -184,7 +184,7 @@ internal sealed class RChartWindow : Form
             core.NavigationStarting += (_, e) => e.Cancel = e.Uri != pageUri;
             core.NavigationCompleted += (_, e) =>
             {
-                if (!e.IsSuccess && !closed)
+                if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && !closed)
                     Fail("The chart viewer could not load: " + e.WebErrorStatus);
             };
             core.NewWindowRequested += (_, e) => e.Handled = true;

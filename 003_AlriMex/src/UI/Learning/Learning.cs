@@ -187,11 +187,12 @@ namespace AlriMex.UI.Learning
                     catch (Exception ex)
                     {
                         // Handler errors are shown inside the page instead of escaping the async
-                        // event handler.
-                        await CallAsync("notice", JsonValue.Create(ex.Message));
+                        // event handler; a page that can no longer be called is left to recovery.
+                        try { await CallAsync("notice", JsonValue.Create(ex.Message)); } catch (Exception) { }
                     }
                 };
-                core.NavigationCompleted += (_, e) => { if (!e.IsSuccess && current == Browser && !IsDisposed) Failed(current); };
+                // A navigation cancelled above (an outside link) completes unsuccessfully too, and is no failure.
+                core.NavigationCompleted += (_, e) => { if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && current == Browser && !IsDisposed) Failed(current); };
                 core.Navigate(Page);
             }
             catch (Exception)
