@@ -19,7 +19,8 @@ internal sealed class ScriptOutputView: Control {
 	private Task queue = Task.CompletedTask;
 	private bool starting, failed;
 	private const string SvgDataPrefix = "data:image/svg+xml;base64,";
-	private static readonly Regex Url = new(@"(https?://[^\s<>""']+|file:///[^\s<>""']+)",
+	// Matched in encoded text, so a link also stops before an encoded quote or angle bracket.
+	private static readonly Regex Url = new(@"((?:https?://|file:///)(?:(?!&(?:quot|lt|gt|#39);)[^\s<>""'])+)",
 		RegexOptions.Compiled);
 
 	internal const string Page = """
