@@ -122,5 +122,7 @@ public class ReportTests
         var svg = OfficeSvg.ForClipboard("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"100\" height=\"40\"><text x=\"5\" y=\"20\" font-size=\"12\" font-family=\"sans-serif\">Mean</text></svg>");
         Assert.Contains("<path", svg);
         Assert.DoesNotContain("<text", svg);
+        // Centred by its group's style: kept as text, which an outline would draw off centre.
+        Assert.Contains("<text", OfficeSvg.ForClipboard("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"100\" height=\"40\"><g font-size=\"12\" font-family=\"sans-serif\" style=\"fill: black; text-anchor: middle\"><text x=\"50\" y=\"20\">Mean</text></g></svg>"));
     }
 }

@@ -177,9 +177,13 @@ internal static class OfficeSvg
     private static string? Inherited(XElement element, XName name)
     {
         // Mimics SVG inheritance by taking the nearest non-blank value on the element or its
-        // ancestors.
-        return element.AncestorsAndSelf().Select(e => (string?)e.Attribute(name)).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
+        // ancestors; on one element a declaration in its style attribute wins over the attribute.
+        return element.AncestorsAndSelf().Select(e => Declared(e, name) ?? (string?)e.Attribute(name)).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
     }
+
+    private static string? Declared(XElement element, XName name) =>
+        ((string?)element.Attribute("style") ?? "").Split(';').Select(declaration => declaration.Split(new[] { ':' }, 2))
+            .LastOrDefault(parts => parts.Length == 2 && parts[0].Trim() == name.ToString())?[1].Trim();
 
     private static bool Default(XElement element, string name, params string[] values)
     {
