@@ -28,7 +28,8 @@ public sealed class SDListItem
   #endregion
 
   public override string ToString() => Label;
-  public override int GetHashCode() => Label.GetHashCode() + Operation.GetHashCode();
+  // Equal items hash alike: every empty label one value, a null operation as an empty one.
+  public override int GetHashCode() => string.IsNullOrEmpty(Label) ? 0 : Label.GetHashCode() + (Operation ?? "").GetHashCode();
 
   public override bool Equals(object obj)
   {
