@@ -35,7 +35,7 @@ class SelectablePictureBox : PictureBox
 
   protected override void OnPaint(PaintEventArgs pe)
   {
-    var rec = pe.ClipRectangle;
+    var rec = ClientRectangle;
     // When not selected, the border is drawn in the back color, which paints over an earlier
     // highlight.
     var color = selected ? Color.DarkBlue : BackColor;
