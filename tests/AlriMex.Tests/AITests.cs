@@ -61,6 +61,19 @@ public class AITests
     private static IEnumerable<Control> Descendants(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
     [Fact]
+    public void ComponentThatRefusesTheHandshakeIsEnded()
+    {
+        var storage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrimex-ai-" + Guid.NewGuid().ToString("N"))).FullName;
+        var started = Path.Combine(storage, "pid");
+        using var tutor = new ChatGPTTutor("/bin/sh", storage, Path.Combine(AppContext.BaseDirectory, "Tutor"), "-c",
+            "echo $$ > '" + started + "'; read request; echo '{\"id\":1,\"error\":{\"message\":\"no\"}}'; exec /bin/sleep 600");
+        Assert.Throws<IOException>(() => tutor.SignInAsync().GetAwaiter().GetResult());
+        var component = "/proc/" + File.ReadAllText(started).Trim();
+        User.Until(() => !Directory.Exists(component), 10);
+        Directory.Delete(storage, true);
+    }
+
+    [Fact]
     public void PolicyThatRestrictsAIRefusesBeforeAnythingIsSent()
     {
         var storage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alrimex-ai-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -258,9 +258,14 @@ namespace AlriMex.UI.Learning
             // ReadAsync, and an undrained error pipe could block the component.
             ReadAsync(child);
             DrainErrorsAsync(child);
-            // Initialisation allows 120 seconds instead of the default 30.
-            await RequestAsync("initialize", new JsonObject { ["capabilities"] = new JsonObject { ["experimentalApi"] = true }, ["clientInfo"] = new JsonObject { ["name"] = "alrimex_tutor", ["title"] = "AlriMex Learning", ["version"] = Application.ProductVersion } }, 120);
-            await WriteAsync(new JsonObject { ["method"] = "initialized" });
+            // Initialisation allows 120 seconds instead of the default 30. A component whose
+            // handshake fails is ended, so a relaunch does not leave it running.
+            try
+            {
+                await RequestAsync("initialize", new JsonObject { ["capabilities"] = new JsonObject { ["experimentalApi"] = true }, ["clientInfo"] = new JsonObject { ["name"] = "alrimex_tutor", ["title"] = "AlriMex Learning", ["version"] = Application.ProductVersion } }, 120);
+                await WriteAsync(new JsonObject { ["method"] = "initialized" });
+            }
+            catch (Exception exception) { if (ReferenceEquals(process, child)) Disconnect(exception.Message); throw; }
         }
 
         // Keep draining the component's diagnostics so a verbose component cannot block on a full pipe.
