@@ -284,7 +284,7 @@ namespace AlriMex.R
 					State = 53;
 					_localctx._chartRow = chartRow();
 					foreach (KeyValuePair<string, object> pair in _localctx._chartRow.Values) {
-						_localctx.Values.Add(pair.Key, pair.Value);
+						_localctx.Values[pair.Key] = pair.Value;
 					}
 					State = 60;
 					_errHandler.Sync(this);
