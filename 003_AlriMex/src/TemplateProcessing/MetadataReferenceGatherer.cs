@@ -138,7 +138,7 @@ public class MetadataReferenceGatherer
     /// </summary>
     /// <param name="assemblyDlls">Physical paths or filenames to find assemblies at (e.g. System.Text.Regex.dll).</param>
     /// <returns>True if this worked, otherwise false.</returns>
-    public bool MaybeAddAssemblies(params string[] assemblyDlls) => assemblyDlls.All(assemblyDll => MaybeAddAssembly(assemblyDll));
+    public bool MaybeAddAssemblies(params string[] assemblyDlls) => assemblyDlls.Aggregate(true, (all, assemblyDll) => MaybeAddAssembly(assemblyDll) && all);
 
     /// <summary>
     /// Attempt to add a collection of assemblies to the set of references.
