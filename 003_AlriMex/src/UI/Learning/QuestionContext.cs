@@ -129,7 +129,7 @@ internal sealed class QuestionContext
         // An argument name that is not in the schema has no JsonObject spec and rejects the whole
         // call, just like a bad value or a missing required name. This mirrors
         // additionalProperties false.
-        if (arguments.Any(p => (schema["properties"]![p.Key] is not JsonObject spec || !ValidArgument(p.Value, spec)) || LearningJson.A(schema, "required").Any(p => arguments[p.GetValue<string>()] == null))) throw new ArgumentException("Invalid tool arguments.");
+        if (arguments.Any(p => schema["properties"]![p.Key] is not JsonObject spec || !ValidArgument(p.Value, spec)) || LearningJson.A(schema, "required").Any(p => arguments[p.GetValue<string>()] == null)) throw new ArgumentException("Invalid tool arguments.");
         if (name == "alrimex_workspace") return Overview();
         if (name == "alrimex_method_help") return MethodHelp(LearningJson.S(arguments, "operation"));
         if (name == "alrimex_run_analysis")
@@ -139,8 +139,8 @@ internal sealed class QuestionContext
             string key = LearningJson.S(arguments, "datasetId") + ":" + LearningJson.S(arguments, "operation") + ":" + LearningJson.B(arguments, "agreement") + ":" + LearningJson.S(arguments, "studyType");
             // Identical requests share one cached task, so a repeated or concurrent call with the
             // same dataset, operation, agreement and studyType reuses one engine run and adds one
-            // report item. A run that failed stays cached under its key.
-            if (!calculations.TryGetValue(key, out Task<JsonNode>? job)) calculations.Add(key, job = CalculateAsync(approved.Grid, approved.Node, arguments));
+            // report item. A run that failed is replaced by a new one when the request repeats.
+            if (!calculations.TryGetValue(key, out Task<JsonNode>? job) || job.IsFaulted || job.IsCanceled) calculations[key] = job = CalculateAsync(approved.Grid, approved.Node, arguments);
             // The shared result is cloned so one caller cannot change what a later caller
             // receives. Check runs again because sharing may have changed while awaiting.
             JsonNode? result = await job; Check(); return result.DeepClone();
