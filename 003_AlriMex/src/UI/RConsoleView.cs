@@ -155,7 +155,7 @@ internal sealed class RConsoleView : UserControl
         if (format != "svg" && format != "png") throw new ArgumentException("Choose SVG or PNG.", nameof(format));
         string originalSession = sessionId;
         long originalGeneration = generation;
-        var plot = FindPlot(id, revision);
+        var plot = PlotMetadata(id, revision);
         string? mime = plot.GetProperty("mime").GetString();
         if (mime != "image/svg+xml" && mime != "image/png" || (format == "svg" && mime != "image/svg+xml"))
             throw new InvalidOperationException("This chart is not a vector SVG. Save it as PNG instead.");
