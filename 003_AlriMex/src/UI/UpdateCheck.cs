@@ -176,7 +176,7 @@ public static class WindowsFormsExtensions
 
     private static float MaximumItemWidth(ComboBox cbo)
     {
-        var graphics = cbo.CreateGraphics();
+        using var graphics = cbo.CreateGraphics();
         var font = cbo.Font;
         float maxWidth = 0;
         // With no items this returns 0, so the current width is kept.

@@ -30,7 +30,8 @@ internal class TalbotLinHanrahanAxisScaler : IAxisScaler
         var layout = new Layout.AxisLayout(isYAxis, range, range, 
             (label, pos, axis) => new RectangleF(0, (float)-pos, 0.1F, 0.1F), boundingBox);
         // The 1x1 bitmap exists only to supply a Graphics for the layout.
-        Graphics graphics = Graphics.FromImage(new Bitmap(1, 1));
+        using var bitmap = new Bitmap(1, 1);
+        using Graphics graphics = Graphics.FromImage(bitmap);
         var axis1 = layout.LayoutAxis(graphics);
         // Null means the layout found no axis. Equal bounds get their own message.
         if (axis1 == null)
