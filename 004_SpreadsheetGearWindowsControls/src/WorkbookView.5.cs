@@ -479,18 +479,11 @@ namespace SpreadsheetGear.Windows.Controls
 			if (!_settingScrollbarValue)
 				WithUIJobAndLock(UIJobSendReceiveOperationType.WorkbookViewScroll, uiJob => 
 				{
-					// Takes ownership of any in-progress mouse handler and clears the field in one
-					// atomic step, so a scroll always ends an active drag before it is routed; the
-					// handler is disposed here exactly once.
-					MouseHandler mouseHandler = System.Threading.Interlocked.Exchange(ref _activeMouseHandler, null);
-					if (mouseHandler != null)
-					{
-						mouseHandler.Dispose();
-						mouseHandler = null;
-					}
+					// An in-progress mouse handler (a drag) takes the scroll while it can handle it.
+					MouseHandler mouseHandler = _activeMouseHandler;
 
 					// Find the mouse handler that we want to dispatch the scroll to
-					if (_activeMouseHandler == null)
+					if (mouseHandler == null)
 					{
 						mouseHandler = _normalMouseHandler;
 						if (!mouseHandler.CanHandleMouseEvent(uiJob))
@@ -500,9 +493,11 @@ namespace SpreadsheetGear.Windows.Controls
 								mouseHandler = null;
 						}
 					}
-					else if (!_activeMouseHandler.CanHandleMouseEvent(uiJob))
+					else if (!mouseHandler.CanHandleMouseEvent(uiJob))
 					{
-						Interlocked.CompareExchange(ref _activeMouseHandler, null, _activeMouseHandler);
+						// One that can't ends its drag here: cleared, and disposed exactly once.
+						if (Interlocked.CompareExchange(ref _activeMouseHandler, null, mouseHandler) == mouseHandler)
+							mouseHandler.Dispose();
 						mouseHandler = _normalMouseHandler;
 						if (!mouseHandler.CanHandleMouseEvent(uiJob))
 						{
@@ -778,14 +773,20 @@ namespace SpreadsheetGear.Windows.Controls
 		void IUserInterface.SetScrollBarValues(bool main, bool vertical, int minimum, int maximum, int smallChange, int largeChange, int value)
 		{
 			// Raised while the scroll bars are moved from code so that Scroll ignores the
-			// resulting scroll events instead of feeding them back into the view. The flag is not
-			// reset if a presenter call throws, and after that every user scroll is ignored.
+			// resulting scroll events instead of feeding them back into the view. The flag is
+			// reset even if a presenter call throws, so later user scrolls still count.
 			_settingScrollbarValue = true;
-			if (vertical)
-				VerticalScrollbarsPresenterElement.SetScrollbarValues(main, minimum, maximum, smallChange, largeChange, value);
-			else
-				HorizontalScrollbarsPresenterElement.SetScrollbarValues(main, minimum, maximum, smallChange, largeChange, value);
-			_settingScrollbarValue = false;
+			try
+			{
+				if (vertical)
+					VerticalScrollbarsPresenterElement.SetScrollbarValues(main, minimum, maximum, smallChange, largeChange, value);
+				else
+					HorizontalScrollbarsPresenterElement.SetScrollbarValues(main, minimum, maximum, smallChange, largeChange, value);
+			}
+			finally
+			{
+				_settingScrollbarValue = false;
+			}
 		}
 
 		void IUserInterface.SetTabBarBounds(bool visible, int x, int y, int width, int height)
