@@ -95,7 +95,7 @@ namespace SpreadsheetGear.Windows.Controls
 			if (this.CreateDefaultWorkbook)
 			{
 				this._createDefaultWorkbook = false;
-				this.LayoutDetail.SetInvalid(LayoutStateType.CreateDefaultWorkbook);
+				this.LayoutDetail.SetValid(LayoutStateType.CreateDefaultWorkbook);
 				IWorkbook workbook = this._workbookSet.Workbooks.Add();
 				this.InitWorkbook(workbook);
 			}
