@@ -14,7 +14,7 @@ namespace SpreadsheetGear.Windows.Forms
   /// <summary>
   /// The WorkbookDesigner is a fully-featured Form that mimics the functionality
   /// of an Excel workbook window by hosting a separate <see cref="WorkbookView"/> for
-  /// each open workbook.  This makes is a handy way to make a complete spreadsheet
+  /// each open workbook.  This makes it a handy way to make a complete spreadsheet
   /// application with very little effort.  The Microsoft .NET
   /// <see href="https://en.wikipedia.org/wiki/Multiple_document_interface">MDI (Multiple Document Interface)</see>
   /// feature is used to host the separate WorkbookView forms.
@@ -56,7 +56,6 @@ namespace SpreadsheetGear.Windows.Forms
       this.viewStatusBarMenuItem = this.ReplaceMenuItem(this.viewMenu, this.viewStatusBarMenuItem, this.ViewStatusStrip_Click);
       this.viewToolbarStandardMenuItem = this.ReplaceMenuItem(this.viewToolbarsMenu, this.viewToolbarStandardMenuItem, this.ViewToolStripStandard_Click);
       this.dataFilterMenuItem = this.ReplaceMenuItem(this.dataFilterMenu, this.dataFilterMenuItem, this.DataFilter_Click);
-
     }
 
     /// <summary>
@@ -64,7 +63,7 @@ namespace SpreadsheetGear.Windows.Forms
     /// index and returns it. The caller must store the returned item, because the old reference
     /// points to a disposed object.
     /// </summary>
-    private System.Windows.Forms.ToolStripMenuItem ReplaceMenuItem(System.Windows.Forms.ToolStripMenuItem parent, System.Windows.Forms.ToolStripMenuItem menuItem, EventHandler clickHandler)
+    private ToolStripMenuItem ReplaceMenuItem(ToolStripMenuItem parent, ToolStripMenuItem menuItem, EventHandler clickHandler)
     {
       var items = parent.DropDownItems;
       // The index is captured before removal so the new item goes back into the same slot.
@@ -103,19 +102,19 @@ namespace SpreadsheetGear.Windows.Forms
       return menuItem.Checked;
     }
 
-    private void SetMenuItemChecked(ToolStripMenuItem menuItem, bool b)
+    private void SetMenuItemChecked(ToolStripMenuItem menuItem, bool isChecked)
     {
       var item = menuItem as ISwitchMenuItem;
       if (item != null)
       {
-        item.Checked = b;
+        item.Checked = isChecked;
       }
       else
       {
         // Checked is assigned only when the value differs, so an unchanged state does not raise a
         // change on the plain item.
-        if (menuItem.Checked != b)
-          menuItem.Checked = b;
+        if (menuItem.Checked != isChecked)
+          menuItem.Checked = isChecked;
       }
     }
 
@@ -168,9 +167,7 @@ namespace SpreadsheetGear.Windows.Forms
         GetLock();
         try
         {
-          if ((this.Workbooks.Contains(this._startUpWorkbook))
-            && (!this._startUpWorkbook.IsModified)
-            )
+          if (this.Workbooks.Contains(this._startUpWorkbook) && !this._startUpWorkbook.IsModified)
           {
             this.UIManager.DestroyWorkbook(this._startUpWorkbook);
           }
