@@ -8,7 +8,7 @@ namespace SpreadsheetGear.Windows.Controls
 	/// The WorkbookView typically represents a window viewing a workbook
 	/// with ability to view multiple worksheets.
 	/// </summary>
-	public partial class WorkbookView : System.Windows.Controls.Control, 皐, 팠, 턁, 쾗, IDisposable
+	public partial class WorkbookView : System.Windows.Controls.Control, 皐, 팠, IInvokeControl, 쾗, IDisposable
 	{
 		#region Internal Methods
 		#region WithUIJobAndLockAsync
@@ -16,19 +16,19 @@ namespace SpreadsheetGear.Windows.Controls
 		/// Runs the action synchronously under a UI job, so the returned task is always already
 		/// completed. It is also completed, without running the action, when the view is disposed.
 		/// </summary>
-		internal Task WithUIJobAndLockAsync(ꠉ.뽔 type, global::System.Action<ꠉ> action)
+		internal Task WithUIJobAndLockAsync(IUIJob.JobType type, global::System.Action<IUIJob> action)
 		{
 			// Disposal is checked three times: before getting the job, after getting it and after
 			// the state change. Disposal can complete in between, and the action then never runs
 			// on a torn-down view.
 			if (!IsDisposedView)
 			{
-				鲾 uiJob = GetUIJob(type, ꠉ.쀉.폕);
+				UIJob uiJob = GetUIJob(type, IUIJob.CheckFireStateChangedMode.None);
 				try
 				{
 					if (!IsDisposedView)
 					{
-						uiJob.뽔(ꠉ.쀉.콑);
+						uiJob.EnterUILock(IUIJob.CheckFireStateChangedMode.AllEvents);
 						try
 						{
 							if (!IsDisposedView)
@@ -40,7 +40,7 @@ namespace SpreadsheetGear.Windows.Controls
 						{
 							// This finally always pairs with the state change above, and the outer
 							// finally always releases the job, even when the action throws.
-							uiJob.뽔(true);
+							((IUIJob)uiJob).ExitUILock(true);
 						}
 					}
 				}
@@ -56,28 +56,28 @@ namespace SpreadsheetGear.Windows.Controls
 		/// The delegate's task is handed to the helper together with the job before the job is
 		/// finished and released here. The caller gets the same task, which may still be pending.
 		/// </summary>
-		internal Task WithUIJobAndLockAsync(ꠉ.뽔 type, global::System.Func<ꠉ, Task> funcAsync)
+		internal Task WithUIJobAndLockAsync(IUIJob.JobType type, global::System.Func<IUIJob, Task> funcAsync)
 		{
 			if (!IsDisposedView)
 			{
-				鲾 uiJob = GetUIJob(type, ꠉ.쀉.폕);
+				UIJob uiJob = GetUIJob(type, IUIJob.CheckFireStateChangedMode.None);
 				try
 				{
 					if (!IsDisposedView)
 					{
-						uiJob.뽔(ꠉ.쀉.콑);
+						uiJob.EnterUILock(IUIJob.CheckFireStateChangedMode.AllEvents);
 						try
 						{
 							if (!IsDisposedView)
 							{
 								Task ret = funcAsync(uiJob);
-								__n52fdc786a80b93fe172d2435.뽔(uiJob, ret);
+								UIJobExtensions.SetCurrentDrawingTask(uiJob, ret);
 								return ret;
 							}
 						}
 						finally
 						{
-							uiJob.뽔(true);
+							((IUIJob)uiJob).ExitUILock(true);
 						}
 					}
 				}
@@ -93,28 +93,28 @@ namespace SpreadsheetGear.Windows.Controls
 		/// Same steps as the Task overload; a disposed view yields a completed task holding
 		/// default(TResult).
 		/// </summary>
-		private Task<TResult> WithUIJobAndLockAsync<TResult>(ꠉ.뽔 type, global::System.Func<ꠉ, Task<TResult>> funcAsync)
+		private Task<TResult> WithUIJobAndLockAsync<TResult>(IUIJob.JobType type, global::System.Func<IUIJob, Task<TResult>> funcAsync)
 		{
 			if (!IsDisposedView)
 			{
-				鲾 uiJob = GetUIJob(type, ꠉ.쀉.폕);
+				UIJob uiJob = GetUIJob(type, IUIJob.CheckFireStateChangedMode.None);
 				try
 				{
 					if (!IsDisposedView)
 					{
-						uiJob.뽔(ꠉ.쀉.콑);
+						uiJob.EnterUILock(IUIJob.CheckFireStateChangedMode.AllEvents);
 						try
 						{
 							if (!IsDisposedView)
 							{
 								Task<TResult> ret = funcAsync(uiJob);
-								__n52fdc786a80b93fe172d2435.뽔<TResult>(uiJob, ret);
+								UIJobExtensions.SetCurrentDrawingTask<TResult>(uiJob, ret);
 								return ret;
 							}
 						}
 						finally
 						{
-							uiJob.뽔(true);
+							((IUIJob)uiJob).ExitUILock(true);
 						}
 					}
 				}
@@ -128,7 +128,7 @@ namespace SpreadsheetGear.Windows.Controls
 			return Task.FromResult<TResult>(default(TResult));
 		}
 
-		private TResult InvokeWithUIJobAndLock<TResult>(ꠉ.뽔 type, global::System.Func<ꠉ, TResult> func)
+		private TResult InvokeWithUIJobAndLock<TResult>(IUIJob.JobType type, global::System.Func<IUIJob, TResult> func)
 		{
 			return WithUIJobAndLock<TResult>(type, func);
 		}
@@ -139,7 +139,7 @@ namespace SpreadsheetGear.Windows.Controls
 		/// Waits on the job before releasing it, so the release never happens while work under that
 		/// job is still pending.
 		/// </summary>
-		internal async Task ReleaseUIJobAndLockAsync(鲾 uiJob)
+		internal async Task ReleaseUIJobAndLockAsync(UIJob uiJob)
 		{
 			await uiJob.烨();
 			ReleaseUIJob(uiJob);
@@ -147,42 +147,42 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion ReleaseUIJobAndLockAsync
 
 		#region With/WithAsync using types:  Action, Task, TStruct/TA/TB
-		private void ReleaseJob(鲾 uiJob)
+		private void ReleaseJob(UIJob uiJob)
 		{
 			this.ReleaseUIJob(uiJob);
 		}
 
-		private Task WithLockAsync(ꠉ.뽔 type, global::System.Action action)
+		private Task WithLockAsync(IUIJob.JobType type, global::System.Action action)
 		{
 			return WithUIJobAndLockAsync(type, action);
 		}
 
-		private Task WithLockAsync(ꠉ.뽔 type, global::System.Action<ꠉ> action)
+		private Task WithLockAsync(IUIJob.JobType type, global::System.Action<IUIJob> action)
 		{
 			return WithUIJobAndLockAsync(type, action);
 		}
 
-		private Task WithLockAsync(ꠉ.뽔 type, global::System.Func<ꠉ, Task> funcAsync)
+		private Task WithLockAsync(IUIJob.JobType type, global::System.Func<IUIJob, Task> funcAsync)
 		{
 			return WithUIJobAndLockAsync(type, funcAsync);
 		}
 
-		private Task<TResult> WithLockAsync<TResult>(ꠉ.뽔 type, global::System.Func<ꠉ, Task<TResult>> funcAsync)
+		private Task<TResult> WithLockAsync<TResult>(IUIJob.JobType type, global::System.Func<IUIJob, Task<TResult>> funcAsync)
 		{
 			return WithUIJobAndLockAsync<TResult>(type, funcAsync);
 		}
 
-		private Task WithJobAsync(ꠉ.뽔 type, global::System.Func<ꠉ, Task> funcAsync)
+		private Task WithJobAsync(IUIJob.JobType type, global::System.Func<IUIJob, Task> funcAsync)
 		{
 			return WithUIJobAsync(type, funcAsync);
 		}
 
-		private Task WithJobAsync(ꠉ.뽔 type, global::System.Action<ꠉ> action)
+		private Task WithJobAsync(IUIJob.JobType type, global::System.Action<IUIJob> action)
 		{
 			return WithUIJobAsync(type, action);
 		}
 
-		private Task<TResult> WithJobAsync<TResult>(ꠉ.뽔 type, global::System.Func<ꠉ, Task<TResult>> action)
+		private Task<TResult> WithJobAsync<TResult>(IUIJob.JobType type, global::System.Func<IUIJob, Task<TResult>> action)
 		{
 			return WithUIJobAsync<TResult>(type, action);
 		}
@@ -192,40 +192,40 @@ namespace SpreadsheetGear.Windows.Controls
 		#region Init
 		internal void Init()
 		{
-			꼖.뽔(typeof(WorkbookView), 쑑.입);
+			WorkbookSetImpl.뽔(typeof(WorkbookView), 쑑.입);
 
 			Factory.CheckFramework();
 
-			꼖.__n4d2a3d97c90ab08a8b425052 = true;
+			WorkbookSetImpl.__n4d2a3d97c90ab08a8b425052 = true;
 			// True for any derived type. The Fire* methods then raise events even with no handlers
 			// attached, so overrides of the On* methods still run.
 			_subClassed = !GetType().Equals(typeof(WorkbookView));
 
-			_keyHandler = new 簸(this);
+			_keyHandler = new KeyHandler(this);
 
-			꼖.__n7d618b7ae7e90befb4976b4e();
+			WorkbookSetImpl.__n7d618b7ae7e90befb4976b4e();
 
-			_uiJob = new 鲾(this);
+			_uiJob = new UIJob(this);
 			// The completed task is cached once so a task wrapping _uiJob can be reused without
 			// allocating a new one each time.
 			_completedUIJobTask = Task.FromResult(_uiJob);
 
-			_mouseHandler = new 热(this);
-			_scrollHandler = new 鑂(this);
-			_commandManagerDelegate = new 堮();
-			_dialogManagerDelegate = new 嬂(this);
-			_editManagerDelegate = new 彀(this);
-			_toolTipManager = new 稞(this);
-			_contextMenuManager = new 妘(this);
+			_mouseHandler = new MouseHandler(this);
+			_scrollHandler = new ScrollHandler(this);
+			_commandManagerDelegate = new CommandManagerDelegate();
+			_dialogManagerDelegate = new DialogManagerDelegate(this);
+			_editManagerDelegate = new EditManagerDelegate(this);
+			_toolTipManager = new ToolTipManager(this);
+			_contextMenuManager = new ContextMenuManager(this);
 			// The explorer and designer allow flags start as true; the component, event and update
 			// flags start cleared to zero.
 			_allowRangeExplorer = _allowChartExplorer = _allowShapeExplorer = _allowWorkbookDesigner = _allowWorkbookExplorer = true;
-			_tabs = new ᾏ(this);
-			_tabBar = new 碴(this);
-			_sheetPanel = new 矿(this);
-			_componentFlags = (叫)0;
-			_eventFlags = (咠)0;
-			_updateFlags = (啕)0;
+			_tabs = new VisualTabs(this);
+			_tabBar = new TabBarImpl(this);
+			_sheetPanel = new SheetPanelImpl(this);
+			_componentFlags = (ComponentFlags)0;
+			_eventFlags = (EventFlags)0;
+			_updateFlags = UpdateFlags.None;
 
 			_createDefaultWorkbook = _backgroundCalculation = _allowEditCommands = true;
 			_displayReferenceSupported = true;
@@ -255,7 +255,7 @@ namespace SpreadsheetGear.Windows.Controls
 				// Null when there is no active tab; the tab decides whether it holds a chart
 				// sheet.
 				var activeTab = this.ActiveTabInternal;
-				return (activeTab != null) ? activeTab.픿() : null;
+				return (activeTab != null) ? activeTab.ChartSheet : null;
 			}
 		}
 		#endregion ActiveChartSheetVerified
@@ -278,13 +278,13 @@ namespace SpreadsheetGear.Windows.Controls
 				Debug.Assert(_uiManager != null);
 				// Assumes the UI manager is set, which is true only between setup and disposal;
 				// after disposal this dereferences null.
-				return _uiManager.ᵰ();
+				return _uiManager.CommandManager;
 			}
 		}
 		#endregion ActiveCommandManagerVerified
 
 		#region ActiveKeyHandlerVerified
-		internal 簸 ActiveKeyHandlerVerified
+		internal KeyHandler ActiveKeyHandlerVerified
 		{
 			get
 			{
@@ -309,13 +309,13 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				var activeSheet = this.ActiveTabInternal;
-				return (activeSheet != null) ? activeSheet.줺() : null;
+				return (activeSheet != null) ? activeSheet.Sheet : null;
 			}
 		}
 		#endregion ActiveSheetVerified
 
 		#region ActiveSheetPainterVerified
-		internal 霖 ActiveSheetPainterVerified
+		internal SheetPainter ActiveSheetPainterVerified
 		{
 			get
 			{
@@ -323,11 +323,11 @@ namespace SpreadsheetGear.Windows.Controls
 			}
 		}
 
-		internal 霖 ActiveSheetPainterInternal
+		internal SheetPainter ActiveSheetPainterInternal
 		{
 			get
 			{
-				return SheetPanel.쪤();
+				return SheetPanel.ActiveSheetPainter;
 			}
 		}
 		#endregion ActiveSheetPainterVerified
@@ -337,7 +337,7 @@ namespace SpreadsheetGear.Windows.Controls
 		{
 			get
 			{
-				return TabsInternal.얱();
+				return TabsInternal.ActiveTabIndex;
 			}
 		}
 		#endregion
@@ -353,24 +353,24 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion ActiveTabIndexVerified
 
 		#region SetActiveTabIndexInternalAsync
-		internal Task SetActiveTabIndexInternalAsync(ꠉ uiJob, int activeTabIndex)
+		internal Task SetActiveTabIndexInternalAsync(IUIJob uiJob, int activeTabIndex)
 		{
-			return TabsInternal.뽔(uiJob, activeTabIndex);
+			return TabsInternal.SetActiveTabIndexAsync(uiJob, activeTabIndex);
 		}
 		#endregion SetActiveTabIndexInternalAsync
 
 		#region ActiveTabInternal
-		internal Ớ ActiveTabInternal
+		internal SheetTab ActiveTabInternal
 		{
 			get
 			{
-				return this.TabsInternal.왦();
+				return this.TabsInternal.ActiveTab;
 			}
 		}
 		#endregion
 
 		#region ActiveUIManagerInternal
-		internal 鵳 ActiveUIManagerInternal
+		internal UIManager ActiveUIManagerInternal
 		{
 			get
 			{
@@ -381,7 +381,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion
 
 		#region ActiveWorkbookVerified
-		internal 坪 ActiveWorkbookVerified
+		internal WorkbookImpl ActiveWorkbookVerified
 		{
 			get
 			{
@@ -389,7 +389,7 @@ namespace SpreadsheetGear.Windows.Controls
 			}
 		}
 
-		internal 坪 ActiveWorkbookInternal
+		internal WorkbookImpl ActiveWorkbookInternal
 		{
 			get
 			{
@@ -399,7 +399,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion ActiveWorkbookVerified
 
 		#region ActiveWorkbookSetRaw
-		internal 꼖 ActiveWorkbookSetRaw
+		internal WorkbookSetImpl ActiveWorkbookSetRaw
 		{
 			get
 			{
@@ -407,14 +407,14 @@ namespace SpreadsheetGear.Windows.Controls
 			}
 		}
 
-		private 꼖 GetActiveWorkbookSet()
+		private WorkbookSetImpl GetActiveWorkbookSet()
 		{
 			return _workbookSet;
 		}
 		#endregion
 
 		#region ActiveWorkbookSetInternal
-		internal 꼖 ActiveWorkbookSetInternal //PERF: Inline
+		internal WorkbookSetImpl ActiveWorkbookSetInternal //PERF: Inline
 		{
 			get
 			{
@@ -429,7 +429,7 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				var activeTab = this.ActiveTabInternal;
-				return (IWorkbookWindowInfo)((activeTab != null) ? activeTab.쑇() : null);
+				return (IWorkbookWindowInfo)((activeTab != null) ? activeTab.WorkbookWindowInfo : null);
 			}
 		}
 		#endregion
@@ -460,13 +460,13 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				var activeSheet = this.ActiveTabInternal;
-				return (activeSheet != null) ? activeSheet.윛() : null;
+				return (activeSheet != null) ? activeSheet.Worksheet : null;
 			}
 		}
 		#endregion ActiveWorksheetVerified
 
 		#region ActiveChartSheetPainterVerified
-		internal __naa8d50810671acab10ea52d6 ActiveChartSheetPainterVerified
+		internal ChartSheetPainter ActiveChartSheetPainterVerified
 		{
 			get
 			{
@@ -474,17 +474,17 @@ namespace SpreadsheetGear.Windows.Controls
 			}
 		}
 
-		internal __naa8d50810671acab10ea52d6 ActiveChartSheetPainterInternal
+		internal ChartSheetPainter ActiveChartSheetPainterInternal
 		{
 			get
 			{
-				return SheetPanel.종();
+				return SheetPanel.ActiveChartSheetPainter;
 			}
 		}
 		#endregion ActiveChartSheetPainterVerified
 
 		#region ActiveWorksheetPainterVerified
-		internal 鸨 ActiveWorksheetPainterVerified
+		internal WorksheetPainter ActiveWorksheetPainterVerified
 		{
 			get
 			{
@@ -492,11 +492,11 @@ namespace SpreadsheetGear.Windows.Controls
 			}
 		}
 
-		internal 鸨 ActiveWorksheetPainterInternal
+		internal WorksheetPainter ActiveWorksheetPainterInternal
 		{
 			get
 			{
-				return SheetPanel.쟐();
+				return SheetPanel.ActiveWorksheetPainter;
 			}
 		}
 		#endregion ActiveWorksheetPainterVerified
@@ -517,7 +517,7 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				var activeTab = ActiveTabInternal;
-				return (activeTab != null) ? activeTab.얱() : null;
+				return (activeTab != null) ? activeTab.WorksheetWindowInfo : null;
 			}
 		}
 		#endregion
@@ -528,7 +528,7 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				var activeTab = this.ActiveTabInternal;
-				return (activeTab != null) ? activeTab.폕() : null;
+				return (activeTab != null) ? activeTab.ChartSheetWindowInfo : null;
 			}
 		}
 		#endregion
@@ -561,13 +561,13 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				CheckLayoutActive();
-				return ActiveUIManagerInternal.ᵰ();
+				return ActiveUIManagerInternal.CommandManager;
 			}
 		}
 		#endregion CheckActiveCommandManager
 
 		#region CheckActiveKeyHandler
-		internal 簸 CheckActiveKeyHandler
+		internal KeyHandler CheckActiveKeyHandler
 		{
 			get
 			{
@@ -586,24 +586,24 @@ namespace SpreadsheetGear.Windows.Controls
 		{
 			CheckDisposedAndUIThread();
 
-			鲾 uiJob = this.GetUIJob(ꠉ.뽔.혞, ꠉ.쀉.콑);
-			uiJob.뽔(ꠉ.쀉.쉁);
+			UIJob uiJob = this.GetUIJob(IUIJob.JobType.혞, IUIJob.CheckFireStateChangedMode.AllEvents);
+			uiJob.EnterUILock(IUIJob.CheckFireStateChangedMode.쉁);
 			try
 			{
-				__n52fdc786a80b93fe172d2435.뽔(uiJob, this.CheckLayoutActiveAsync(uiJob));
+				UIJobExtensions.SetCurrentDrawingTask(uiJob, this.CheckLayoutActiveAsync(uiJob));
 				return func == null ? default(T) : func();
 			}
 			finally
 			{
 				// The state change and the release both sit in finally, so the job is returned
 				// even when the layout check or func throws.
-				uiJob.뽔(true);
+				((IUIJob)uiJob).ExitUILock(true);
 				this.ReleaseUIJob(uiJob);
 			}
 		}
 
 		#region ActiveMouseHandlerVerified
-		internal 轏 ActiveMouseHandlerVerified
+		internal MouseHandler ActiveMouseHandlerVerified
 		{
 			get
 			{
@@ -613,21 +613,21 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion ActiveMouseHandlerVerified
 
 		#region CheckActiveMouseHandler
-		internal 轏 CheckActiveMouseHandler(ꠉ uiJob)
+		internal MouseHandler CheckActiveMouseHandler(IUIJob uiJob)
 		{
-			__n52fdc786a80b93fe172d2435.뽔(uiJob, CheckLayoutActiveAsync(uiJob));
+			UIJobExtensions.SetCurrentDrawingTask(uiJob, CheckLayoutActiveAsync(uiJob));
 			return this.ActiveMouseHandlerVerified;
 		}
 		#endregion CheckActiveMouseHandler
 
 		#region CheckActiveMouseHandlerWithLock
-		internal 轏 CheckActiveMouseHandlerWithLock(ꠉ uiJob)
+		internal MouseHandler CheckActiveMouseHandlerWithLock(IUIJob uiJob)
 		{
 			CheckLayoutActiveWithLock(uiJob);
 			return this.MouseHandler;
 		}
 
-		private 轏 GetMouseHandlerWithLock(ꠉ uiJob)
+		private MouseHandler GetMouseHandlerWithLock(IUIJob uiJob)
 		{
 			return CheckActiveMouseHandlerWithLock(uiJob);
 		}
@@ -637,7 +637,7 @@ namespace SpreadsheetGear.Windows.Controls
 		/// <summary>
 		/// Waits for the layout check under the caller's job before handing out the mouse handler.
 		/// </summary>
-		internal async Task<轏> CheckActiveMouseHandlerWithLockAsync(ꠉ uiJob)
+		internal async Task<MouseHandler> CheckActiveMouseHandlerWithLockAsync(IUIJob uiJob)
 		{
 			await this.CheckLayoutActiveWithLockAsync(uiJob);
 			return this.MouseHandler;
@@ -645,7 +645,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion CheckActiveMouseHandlerWithLockAsync
 
 		#region CheckActiveMouseHandlerAsync
-		internal async Task<轏> CheckActiveMouseHandlerAsync(ꠉ uiJob)
+		internal async Task<MouseHandler> CheckActiveMouseHandlerAsync(IUIJob uiJob)
 		{
 			await this.CheckLayoutActiveAsync(uiJob);
 			return this.ActiveMouseHandlerVerified;
@@ -653,7 +653,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion CheckActiveMouseHandlerAsync
 
 		#region CheckActiveScrollHandler
-		internal 鑂 CheckActiveScrollHandler
+		internal ScrollHandler CheckActiveScrollHandler
 		{
 			get
 			{
@@ -664,7 +664,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion CheckActiveScrollHandler
 
 		#region ActiveScrollHandlerVerified
-		internal 鑂 ActiveScrollHandlerVerified
+		internal ScrollHandler ActiveScrollHandlerVerified
 		{
 			get
 			{
@@ -674,18 +674,18 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion ActiveScrollHandlerVerified
 
 		#region CheckActiveSheetPainter
-		internal 霖 CheckActiveSheetPainter
+		internal SheetPainter CheckActiveSheetPainter
 		{
 			get
 			{
 				CheckLayoutActive();
-				return SheetPanel.쪤();
+				return SheetPanel.ActiveSheetPainter;
 			}
 		}
 		#endregion CheckActiveSheetPainter
 
 		#region CheckActiveTab
-		internal Ớ CheckActiveTab
+		internal SheetTab CheckActiveTab
 		{
 			get
 			{
@@ -710,7 +710,7 @@ namespace SpreadsheetGear.Windows.Controls
 		/// <summary>
 		/// The layout check completes before the tab index changes, both under the same job.
 		/// </summary>
-		internal async Task SetCheckActiveTabIndexAsync(ꠉ uiJob, int activeTabIndex)
+		internal async Task SetCheckActiveTabIndexAsync(IUIJob uiJob, int activeTabIndex)
 		{
 			await CheckLayoutActiveWithLockAsync(uiJob);
 			await SetActiveTabIndexInternalAsync(uiJob, activeTabIndex);
@@ -718,7 +718,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion SetCheckActiveTabIndexAsync
 
 		#region WorkbookSetImplNoLock
-		internal 꼖 WorkbookSetImplNoLock
+		internal WorkbookSetImpl WorkbookSetImplNoLock
 		{
 			get
 			{
@@ -750,18 +750,18 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion CheckActiveWorksheet
 
 		#region CheckActiveWorksheetPainter
-		internal 鸨 CheckActiveWorksheetPainter
+		internal WorksheetPainter CheckActiveWorksheetPainter
 		{
 			get
 			{
 				CheckLayoutActive();
-				return SheetPanel.쟐();
+				return SheetPanel.ActiveWorksheetPainter;
 			}
 		}
 		#endregion CheckActiveWorksheetPainter
 
 		#region CommandManagerDelegate
-		internal 檋 CommandManagerDelegate
+		internal CommandManagerDelegate CommandManagerDelegate
 		{
 			get
 			{
@@ -771,7 +771,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion
 
 		#region ContextMenuManager
-		internal 壞 ContextMenuManager
+		internal ContextMenuManager ContextMenuManager
 		{
 			get
 			{
@@ -791,7 +791,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion
 
 		#region DialogManagerDelegate
-		internal 浟 DialogManagerDelegate
+		internal DialogManagerDelegate DialogManagerDelegate
 		{
 			get
 			{
@@ -851,18 +851,18 @@ namespace SpreadsheetGear.Windows.Controls
 		/// <summary>
 		/// Gets the edit manager responsible for in-place cell editing.
 		/// </summary>
-		internal 巑 EditManager
+		internal IEditManager EditManager
 		{
 			get
 			{
-				return ActiveUIManagerInternal.톶(); //PERF: very inline
+				return ActiveUIManagerInternal.EditManager; //PERF: very inline
 			}
 		}
 		#endregion
 
 		#region EditManagerDelegate
 
-		internal 渔 EditManagerDelegate
+		internal EditManagerDelegate EditManagerDelegate
 		{
 			get
 			{
@@ -909,7 +909,7 @@ namespace SpreadsheetGear.Windows.Controls
 		{
 			get
 			{
-				꼖 workbookSet = _workbookSet;
+				WorkbookSetImpl workbookSet = _workbookSet;
 				// False when there is no workbook set, including after disposal.
 				return workbookSet != null && workbookSet.HasLock;
 			}
@@ -944,7 +944,7 @@ namespace SpreadsheetGear.Windows.Controls
 				if (_inflateSelection != value)
 				{
 					_inflateSelection = value;
-					InvokeUIStateChangeSafe(__n5664d0b72c7398f54236f868.챽);
+					InvokeUIStateChangeSafe(GraphicsUpdateManagerJobType.챽);
 				}
 			}
 		}
@@ -960,7 +960,7 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				Debug.Assert(_uiManager != null);
-				return _uiManager.뽔() == this; //PERF: Very inline
+				return _uiManager.ActiveWorkbookView == this; //PERF: Very inline
 			}
 		}
 		#endregion
@@ -1011,7 +1011,7 @@ namespace SpreadsheetGear.Windows.Controls
 			get
 			{
 				// Reached through the UI manager, so this throws once the view is disposed.
-				return ((츭)EditManager).__ne91429402ea43d4e92e6295b();
+				return EditManager.IsEditing;
 			}
 		}
 		#endregion
@@ -1037,15 +1037,15 @@ namespace SpreadsheetGear.Windows.Controls
 			{
 				if (!IsDisposedView)
 				{
-					var sheetPainterPresenter = this.SheetPanel;
-					var layoutDetail = sheetPainterPresenter.쭙();
+					var sheetPanel = this.SheetPanel;
+					var layoutDetail = sheetPanel.LayoutDetail;
 					if (!layoutDetail.식())
 					{
 						if (!TabBar.줺() || !layoutDetail.쎒())
 						{
 							if (!layoutDetail.쑇())
 							{
-								return sheetPainterPresenter.쪤().쥄();
+								return sheetPanel.ActiveSheetPainter.쥄();
 							}
 						}
 					}
@@ -1074,7 +1074,7 @@ namespace SpreadsheetGear.Windows.Controls
 		{
 			get
 			{
-				return this.TabsInternal.쑇();
+				return this.TabsInternal.IsCustom;
 			}
 		}
 		#endregion
@@ -1105,7 +1105,7 @@ namespace SpreadsheetGear.Windows.Controls
 		{
 			get
 			{
-				return _updateFlags != (啕)0;
+				return _updateFlags != UpdateFlags.None;
 			}
 		}
 		#endregion
@@ -1115,7 +1115,7 @@ namespace SpreadsheetGear.Windows.Controls
 		/// Returns the KeyHandler instance responsible for this view,
 		/// and its sheet.
 		/// </summary>
-		internal 簸 KeyHandler
+		internal KeyHandler KeyHandler
 		{
 			get
 			{
@@ -1127,7 +1127,7 @@ namespace SpreadsheetGear.Windows.Controls
 
 		#region MouseHandler
 
-		internal 轏 MouseHandler
+		internal MouseHandler MouseHandler
 		{
 			get
 			{
@@ -1138,11 +1138,11 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion
 
 		#region LayoutDetail
-		internal 흞 LayoutDetail
+		internal LayoutDetail LayoutDetail
 		{
 			get
 			{
-				return SheetPanel.쭙();
+				return SheetPanel.LayoutDetail;
 			}
 		}
 		#endregion
@@ -1178,7 +1178,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion RangeSelectionVerified
 
 		#region ScrollHandler
-		internal 鑂 ScrollHandler
+		internal ScrollHandler ScrollHandler
 		{
 			get
 			{
@@ -1217,7 +1217,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion ShapeSelectionVerified
 
 		#region SheetPanel
-		internal 颀 SheetPanel
+		internal SheetPanel SheetPanel
 		{
 			get
 			{
@@ -1230,17 +1230,17 @@ namespace SpreadsheetGear.Windows.Controls
 		/// <summary>
 		/// PERF:  Narrow perf for inlined SheetPanel
 		/// </summary>
-		internal 矿 SheetPanelImpl
+		internal SheetPanelImpl SheetPanelImpl
 		{
 			get
 			{
-				return (矿)SheetPanel;
+				return (SheetPanelImpl)SheetPanel;
 			}
 		}
 		#endregion
 
 		#region TabBar
-		internal 魔 TabBar
+		internal TabBar TabBar
 		{
 			get
 			{
@@ -1250,11 +1250,11 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion
 
 		#region TabBarImpl
-		internal 碴 TabBarImpl //PERF: EXTERNAL USE
+		internal TabBarImpl TabBarImpl //PERF: EXTERNAL USE
 		{
 			get
 			{
-				return (碴)TabBar;
+				return (TabBarImpl)TabBar;
 			}
 		}
 		#endregion
@@ -1275,7 +1275,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion
 
 		#region TabsInternal
-		internal ᾏ TabsInternal
+		internal VisualTabs TabsInternal
 		{
 			get
 			{
@@ -1286,7 +1286,7 @@ namespace SpreadsheetGear.Windows.Controls
 
 		#region ToolTipManager
 
-		internal 玼 ToolTipManager
+		internal ToolTipManager ToolTipManager
 		{
 			get { return _toolTipManager; }
 		}
@@ -1295,11 +1295,11 @@ namespace SpreadsheetGear.Windows.Controls
 
 		#region Internal Methods
 		#region Activate
-		internal Task ActivateAsync(ꠉ uiJob, bool activateDesignerWindow)
+		internal Task ActivateAsync(IUIJob uiJob, bool activateDesignerWindow)
 		{
 			// The manager's activation result is passed through with the job rather than awaited
 			// here.
-			return __n1880e23011f5ac4bc8499c37.삾(uiJob, ActiveUIManagerInternal.뽔(uiJob, this, activateDesignerWindow));
+			return __n1880e23011f5ac4bc8499c37.삾(uiJob, ActiveUIManagerInternal.ActivateAsync(uiJob, this, activateDesignerWindow));
 		}
 		#endregion
 
@@ -1317,11 +1317,11 @@ namespace SpreadsheetGear.Windows.Controls
 
 		#region CheckFireCachedState
 
-		private void FireCachedStateChanges(ꠉ uiJob)
+		private void FireCachedStateChanges(IUIJob uiJob)
 		{
 			// The check runs without being awaited; its task is handed to the job helper with the
 			// job.
-			__n52fdc786a80b93fe172d2435.뽔(uiJob, CheckFireCachedStateChangesAsync(uiJob));
+			UIJobExtensions.SetCurrentDrawingTask(uiJob, CheckFireCachedStateChangesAsync(uiJob));
 		}
 		#endregion CheckFireCachedState
 
@@ -1336,12 +1336,12 @@ namespace SpreadsheetGear.Windows.Controls
 			if (!IsDisposedView && !_disposing)
 			{
 				_disposing = true;
-				鲾 uiJob = null;
+				UIJob uiJob = null;
 				// A UI job is taken only when a workbook set exists; otherwise uiJob stays null
 				// and the UI manager is handed a null job.
 				if (_workbookSet != null)
 				{
-					uiJob = await GetUIJobAsync(ꠉ.뽔.콑, true, false, ꠉ.쀉.폕);
+					uiJob = await GetUIJobAsync(IUIJob.JobType.콑, true, false, IUIJob.CheckFireStateChangedMode.None);
 				}
 				var uiManager = _uiManager;
 				try
@@ -1356,42 +1356,42 @@ namespace SpreadsheetGear.Windows.Controls
 
 					if (_tabs != null)
 					{
-						_tabs.셳();
+						_tabs.Dispose();
 						_tabs = null;
 					}
 
 					if (_sheetPanel != null)
 					{
-						_sheetPanel.䃙();
+						_sheetPanel.Dispose();
 						_sheetPanel = null;
 					}
 
 					if (_toolTipManager != null)
 					{
-						_toolTipManager.쀉();
+						_toolTipManager.Dispose();
 						_toolTipManager = null;
 					}
 
 					if (_keyHandler != null)
 					{
-						_keyHandler.뽔();
+						_keyHandler.Dispose();
 						_keyHandler = null;
 					}
 
 					if (_mouseHandler != null)
 					{
-						_mouseHandler.뽣();
+						_mouseHandler.Dispose();
 						_mouseHandler = null;
 					}
 
 					if (_scrollHandler != null)
 					{
-						_scrollHandler.뽔();
+						_scrollHandler.Dispose();
 						_scrollHandler = null;
 					}
 					if (_contextMenuManager != null)
 					{
-						_contextMenuManager.ꗯ();
+						_contextMenuManager.Dispose();
 						_contextMenuManager = null;
 					}
 					_tabBar = null;
@@ -1413,7 +1413,7 @@ namespace SpreadsheetGear.Windows.Controls
 					if (uiJob != null)
 					{
 						uiJob.뽔(uiManager);
-						uiJob.뽔(true);
+						((IUIJob)uiJob).ExitUILock(true);
 					}
 				}
 			}
@@ -1430,7 +1430,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion Execute
 
 		#region FireActiveTabChanged
-		internal async Task FireActiveTabChangedAsync(ꠉ uiJob, ISheet sheet, int activeTabIndex)
+		internal async Task FireActiveTabChangedAsync(IUIJob uiJob, ISheet sheet, int activeTabIndex)
 		{
 			// Not raised while a cell is being edited, or when the sheet is already disposed. A
 			// null sheet would throw here, so the caller must pass one.
@@ -1461,7 +1461,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion FireActiveTabChanged
 
 		#region FireCalculate
-		internal async Task FireCalculateAsync(ꠉ uiJob)
+		internal async Task FireCalculateAsync(IUIJob uiJob)
 		{
 			if (IsSubClassed || Calculate != null)
 			{
@@ -1487,7 +1487,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion FireCalculate
 
 		#region FireRangeChangedAsync
-		internal async Task FireRangeChangedAsync(ꠉ uiJob, IRange range)
+		internal async Task FireRangeChangedAsync(IUIJob uiJob, IRange range)
 		{
 			if (IsSubClassed || RangeChanged != null)
 			{
@@ -1518,7 +1518,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion FireRangeChangedAsync
 
 		#region FireRangeSelectionChanged
-		internal async Task FireRangeSelectionChangedAsync(ꠉ uiJob, IRange range)
+		internal async Task FireRangeSelectionChangedAsync(IUIJob uiJob, IRange range)
 		{
 			if (!IsEditingInternal && (IsSubClassed || RangeSelectionChanged != null))
 			{
@@ -1562,9 +1562,9 @@ namespace SpreadsheetGear.Windows.Controls
 					// are suppressed.
 					if (CanInvoke)
 					{
-						((턁)this).BeginInvoke(new Action(async () =>
+						((IInvokeControl)this).BeginInvoke(new Action(async () =>
 						{
-							await WithUIJobAndLockAsync(ꠉ.뽔.혞, uiJob =>
+							await WithUIJobAndLockAsync(IUIJob.JobType.혞, uiJob =>
 							{    
 								var e = new ScrollPositionChangedEventArgs();
 								OnScrollPositionChanged(e);
@@ -1580,7 +1580,7 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion FireScrollPositionChanged
 
 		#region FireShapeSelectionChanged
-		internal async Task FireShapeSelectionChangedAsync(ꠉ uiJob, SpreadsheetGear.Shapes.IShapeRange shapeRange)
+		internal async Task FireShapeSelectionChangedAsync(IUIJob uiJob, SpreadsheetGear.Shapes.IShapeRange shapeRange)
 		{
 			if (!IsEditingInternal && (IsSubClassed || ShapeSelectionChanged != null))
 			{
@@ -1610,7 +1610,7 @@ namespace SpreadsheetGear.Windows.Controls
 
 		#region FireShowErrorAsync
 
-		internal async Task<ShowErrorEventArgs> FireShowErrorAsync(ꠉ uiJob, string caption, string message)
+		internal async Task<ShowErrorEventArgs> FireShowErrorAsync(IUIJob uiJob, string caption, string message)
 		{
 			if (IsSubClassed || ShowError != null)
 			{
@@ -1645,14 +1645,14 @@ namespace SpreadsheetGear.Windows.Controls
 		#endregion FireShowError
 
 		#region FireUIStateChange
-		internal void FireUIStateChangeSync(ᰆ cause)
+		internal void FireUIStateChangeSync(UpdateCause cause)
 		{
-			ActiveUIManagerInternal.뽔(this, cause);
+			ActiveUIManagerInternal.FireUIStateChange(this, cause);
 		}
 
-		internal Task FireUIStateChangeAsync(ꠉ uiJob, __n5664d0b72c7398f54236f868 cause)
+		internal Task FireUIStateChangeAsync(IUIJob uiJob, GraphicsUpdateManagerJobType cause)
 		{
-			return __n1880e23011f5ac4bc8499c37.삾(uiJob, ActiveUIManagerInternal.芕(uiJob, this, cause));
+			return __n1880e23011f5ac4bc8499c37.삾(uiJob, ActiveUIManagerInternal.FireUIStateChangeAsync(uiJob, this, cause));
 		}
 		#endregion FireUIStateChange
 
@@ -1661,12 +1661,12 @@ namespace SpreadsheetGear.Windows.Controls
 		/// Does nothing once _uiManager has been cleared by disposal. Reading the field into a
 		/// local once makes the null check and the call see the same manager.
 		/// </summary>
-		internal void InvokeUIStateChangeSafe(__n5664d0b72c7398f54236f868 cause)
+		internal void InvokeUIStateChangeSafe(GraphicsUpdateManagerJobType cause)
 		{
 			var uiManager = _uiManager;
 			if (uiManager != null)
 			{
-				uiManager.뽔(this, cause);
+				uiManager.FireUIStateChange(this, cause);
 			}
 		}
 		#endregion InvokeUIStateChangeSafe
