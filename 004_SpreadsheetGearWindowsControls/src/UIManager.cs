@@ -15,7 +15,7 @@ namespace SpreadsheetGear.Windows.Controls
       _uiManager = global::UIManagerCore.Create(workbookSet);
       // Registering this instance means shape controls are requested through the explicit
       // CreateControl below, which forwards every request to the overridable CreateCustomControl.
-      _uiManager.SetShapeCallback((global::IShapeControlFactory)this);
+      _uiManager.SetShapeCallback(this);
     }
  
     object global::IShapeControlFactory.CreateControl(IShape shape)
