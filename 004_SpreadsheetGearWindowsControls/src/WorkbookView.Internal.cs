@@ -841,8 +841,8 @@ namespace SpreadsheetGear.Windows.Controls
 		{
 			get
 			{
-				var wii = this.ActiveWorkbookWindowInfoInternal;
-				return (wii != null) ? wii.DisplayWorkbookTabs : false;
+				var windowInfo = this.ActiveWorkbookWindowInfoInternal;
+				return (windowInfo != null) ? windowInfo.DisplayWorkbookTabs : false;
 			}
 		}
 		#endregion DisplayWorkbookTabs

@@ -892,8 +892,8 @@ namespace SpreadsheetGear.Windows.Controls
 				CheckDisposedAndUIThread();
 				// The checked value carries its own sheet, which gives the workbook set to
 				// activate.
-				var realShapeSelectFlags = CheckHelper.ShapeSelectFlags(value, "ShapeSelectFlags");
-				TaskSync.Wait(SetActiveWorkbookSetPlusInternalAsync(realShapeSelectFlags.Sheet.WorkbookSet, null, null, null, realShapeSelectFlags));
+				var realShapeRange = CheckHelper.ShapeSelectFlags(value, "ShapeSelectFlags");
+				TaskSync.Wait(SetActiveWorkbookSetPlusInternalAsync(realShapeRange.Sheet.WorkbookSet, null, null, null, realShapeRange));
 			}
 		}
 		#endregion
