@@ -106,7 +106,7 @@ internal static class SpreadsheetFiles
       && !System.Text.RegularExpressions.Regex.IsMatch(value, @"^[+-]?0\d")
       && System.Text.RegularExpressions.Regex.IsMatch(value, @"^[+-]?(?:\d+\.?\d*|\.\d+)(?:[eE][+-]?\d+)?$")
       && double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number)
-      && !double.IsNaN(number) && !double.IsInfinity(number) ? (object)number : value;
+      && !double.IsNaN(number) && !double.IsInfinity(number) ? number : value;
   }
 
   internal static string SheetName(string name, SpreadsheetGear.IWorkbook book, SpreadsheetGear.IWorksheet current)

@@ -46,7 +46,7 @@ internal static class WorksheetRImport
 
     internal static WorksheetRImportOptions Describe(IWorksheet sheet, IRange selection, Func<Func<string>, string> withLock)
     {
-        IWorkbookSet set = ((ISheet)sheet).Workbook.WorkbookSet;
+        IWorkbookSet set = sheet.Workbook.WorkbookSet;
         if (set.Calculation != Calculation.Automatic)
         {
             // Values must be current before cells are classified, because the import reads cached
@@ -289,7 +289,7 @@ internal static class WorksheetRImport
             // The sheet is copied into a manual-calculation workbook so the filter can be removed
             // without changing the user's sheet. A protected copy may refuse the change, and that
             // refusal is ignored here and then detected through AutoFilterMode.
-            IWorksheet copy = (IWorksheet)((ISheet)range.Worksheet).CopyAfter(temporary.Worksheets[0]);
+            IWorksheet copy = (IWorksheet)range.Worksheet.CopyAfter(temporary.Worksheets[0]);
             try
             {
                 if (copy.ProtectContents)
@@ -317,7 +317,7 @@ internal static class WorksheetRImport
                 return true;
             }
 
-            ((ISheet)temporary.Worksheets[0]).Delete();
+            temporary.Worksheets[0].Delete();
             return TrySavedBounds(temporary, top, bottom, left, right, out bounds);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
@@ -1155,7 +1155,7 @@ internal static class WorksheetRImport
         WorksheetRSource source, bool headers, WorksheetRDataFormat format, bool friendlyNames, string folder)
     {
         IWorksheet sheet = source.Sheet;
-        bool date1904 = ((ISheet)sheet).Workbook.Date1904;
+        bool date1904 = sheet.Workbook.Date1904;
         int[] columns = source.Columns;
         int[] dataRows = headers ? source.Rows.Skip(1).ToArray() : source.Rows;
         bool anyDates = false;
@@ -1207,7 +1207,7 @@ internal static class WorksheetRImport
         ColumnType[] types = counts.Select(TypeOf).ToArray();
 
         var builder = new StringBuilder("# Data copied from the worksheet “")
-            .Append(CommentText(((ISheet)sheet).Name)).Append("”, ").Append(source.AllAreas).Append(".\n")
+            .Append(CommentText(sheet.Name)).Append("”, ").Append(source.AllAreas).Append(".\n")
             .Append("# Blank cells, missing-value markers and spreadsheet errors are NA.\n");
         if (anyDates)
         {

@@ -475,7 +475,7 @@ namespace AlriMex.UI.Learning
             // refuses that, CheckPolicy throws InvalidOperationException and the reply fails
             // instead.
             try { await WriteAsync(new JsonObject { ["id"] = message["id"].DeepClone(), ["result"] = response }, current is not null && !current.GuidanceOnly); }
-            catch (InvalidOperationException stale) { ((ReplySession)current)?.Completion.TrySetException(stale); }   // Policy no longer allows sending: fail the reply.
+            catch (InvalidOperationException stale) { current?.Completion.TrySetException(stale); }   // Policy no longer allows sending: fail the reply.
             catch (Exception) { } // The message only failed to send, the connection is dropped somewhere else for that
         }
 

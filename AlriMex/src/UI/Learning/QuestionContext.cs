@@ -192,7 +192,7 @@ internal sealed class QuestionContext
         Compare();
         // Only one analysis runs at a time, whether the learner started it or the tutor did.
         if (main.InOperation || main.LearningCalculationRunning) throw new InvalidOperationException("Finish or stop the current analysis before running another.");
-        TutorCalculation calculation = new(LearningJson.S(arguments, "operation"), data, ((IGrid)grid).WorkbookPath, LearningJson.B(arguments, "agreement"), LearningJson.S(arguments, "studyType"), SdApplication.SoleInstance, token);
+        TutorCalculation calculation = new(LearningJson.S(arguments, "operation"), data, grid.WorkbookPath, LearningJson.B(arguments, "agreement"), LearningJson.S(arguments, "studyType"), SdApplication.SoleInstance, token);
         // The flag is set only after every precondition has passed, and the finally block clears
         // it. A rejected request therefore never leaves the main form marked busy.
         main.LearningCalculationRunning = true;
