@@ -49,11 +49,11 @@ internal sealed class frmSpreadsheetGear : AlriMexForm, IGrid
         View.GetLock();
         try
         {
-            var index = arguments.I("sheetIndex");
+            var index = arguments.GetInt("sheetIndex");
             if (index >= Workbook.Worksheets.Count()) throw new ArgumentException("This workbook has no worksheet " + index + ".");
             var sheet = Workbook.Worksheets[index];
             var used = sheet.UsedRange;
-            int first = arguments.I("firstRow", 1), last = arguments.I("lastRow", Math.Max(first, used.Row + used.RowCount));
+            int first = arguments.GetInt("firstRow", 1), last = arguments.GetInt("lastRow", Math.Max(first, used.Row + used.RowCount));
             var columns = arguments["columns"] is JsonArray asked ? asked.Select(c => (int)c!).ToArray() : Enumerable.Range(0, used.Column + used.ColumnCount).ToArray();
             if (last < first || columns.Length == 0 || columns.Length > 32 || (long)(last - first + 1) * columns.Length > 4000)
                 throw new ArgumentException("Read at most 32 columns and 4,000 cells, with the last row at or after the first.");

@@ -381,10 +381,10 @@ public sealed partial class RConsoleSession : IRSession, IDisposable
         switch (type)
         {
             case "ready":
-                lock (sync) rDescription = "R " + (S(item, "rVersion") ?? "");
+                lock (sync) rDescription = "R " + (GetString(item, "rVersion") ?? "");
                 Emit(current, "notice", new()
                 {
-                    ["text"] = "R " + S(item, "rVersion") + " — interactive session."
+                    ["text"] = "R " + GetString(item, "rVersion") + " — interactive session."
                 });
                 break;
             case "output":
@@ -394,8 +394,8 @@ public sealed partial class RConsoleSession : IRSession, IDisposable
                 if (runningCommand?.Internal is null)
                 Emit(current, "output", new()
                 {
-                    ["stream"] = S(item, "stream", "stdout"),
-                    ["text"] = S(item, "text"),
+                    ["stream"] = GetString(item, "stream", "stdout"),
+                    ["text"] = GetString(item, "text"),
                     ["commandId"] = runningCommand?.Id
                 });
                 break;
@@ -403,21 +403,21 @@ public sealed partial class RConsoleSession : IRSession, IDisposable
                 lock (sync)
                 {
                     if (current != generation || disposed) return;
-                    if (active is not null) active.Status = S(item, "status", "error");
+                    if (active is not null) active.Status = GetString(item, "status", "error");
                     requestId = null;
                 }
                 break;
             case "error":
                 Emit(current, "notice", new()
                 {
-                    ["text"] = S(item, "message")
+                    ["text"] = GetString(item, "message")
                 });
                 break;
             case "prompt":
-                var kind = S(item, "kind");
+                var kind = GetString(item, "kind");
                 if (kind == "top")
                 {
-                    await AtTopPromptAsync(current, S(item, "text", "> "));
+                    await AtTopPromptAsync(current, GetString(item, "text", "> "));
                     break;
                 }
                 var requestKind = kind == "continuation" ? "continuation" : "input";
@@ -434,17 +434,17 @@ public sealed partial class RConsoleSession : IRSession, IDisposable
                     // as the initial value.
                     requestMaxBytes = item.TryGetProperty("maxBytes", out var max) ? max.GetInt32() : 4094;
                     this.requestKind = kind;
-                    state = requestKind; currentPrompt = S(item, "text") ?? "";
+                    state = requestKind; currentPrompt = GetString(item, "text") ?? "";
                 }
                 Emit(current, "state", new()
                 {
                     ["state"] = requestKind,
-                    ["prompt"] = S(item, "text")
+                    ["prompt"] = GetString(item, "text")
                 });
                 Emit(current, "inputRequested", new()
                 {
                     ["requestId"] = token.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    ["prompt"] = S(item, "text"),
+                    ["prompt"] = GetString(item, "text"),
                     ["kind"] = kind,
                     ["addToHistory"] = kind == "continuation",
                     ["maxBytes"] = requestMaxBytes
@@ -742,7 +742,7 @@ local({
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
-    private static string S(JsonElement item, string name, string fallback = "") =>
+    private static string GetString(JsonElement item, string name, string fallback = "") =>
         item.TryGetProperty(name, out var value) ? value.GetString() ?? fallback : fallback;
 
     private sealed record Command(uint Id, string Source, string Origin, string? Internal = null)

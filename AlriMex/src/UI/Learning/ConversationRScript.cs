@@ -20,9 +20,9 @@ internal static class ConversationRScript
     {
         // An index outside the list, or a message whose role is not assistant or user, counts as a
         // reply still in progress.
-        if (messageIndex < 0 || messageIndex >= messages.Count || LearningJson.S(messages[messageIndex], "role", "") is not ("assistant" or "user"))
+        if (messageIndex < 0 || messageIndex >= messages.Count || LearningJson.GetString(messages[messageIndex], "role", "") is not ("assistant" or "user"))
             throw new InvalidOperationException("Wait for the reply to finish before opening its R code.");
-        var blocks = Blocks(LearningJson.S(messages[messageIndex], "text", ""));
+        var blocks = Blocks(LearningJson.GetString(messages[messageIndex], "text", ""));
         // blockIndex -1 means every block of the selected message. Any value from 0 up to the
         // block count minus one stops after that block.
         if (blocks.Length == 0 || blockIndex is < -1 || blockIndex >= blocks.Length) throw new InvalidOperationException("This reply contains no completed R code block.");
@@ -33,14 +33,14 @@ internal static class ConversationRScript
         var lastSource = ""; void Add(string label, string code) { if (string.IsNullOrWhiteSpace(code)) return; if ((long)result.Length + code.Length > 2_000_000L) throw new InvalidOperationException("The conversation is too large to open as one R script. Start a new conversation with the relevant source script."); result.Append("\n# ").Append(label).Append('\n').Append(code).Append('\n'); }
         for (var m = 0; m <= messageIndex; m++)
         {
-            var message = messages[m]; var source = LearningJson.S(message, "rSource", "");
+            var message = messages[m]; var source = LearningJson.GetString(message, "rSource", "");
             // A source snapshot is written only when it differs from the previous one, so repeated
             // identical scripts appear once.
             if (source.Length > 0 && source != lastSource) { Add("Source script snapshot shared for this question", source); lastSource = source; }
-            Add("Worksheet values read for this reply (fixed snapshot)", LearningJson.S(message, "rData", ""));
-            if (LearningJson.S(message, "role", "") is "assistant" or "user")
+            Add("Worksheet values read for this reply (fixed snapshot)", LearningJson.GetString(message, "rData", ""));
+            if (LearningJson.GetString(message, "role", "") is "assistant" or "user")
             {
-                var reply = Blocks(LearningJson.S(message, "text", ""));
+                var reply = Blocks(LearningJson.GetString(message, "text", ""));
                 // Earlier messages contribute all their blocks. Only the selected message is cut
                 // off at blockIndex.
                 var limit = m == messageIndex && blockIndex >= 0 ? blockIndex + 1 : reply.Length;
@@ -57,10 +57,10 @@ internal static class ConversationRScript
     /// </summary>
     internal static string Dataset(JsonObject data)
     {
-        var id = RScriptWriter.Quote(LearningJson.S(data, "datasetId", "")); var columns = LearningJson.A(data, "columns");
+        var id = RScriptWriter.Quote(LearningJson.GetString(data, "datasetId", "")); var columns = LearningJson.GetArray(data, "columns");
         return "if (!exists(\".alrimex_data\", inherits = FALSE)) .alrimex_data <- list()\n.alrimex_data[[" + id + "]] <- setNames(list(\n" +
-            string.Join(",\n", columns.Select(c => "  c(" + string.Join(", ", LearningJson.A(c, "values").Select(Number)) + ")")) + "\n), c(" + string.Join(", ", columns.Select(c => RScriptWriter.Quote("column_" + LearningJson.I(c, "index", 0)))) + "))\n" +
-            "attr(.alrimex_data[[" + id + "]], \"alrimex\") <- list(documentId = " + RScriptWriter.Quote(LearningJson.S(data, "documentId", "")) + ", workbook = " + RScriptWriter.Quote(LearningJson.S(data, "workbook", "")) + ", sheet = " + RScriptWriter.Quote(LearningJson.S(data, "sheet", "")) + ", range = " + RScriptWriter.Quote(LearningJson.S(data, "range", "")) + ")\n";
+            string.Join(",\n", columns.Select(c => "  c(" + string.Join(", ", LearningJson.GetArray(c, "values").Select(Number)) + ")")) + "\n), c(" + string.Join(", ", columns.Select(c => RScriptWriter.Quote("column_" + LearningJson.GetInt(c, "index", 0)))) + "))\n" +
+            "attr(.alrimex_data[[" + id + "]], \"alrimex\") <- list(documentId = " + RScriptWriter.Quote(LearningJson.GetString(data, "documentId", "")) + ", workbook = " + RScriptWriter.Quote(LearningJson.GetString(data, "workbook", "")) + ", sheet = " + RScriptWriter.Quote(LearningJson.GetString(data, "sheet", "")) + ", range = " + RScriptWriter.Quote(LearningJson.GetString(data, "range", "")) + ")\n";
     }
 
     /// <summary>

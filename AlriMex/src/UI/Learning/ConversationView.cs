@@ -66,17 +66,17 @@ internal sealed class ConversationView : UserControl
     private void Receive(string json)
     {
         var message = JsonNode.Parse(json) as JsonObject;
-        switch (LearningJson.S(message!, "type"))
+        switch (LearningJson.GetString(message!, "type"))
         {
             case "ready":
                 pageReady = true;
                 Post(true);
                 break;
             case "code":
-                var index = LearningJson.I(message!, "message", -1);
-                var block = LearningJson.I(message!, "block", -1);
-                var blocks = index >= 0 && index < messages.Count ? ConversationRScript.Blocks(LearningJson.S(messages[index]!, "text")) : [];
-                if (block >= 0 && block < blocks.Length) CodeRequested?.Invoke(LearningJson.S(message!, "what"), blocks[block], index, block);
+                var index = LearningJson.GetInt(message!, "message", -1);
+                var block = LearningJson.GetInt(message!, "block", -1);
+                var blocks = index >= 0 && index < messages.Count ? ConversationRScript.Blocks(LearningJson.GetString(messages[index]!, "text")) : [];
+                if (block >= 0 && block < blocks.Length) CodeRequested?.Invoke(LearningJson.GetString(message!, "what"), blocks[block], index, block);
                 break;
         }
     }
@@ -87,7 +87,7 @@ internal sealed class ConversationView : UserControl
         Browser.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new
         {
             type = "conversation", reset, partial,
-            messages = messages.Select(m => new { role = LearningJson.S(m!, "role"), text = LearningJson.S(m!, "text"), blocks = ConversationRScript.Blocks(LearningJson.S(m!, "text")).Length }),
+            messages = messages.Select(m => new { role = LearningJson.GetString(m!, "role"), text = LearningJson.GetString(m!, "text"), blocks = ConversationRScript.Blocks(LearningJson.GetString(m!, "text")).Length }),
         }));
     }
 }

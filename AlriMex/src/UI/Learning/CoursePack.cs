@@ -32,25 +32,25 @@ internal static class CoursePack
     /// as "", so two of them count as duplicates.
     /// </summary>
     private static bool Unique(JsonArray a)
-    { return a.All(n => n is JsonObject) && a.Select(n => LearningJson.S(n, "id", "")).Distinct().Count() == a.Count; }
+    { return a.All(n => n is JsonObject) && a.Select(n => LearningJson.GetString(n, "id", "")).Distinct().Count() == a.Count; }
     internal static JsonObject Validate(JsonNode value)
     {
         Require(value is JsonObject, "Use a JSON course pack object.");
         var pack = (JsonObject)value;
-        var version = LearningJson.I(pack, "schemaVersion", 0);
-        var documents = LearningJson.A(pack, "documents");
-        var lessons = LearningJson.A(pack, "lessons");
-        var questions = LearningJson.A(pack, "questions");
+        var version = LearningJson.GetInt(pack, "schemaVersion", 0);
+        var documents = LearningJson.GetArray(pack, "documents");
+        var lessons = LearningJson.GetArray(pack, "lessons");
+        var questions = LearningJson.GetArray(pack, "questions");
         // Version 2 may have no documents as long as it has lessons. Version 1 needs at least one
         // document.
         Require((version is 1 or 2) && Text(pack, "title", 200, true) && pack["documents"] is JsonArray && (documents.Count > 0 || (version == 2 && lessons.Count > 0)) && documents.Count <= 500 && Unique(documents), "A course pack needs a title, unique documents and at most 500 readable sections.");
         var total = 0;
         foreach (var d in documents)
         {
-            Require(Text(d, "id", 120, true) && Text(d, "title", 300, true) && Text(d, "text", 1000000, true) && (d["url"] is null || Web(LearningJson.S(d, "url", ""))), "A course document has invalid text, title or URL.");
+            Require(Text(d, "id", 120, true) && Text(d, "title", 300, true) && Text(d, "text", 1000000, true) && (d["url"] is null || Web(LearningJson.GetString(d, "url", ""))), "A course document has invalid text, title or URL.");
             // The limit counts UTF-8 bytes across all documents, not characters. Three
             // 400,000-byte texts total 1,200,000 and are rejected.
-            total += Encoding.UTF8.GetByteCount(LearningJson.S(d, "text", ""));
+            total += Encoding.UTF8.GetByteCount(LearningJson.GetString(d, "text", ""));
         }
         Require(total <= 1000000, "Course packs may contain at most 1 MB of readable text.");
         if (version == 1)
@@ -60,20 +60,20 @@ internal static class CoursePack
             return pack;
         }
         var provider = pack["provider"];
-        Require(Identifier(LearningJson.S(pack, "id", "")) && Text(pack, "version", 80, true) && provider is JsonObject && Text(provider, "name", 200, true) && Email(LearningJson.S(provider, "reviewEmail", "")) && Text(provider, "assessmentRequirements", 5000) && Text(provider, "cpdStatement", 2000) && (provider["assessmentType"] is null || new[]{"none","cpd","self"}.Contains(LearningJson.S(provider,"assessmentType",""))), "The provider course identity, contact or assessment settings are invalid.");
+        Require(Identifier(LearningJson.GetString(pack, "id", "")) && Text(pack, "version", 80, true) && provider is JsonObject && Text(provider, "name", 200, true) && Email(LearningJson.GetString(provider, "reviewEmail", "")) && Text(provider, "assessmentRequirements", 5000) && Text(provider, "cpdStatement", 2000) && (provider["assessmentType"] is null || new[]{"none","cpd","self"}.Contains(LearningJson.GetString(provider,"assessmentType",""))), "The provider course identity, contact or assessment settings are invalid.");
         Require(lessons.Count <= 100 && Unique(lessons) && questions.Count <= 300 && Unique(questions), "A provider course supports up to 100 uniquely named lessons and 300 questions.");
         ValidateLinks(pack, "resourceURLs", 30);
         foreach (var l in lessons)
         {
-            Require(Identifier(LearningJson.S(l, "id", "")) && Text(l, "title", 200, true) && Text(l, "objective", 3000, true) && Text(l, "summary", 30000, true) && Text(l, "steps", 20000) && Text(l, "challenge", 5000) && Text(l, "r", 50000) && HelpPath(LearningJson.S(l, "help", "")), "A course lesson has invalid text or help links.");
+            Require(Identifier(LearningJson.GetString(l, "id", "")) && Text(l, "title", 200, true) && Text(l, "objective", 3000, true) && Text(l, "summary", 30000, true) && Text(l, "steps", 20000) && Text(l, "challenge", 5000) && Text(l, "r", 50000) && HelpPath(LearningJson.GetString(l, "help", "")), "A course lesson has invalid text or help links.");
             ValidateLinks(l, "readingURLs", 20);
-            var cols = LearningJson.A(l, "columns");
+            var cols = LearningJson.GetArray(l, "columns");
             var values = 0;
             Require(cols.Count <= 32, "An example supports at most 32 columns.");
             foreach (var c in cols)
             {
                 Require(Text(c, "title", 200, true) && c is JsonObject o && o["values"] is JsonArray, "An example needs named numeric columns.");
-                var nums = LearningJson.A(c, "values"); values += nums.Count;
+                var nums = LearningJson.GetArray(c, "values"); values += nums.Count;
                 // Values must be JSON numbers that are finite. Strings, nulls and nested nodes are
                 // rejected.
                 Require(nums.All(v => v is JsonValue jv && jv.TryGetValue(out double number) && (!double.IsNaN(number) && !double.IsInfinity(number))), "An example has an invalid numeric value.");
@@ -82,19 +82,19 @@ internal static class CoursePack
         }
         foreach (var q in questions)
         {
-            var options = LearningJson.A(q, "options");
+            var options = LearningJson.GetArray(q, "options");
             // The correct key must match the id of one of the options, and option ids must be
             // unique.
-            Require(Identifier(LearningJson.S(q, "id", "")) && Text(q, "stem", 6000, true) && Text(q, "explanation", 10000, true) && HelpPath(LearningJson.S(q, "help", "")) && options.Count >= 2 && options.Count <= 8 && Unique(options) && options.Any(o => LearningJson.S(o, "id", "") == LearningJson.S(q, "correct", "")), "A question needs 2–8 choices, an answer key and an explanation.");
+            Require(Identifier(LearningJson.GetString(q, "id", "")) && Text(q, "stem", 6000, true) && Text(q, "explanation", 10000, true) && HelpPath(LearningJson.GetString(q, "help", "")) && options.Count >= 2 && options.Count <= 8 && Unique(options) && options.Any(o => LearningJson.GetString(o, "id", "") == LearningJson.GetString(q, "correct", "")), "A question needs 2–8 choices, an answer key and an explanation.");
             // Each option id is a single letter from A to H, which agrees with the limit of eight
             // options.
-            Require(options.All(o => LearningJson.S(o,"id","" ).Length == 1 && "ABCDEFGH".Contains(LearningJson.S(o,"id","")) && Text(o,"text",3000,true) && Text(o,"feedback",6000)), "A question option is invalid.");
+            Require(options.All(o => LearningJson.GetString(o,"id","" ).Length == 1 && "ABCDEFGH".Contains(LearningJson.GetString(o,"id","")) && Text(o,"text",3000,true) && Text(o,"feedback",6000)), "A question option is invalid.");
         }
         return pack;
     }
     private static void ValidateLinks(JsonNode row, string key, int count)
     {
-        var urls = LearningJson.A(row, key);
+        var urls = LearningJson.GetArray(row, key);
         Require(urls.Count <= count && urls.All(v => v is JsonValue jv && jv.TryGetValue(out string s) && Web(s)), "Use valid HTTPS reading links.");
     }
 
@@ -115,10 +115,10 @@ internal static class CoursePack
             {
                 var p = Validate(LearningJson.Read(path, 2_000_000));
                 // A provider pack is returned as it stands. It cannot be merged with other files.
-                if (LearningJson.I(p, "schemaVersion", 0) == 2) { Require(paths.Length == 1, "Import a provider course on its own."); return p; }
+                if (LearningJson.GetInt(p, "schemaVersion", 0) == 2) { Require(paths.Length == 1, "Import a provider course on its own."); return p; }
                 // A single version 1 pack is returned without its ids being prefixed.
                 if (paths.Length == 1) return p;
-                foreach (var d in LearningJson.A(p, "documents")) { var c = (JsonObject)d.DeepClone(); c["id"] = prefix + "-" + LearningJson.S(c, "id", ""); combined.Add(c); }
+                foreach (var d in LearningJson.GetArray(p, "documents")) { var c = (JsonObject)d.DeepClone(); c["id"] = prefix + "-" + LearningJson.GetString(c, "id", ""); combined.Add(c); }
             }
             else if (extension == ".pdf")
             {
@@ -147,20 +147,20 @@ internal static class CoursePack
         // no scores, and so no excerpts.
         var tokens = Regex.Split(query.ToLowerInvariant(), "\\W+").Where(w => w.Length > 3).Distinct().ToArray();
         var ranked = new System.Collections.Generic.List<(int Score, JsonNode Value)>();
-        foreach (var document in LearningJson.A(pack, "documents"))
+        foreach (var document in LearningJson.GetArray(pack, "documents"))
         {
-            var text = LearningJson.S(document, "text", "");
+            var text = LearningJson.GetString(document, "text", "");
             // Windows start every 1,400 characters and take up to 1,700, assuming Limit trims to
             // that length. Neighbouring excerpts overlap by about 300 characters, so a phrase cut
             // at one boundary appears whole in the next window.
             for (var start = 0; start < text.Length; start += 1400)
             {
-                var part = LearningJson.Limit(text.Substring(start), 1700); var search = part.ToLowerInvariant(); var title = LearningJson.S(document, "title", "").ToLowerInvariant();
+                var part = LearningJson.Limit(text.Substring(start), 1700); var search = part.ToLowerInvariant(); var title = LearningJson.GetString(document, "title", "").ToLowerInvariant();
                 // A token found in the title adds 4 and one found in the window adds 1. For
                 // example, two tokens, both in the title and one in the text, score 9. Repeats
                 // within a window do not add more.
                 var score = tokens.Sum(t => (title.Contains(t) ? 4 : 0) + (search.Contains(t) ? 1 : 0));
-                if (score > 0) ranked.Add((score, new JsonObject{["id"]=LearningJson.S(document,"id",""),["title"]=LearningJson.S(document,"title",""),["text"]=part,["url"]=LearningJson.S(document,"url","")}));
+                if (score > 0) ranked.Add((score, new JsonObject{["id"]=LearningJson.GetString(document,"id",""),["title"]=LearningJson.GetString(document,"title",""),["text"]=part,["url"]=LearningJson.GetString(document,"url","")}));
             }
         }
         // The top five are kept. Their order among equal scores follows document and window order,

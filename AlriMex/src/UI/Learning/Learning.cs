@@ -16,22 +16,22 @@ namespace AlriMex.UI.Learning
 {
     internal static class LearningJson
     {
-        internal static string S(this JsonNode node, string key, string fallback = "")
+        internal static string GetString(this JsonNode node, string key, string fallback = "")
         {
             return node is JsonObject o && o[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : fallback;
         }
 
-        internal static int I(this JsonNode node, string key, int fallback = 0)
+        internal static int GetInt(this JsonNode node, string key, int fallback = 0)
         {
             return node is JsonObject o && o[key] is JsonValue v && v.TryGetValue<int>(out var n) ? n : fallback;
         }
 
-        internal static bool B(this JsonNode node, string key)
+        internal static bool GetBool(this JsonNode node, string key)
         {
             return node is JsonObject o && o[key] is JsonValue v && v.TryGetValue<bool>(out var b) && b;
         }
 
-        internal static JsonArray A(this JsonNode node, string key)
+        internal static JsonArray GetArray(this JsonNode node, string key)
         {
             return node is JsonObject o && o[key] is JsonArray a ? a : new JsonArray();
         }
@@ -181,7 +181,7 @@ namespace AlriMex.UI.Learning
                     if (IsDisposed || NeedsRecovery || current != Browser || e.Source != Page || current.Source?.AbsoluteUri != Page || e.WebMessageAsJson.Length > 15000000) return;
                     try
                     {
-                        if (JsonNode.Parse(e.WebMessageAsJson) is JsonObject message && message.S("viewGeneration") == Generation)
+                        if (JsonNode.Parse(e.WebMessageAsJson) is JsonObject message && message.GetString("viewGeneration") == Generation)
                             await service.HandleAsync(this, message);
                     }
                     catch (Exception ex)
@@ -258,9 +258,9 @@ namespace AlriMex.UI.Learning
         /// </summary>
         internal void AcknowledgeReply(JsonNode? state)
         {
-            if (ReplyEvent is null || ReplyEvent.S("action") == "partial") return;
-            var id = ReplyEvent["value"].S("id");
-            if (state.A("conversation").Any(c => c.S("id") == id) || state?["diagnostics"].S("requestID") == id)
+            if (ReplyEvent is null || ReplyEvent.GetString("action") == "partial") return;
+            var id = ReplyEvent["value"].GetString("id");
+            if (state.GetArray("conversation").Any(c => c.GetString("id") == id) || state?["diagnostics"].GetString("requestID") == id)
                 ReplyEvent = null;
         }
 

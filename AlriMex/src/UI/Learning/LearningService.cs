@@ -141,7 +141,7 @@ internal sealed class LearningService : IDisposable
     /// </summary>
     internal async Task HandleAsync(LearningView from, JsonObject message)
     {
-        switch (message.S("type"))
+        switch (message.GetString("type"))
         {
             case "loaded":
                 from.Loaded();
@@ -153,7 +153,7 @@ internal sealed class LearningService : IDisposable
                 from.AcknowledgeReply(message["state"]);
                 break;
             case "ask":
-                await AskAsync(from, message.S("id"), message.S("text"), message.S("lessonId"), message.B("shareWorkbooks"));
+                await AskAsync(from, message.GetString("id"), message.GetString("text"), message.GetString("lessonId"), message.GetBool("shareWorkbooks"));
                 break;
             case "importPack":
                 using (var dialog = new OpenFileDialog { Multiselect = true, Filter = "Course files|*.json;*.pdf;*.txt;*.md" })
@@ -206,7 +206,7 @@ internal sealed class LearningService : IDisposable
             var context = new QuestionContext(shared, false, request.Token, Sharing, Tutor, guidanceOnly);
             var reference = guidanceOnly ? new JsonObject() : context.InitialContext(20000);
             var record = Record();
-            var pack = LearningJson.A(record, "packs").LastOrDefault();
+            var pack = LearningJson.GetArray(record, "packs").LastOrDefault();
             if (pack != null) reference["courseExcerpts"] = CoursePack.Excerpts(pack, question + " " + lessonId);
             var messages = new JsonArray(new JsonObject { ["role"] = "user", ["text"] = question });
             var reply = await Tutor.ConverseAsync(reference.ToJsonString(), messages, context.Tools, false,

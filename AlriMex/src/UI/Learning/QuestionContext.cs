@@ -123,20 +123,20 @@ internal sealed class QuestionContext
         Check();
         // The tool list is rebuilt on every call, so a tool hidden for this question
         // (guidance-only, script-only, no worksheet) cannot be called by name.
-        JsonNode? tool = Tools.FirstOrDefault(t => LearningJson.S(t, "name") == name);
+        JsonNode? tool = Tools.FirstOrDefault(t => LearningJson.GetString(t, "name") == name);
         if (tool == null) throw new InvalidOperationException("This action is not available for this question.");
         JsonNode schema = tool["inputSchema"]!;
         // An argument name that is not in the schema has no JsonObject spec and rejects the whole
         // call, just like a bad value or a missing required name. This mirrors
         // additionalProperties false.
-        if (arguments.Any(p => schema["properties"]![p.Key] is not JsonObject spec || !ValidArgument(p.Value, spec)) || LearningJson.A(schema, "required").Any(p => arguments[p.GetValue<string>()] == null)) throw new ArgumentException("Invalid tool arguments.");
+        if (arguments.Any(p => schema["properties"]![p.Key] is not JsonObject spec || !ValidArgument(p.Value, spec)) || LearningJson.GetArray(schema, "required").Any(p => arguments[p.GetValue<string>()] == null)) throw new ArgumentException("Invalid tool arguments.");
         if (name == "alrimex_workspace") return Overview();
-        if (name == "alrimex_method_help") return MethodHelp(LearningJson.S(arguments, "operation"));
+        if (name == "alrimex_method_help") return MethodHelp(LearningJson.GetString(arguments, "operation"));
         if (name == "alrimex_run_analysis")
         {
             // A datasetId is valid only if it came from a read earlier in this same question.
-            if (!datasets.TryGetValue(LearningJson.S(arguments, "datasetId"), out (frmSpreadsheetGear Grid, JsonObject Node) approved)) throw new InvalidOperationException("Read an approved range for this question first; datasetId is not valid here.");
-            string key = LearningJson.S(arguments, "datasetId") + ":" + LearningJson.S(arguments, "operation") + ":" + LearningJson.B(arguments, "agreement") + ":" + LearningJson.S(arguments, "studyType");
+            if (!datasets.TryGetValue(LearningJson.GetString(arguments, "datasetId"), out (frmSpreadsheetGear Grid, JsonObject Node) approved)) throw new InvalidOperationException("Read an approved range for this question first; datasetId is not valid here.");
+            string key = LearningJson.GetString(arguments, "datasetId") + ":" + LearningJson.GetString(arguments, "operation") + ":" + LearningJson.GetBool(arguments, "agreement") + ":" + LearningJson.GetString(arguments, "studyType");
             // Identical requests share one cached task, so a repeated or concurrent call with the
             // same dataset, operation, agreement and studyType reuses one engine run and adds one
             // report item. A run that failed is replaced by a new one when the request repeats.
@@ -145,7 +145,7 @@ internal sealed class QuestionContext
             // receives. Check runs again because sharing may have changed while awaiting.
             JsonNode? result = await job; Check(); return result.DeepClone();
         }
-        AlriMexForm document = documents.FirstOrDefault(d => d.Id() == LearningJson.S(arguments, "documentId")) ?? throw new InvalidOperationException("That document was not approved for this question.");
+        AlriMexForm document = documents.FirstOrDefault(d => d.Id() == LearningJson.GetString(arguments, "documentId")) ?? throw new InvalidOperationException("That document was not approved for this question.");
         if (name == "alrimex_read_data" && document is frmSpreadsheetGear grid)
         {
             JsonObject qualified = grid.LearningRead(arguments);
@@ -169,7 +169,7 @@ internal sealed class QuestionContext
         }
         if (name == "alrimex_open_analysis" && !scriptOnly && document is frmSpreadsheetGear)
         {
-            ((frmMain)document.MdiParent).OpenLearningAnalysis(LearningJson.S(arguments, "operation"), document);
+            ((frmMain)document.MdiParent).OpenLearningAnalysis(LearningJson.GetString(arguments, "operation"), document);
             return new JsonObject { ["state"] = "awaiting_user_input", ["message"] = "The method is opening. No calculation has been completed by this tool." };
         }
         throw new InvalidOperationException("This document does not support that action.");
@@ -182,7 +182,7 @@ internal sealed class QuestionContext
         {
             Check();
             // Do a fresh bounded read at the decision point and compare it with the approved qualified data.
-            JsonObject fresh = grid.LearningRead(new JsonObject { ["sheetIndex"] = LearningJson.I(data, "sheetIndex"), ["firstRow"] = LearningJson.I(data, "firstRow"), ["lastRow"] = LearningJson.I(data, "lastRow"), ["columns"] = new JsonArray(LearningJson.A(data, "columns").Select(c => (JsonNode)LearningJson.I(c, "index")).ToArray()) });
+            JsonObject fresh = grid.LearningRead(new JsonObject { ["sheetIndex"] = LearningJson.GetInt(data, "sheetIndex"), ["firstRow"] = LearningJson.GetInt(data, "firstRow"), ["lastRow"] = LearningJson.GetInt(data, "lastRow"), ["columns"] = new JsonArray(LearningJson.GetArray(data, "columns").Select(c => (JsonNode)LearningJson.GetInt(c, "index")).ToArray()) });
             JsonObject approved = (JsonObject)data.DeepClone();
             // A fresh read has no datasetId, so it is removed before the deep comparison. Any
             // other difference in cells, bounds or metadata rejects the calculation.
@@ -192,7 +192,7 @@ internal sealed class QuestionContext
         Compare();
         // Only one analysis runs at a time, whether the learner started it or the tutor did.
         if (main.InOperation || main.LearningCalculationRunning) throw new InvalidOperationException("Finish or stop the current analysis before running another.");
-        TutorCalculation calculation = new(LearningJson.S(arguments, "operation"), data, grid.WorkbookPath, LearningJson.B(arguments, "agreement"), LearningJson.S(arguments, "studyType"), SdApplication.SoleInstance, token);
+        TutorCalculation calculation = new(LearningJson.GetString(arguments, "operation"), data, grid.WorkbookPath, LearningJson.GetBool(arguments, "agreement"), LearningJson.GetString(arguments, "studyType"), SdApplication.SoleInstance, token);
         // The flag is set only after every precondition has passed, and the finally block clears
         // it. A rejected request therefore never leaves the main form marked busy.
         main.LearningCalculationRunning = true;
@@ -207,12 +207,12 @@ internal sealed class QuestionContext
             frmReportWebView report = main.SelectedReportWindow as frmReportWebView ?? throw new InvalidOperationException("Open an HTML report to receive the result.");
             // Compare is passed through so the report can check the data again right before the
             // result is inserted.
-            string item = await report.AppendLearningResultAsync(calculation.Html, LearningJson.S(arguments, "operation"), calculation.Record, Compare);
+            string item = await report.AppendLearningResultAsync(calculation.Html, LearningJson.GetString(arguments, "operation"), calculation.Record, Compare);
             JsonNode? record = JsonNode.Parse(calculation.Record);
             // SVG blocks become "[Chart]" before the other tags are stripped. Without this, chart
             // labels and path text would flood the chat text.
             string chat = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(calculation.Html, "<svg\\b[^>]*>.*?</svg>", "[Chart]", RegexOptions.IgnoreCase | RegexOptions.Singleline), "<[^>]+>", " "));
-            return new JsonObject { ["state"] = "completed", ["operation"] = LearningJson.S(arguments, "operation"), ["datasetId"] = LearningJson.S(arguments, "datasetId"), ["reportId"] = report.Id(), ["itemId"] = item, ["text"] = LearningJson.Limit(chat, 24000), ["values"] = record?["values"]?.DeepClone(), ["warnings"] = calculation.Warnings, ["hasSVG"] = calculation.Html.Contains("<svg"), ["continueInR"] = true };
+            return new JsonObject { ["state"] = "completed", ["operation"] = LearningJson.GetString(arguments, "operation"), ["datasetId"] = LearningJson.GetString(arguments, "datasetId"), ["reportId"] = report.Id(), ["itemId"] = item, ["text"] = LearningJson.Limit(chat, 24000), ["values"] = record?["values"]?.DeepClone(), ["warnings"] = calculation.Warnings, ["hasSVG"] = calculation.Html.Contains("<svg"), ["continueInR"] = true };
         }
         finally { main.LearningCalculationRunning = false; }
     }
@@ -229,7 +229,7 @@ internal sealed class QuestionContext
     /// Arrays are checked for length and then item by item against "items". An enum, when present,
     /// is checked before the type.
     /// </summary>
-    private static bool ValidArgument(JsonNode value, JsonObject spec) => (spec["enum"] is not JsonArray choices || choices.Any(c => JsonNode.DeepEquals(c, value))) && (LearningJson.S(spec, "type") == "string" && value is JsonValue s && s.TryGetValue(out string? t) && t.Length <= 200 || LearningJson.S(spec, "type") == "boolean" && value is JsonValue b && b.TryGetValue(out bool _) || LearningJson.S(spec, "type") == "integer" && value is JsonValue i && i.TryGetValue(out int n) && n >= LearningJson.I(spec, "minimum") || LearningJson.S(spec, "type") == "array" && value is JsonArray a && a.Count >= LearningJson.I(spec, "minItems") && a.Count <= LearningJson.I(spec, "maxItems", int.MaxValue) && a.All(v => ValidArgument(v, (JsonObject)spec["items"]!)));
+    private static bool ValidArgument(JsonNode value, JsonObject spec) => (spec["enum"] is not JsonArray choices || choices.Any(c => JsonNode.DeepEquals(c, value))) && (LearningJson.GetString(spec, "type") == "string" && value is JsonValue s && s.TryGetValue(out string? t) && t.Length <= 200 || LearningJson.GetString(spec, "type") == "boolean" && value is JsonValue b && b.TryGetValue(out bool _) || LearningJson.GetString(spec, "type") == "integer" && value is JsonValue i && i.TryGetValue(out int n) && n >= LearningJson.GetInt(spec, "minimum") || LearningJson.GetString(spec, "type") == "array" && value is JsonArray a && a.Count >= LearningJson.GetInt(spec, "minItems") && a.Count <= LearningJson.GetInt(spec, "maxItems", int.MaxValue) && a.All(v => ValidArgument(v, (JsonObject)spec["items"]!)));
     internal static JsonObject MethodHelp(string operation)
     {
         if (!TemplateFactory.Operations.TryGetValue(operation, out Operation? method)) throw new ArgumentException("Choose a documented AlriMex operation.");

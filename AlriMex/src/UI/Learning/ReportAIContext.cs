@@ -37,10 +37,10 @@ internal static class ReportAIContext {
   snapshot["documentId"]=report.Id();snapshot["title"]=LearningJson.Limit(report.Text,200);snapshot["kind"]="report";
   var results=new JsonArray();
   // Only the first 40 ids are listed, so a focused result beyond them gets no title or operation.
-  foreach(var id in LearningJson.A(snapshot,"resultIDs")) {
+  foreach(var id in LearningJson.GetArray(snapshot,"resultIDs")) {
    var record=JsonNode.Parse((await view.RecordAsync(id!.GetValue<string>())).GetRawText())!;
-   results.Add(new JsonObject{["id"]=id.DeepClone(),["title"]=LearningJson.Limit(LearningJson.S(record,"title"),200),["operation"]=LearningJson.S(record,"operation")});
-        if (LearningJson.S(snapshot["focusedResult"],"id")==id.GetValue<string>()){ snapshot["focusedResult"]!["title"]=LearningJson.Limit(LearningJson.S(record,"title"),200);snapshot["focusedResult"]!["operation"]=LearningJson.S(record,"operation");}
+   results.Add(new JsonObject{["id"]=id.DeepClone(),["title"]=LearningJson.Limit(LearningJson.GetString(record,"title"),200),["operation"]=LearningJson.GetString(record,"operation")});
+        if (LearningJson.GetString(snapshot["focusedResult"],"id")==id.GetValue<string>()){ snapshot["focusedResult"]!["title"]=LearningJson.Limit(LearningJson.GetString(record,"title"),200);snapshot["focusedResult"]!["operation"]=LearningJson.GetString(record,"operation");}
   }
   // The record fetches await, so the report may have changed since the first check.
   if(view.Revision!=revision) throw new InvalidOperationException("The report changed while it was read. Please send again.");

@@ -419,7 +419,7 @@ internal sealed class ScriptAIPane : IDisposable
     {
         // Returns the index of the newest assistant message, or -1 when there is none or no
         // conversation.
-        for (var i = chat?.Messages.Count ?? 0; --i >= 0;) if (LearningJson.S(chat!.Messages[i], "role") == "assistant") return i;
+        for (var i = chat?.Messages.Count ?? 0; --i >= 0;) if (LearningJson.GetString(chat!.Messages[i], "role") == "assistant") return i;
         return -1;
     }
 
@@ -438,8 +438,8 @@ internal sealed class ScriptAIPane : IDisposable
 
     string LastCode()
     {
-        var message = chat?.Messages.LastOrDefault(m => LearningJson.S(m, "role") == "assistant");
-        var reply = LearningJson.S(message, "text");
+        var message = chat?.Messages.LastOrDefault(m => LearningJson.GetString(m, "role") == "assistant");
+        var reply = LearningJson.GetString(message, "text");
         // Joins every R block of the latest reply, separated by blank lines, capped at 100000
         // characters. Returns an empty string when there is no block.
         return LearningJson.Limit(string.Join("\n\n", ConversationRScript.Blocks(reply, true)), 100_000);

@@ -36,7 +36,7 @@ sealed class TutorCalculation : ITemplateHost, IProgressBar, IDisposable
             throw new ArgumentException("Use a supported method, or open the analysis form to choose its options.");
         // Only complete ranges without cell errors or stale formulas are accepted, so results
         // never rest on partial or outdated cells.
-        if (!LearningJson.B(dataset, "complete") || LearningJson.B(dataset, "hasErrors") || LearningJson.B(dataset, "hasStaleFormulas"))
+        if (!LearningJson.GetBool(dataset, "complete") || LearningJson.GetBool(dataset, "hasErrors") || LearningJson.GetBool(dataset, "hasStaleFormulas"))
             throw new ArgumentException("Read a complete range without cell errors or stale formulas before calculating.");
         // Contingency tables require an explicit study design; any other method rejects a
         // non-empty studyType rather than ignoring it.
@@ -74,8 +74,8 @@ sealed class TutorCalculation : ITemplateHost, IProgressBar, IDisposable
     }
     DataFrame Frame(FrameParameter parameter, ITemplateProcessor processor, ParameterBag context)
     {
-        var columns = LearningJson.A(dataset, "columns");
-        int rows = LearningJson.I(dataset, "rowCount");
+        var columns = LearningJson.GetArray(dataset, "columns");
+        int rows = LearningJson.GetInt(dataset, "rowCount");
         // Column count must lie within the parameter's bounds, at least one row is required, and a
         // fixed length must match exactly.
         if (columns.Count < parameter.MinimumColumns(processor, context) || columns.Count > parameter.MaximumColumns(processor, context) || rows < 1 || (parameter.HasLength && rows != parameter.Length(processor, context)))
@@ -83,15 +83,15 @@ sealed class TutorCalculation : ITemplateHost, IProgressBar, IDisposable
         var frame = new DataFrame();
         foreach (var column in columns)
         {
-            var values = LearningJson.A(column, "values");
+            var values = LearningJson.GetArray(column, "values");
             if (values.Count != rows) throw new ArgumentException("The range is incomplete; row alignment cannot be preserved.");
             var raw = values.Select(Number).ToArray();
             // Missing cells are marked as double.MinValue; in skip mode they are dropped, so
             // columns can end up with different lengths.
             if (parameter.DataAcquisitionMode == DataAcquisitionMode.NumericSkipMissing) raw = [.. raw.Where(n => n != double.MinValue)];
-            frame.Variables.Add(new DoubleVariable(raw, LearningJson.S(column, "title"))
+            frame.Variables.Add(new DoubleVariable(raw, LearningJson.GetString(column, "title"))
             {
-                Origin = new WorksheetOrigin(workbook, LearningJson.S(dataset, "sheet"), LearningJson.I(column, "index"), LearningJson.I(dataset, "firstRow") - 1, rows, parameter.DataAcquisitionMode, false, false, 1)
+                Origin = new WorksheetOrigin(workbook, LearningJson.GetString(dataset, "sheet"), LearningJson.GetInt(column, "index"), LearningJson.GetInt(dataset, "firstRow") - 1, rows, parameter.DataAcquisitionMode, false, false, 1)
             });
         }
         return frame;
@@ -124,11 +124,11 @@ sealed class TutorCalculation : ITemplateHost, IProgressBar, IDisposable
                 filled = FilledParameterFactory.Input(Frame(frame, processor, context));
                 break;
             case Double2By2Parameter table:
-                var columns = LearningJson.A(dataset, "columns");
-                if (columns.Count != 2 || LearningJson.I(dataset, "rowCount") != 2 || columns.Any(static c => LearningJson.A(c, "values").Count != 2)) throw new ArgumentException("Read exactly two rows and two columns of counts, excluding headings.");
+                var columns = LearningJson.GetArray(dataset, "columns");
+                if (columns.Count != 2 || LearningJson.GetInt(dataset, "rowCount") != 2 || columns.Any(static c => LearningJson.GetArray(c, "values").Count != 2)) throw new ArgumentException("Read exactly two rows and two columns of counts, excluding headings.");
                 // Counts are taken row by row: top-left, top-right, bottom-left, bottom-right,
                 // matching the order of names below.
-                var counts = new[] { Number(LearningJson.A(columns[0], "values")[0]), Number(LearningJson.A(columns[1], "values")[0]), Number(LearningJson.A(columns[0], "values")[1]), Number(LearningJson.A(columns[1], "values")[1]) };
+                var counts = new[] { Number(LearningJson.GetArray(columns[0], "values")[0]), Number(LearningJson.GetArray(columns[1], "values")[0]), Number(LearningJson.GetArray(columns[0], "values")[1]), Number(LearningJson.GetArray(columns[1], "values")[1]) };
                 // For example 3, 0, 2.5, 1 is rejected for the fraction, and 0, 0, 0, 0 for the
                 // zero total.
                 if (counts.Any(n => (double.IsNaN(n) || double.IsInfinity(n)) || n == double.MinValue || n < 0 || n != Math.Truncate(n)) || counts.Sum() <= 0) throw new ArgumentException("A contingency table requires nonnegative whole counts, no missing cells, and a positive total.");
