@@ -21,8 +21,8 @@ namespace SpreadsheetGear.Windows.Controls
 	#region WorkbookView
     public partial class WorkbookView : Control, IWorkbookView 
 	{
-		#region __InitWorkbookAsync
-		private async Task __InitWorkbookAsync(UIJob uiJob)
+		#region InitWorkbookAsync
+		private async Task InitWorkbookAsync(UIJob uiJob)
 		{
 			// Rebuild only when the tabs are marked invalid. Otherwise nothing is done.
 			if (LayoutDetail.TabsInvalid())
@@ -103,7 +103,7 @@ namespace SpreadsheetGear.Windows.Controls
 				workbook = null;
 			}
 		}
-		#endregion __InitWorkbookAsync
+		#endregion InitWorkbookAsync
 		#region CopyAsync
 		/// <include file='CoreDoc.xml' path='//Class[@name="WorkbookView"]/Cut_And_Paste_Functions_Async/Member[@name="CopyAsync(UIJob)"]/*'/>
 		public async Task CopyAsync(UIJob uiJob)
