@@ -9,7 +9,7 @@ namespace SpreadsheetGear.Windows.Forms
 	/// </summary>
 	public class ShowErrorEventArgs : WorkbookViewEventArgs
 	{
-		internal ShowErrorEventArgs(global::UiJob uiJob, WorkbookView workbookView) : base(uiJob, workbookView)
+		internal ShowErrorEventArgs(global::UIJob uiJob, WorkbookView workbookView) : base(uiJob, workbookView)
 		{
 		}
 
